@@ -76,7 +76,7 @@ public static class CiftYiginBaglanti
         if (!kazanan.IsCompletedSuccessfully)
         {
             try { _ = kazanan.Exception; } catch { }
-            await digeri.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+            await ((Task)digeri).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             (kazanan, digeri) = (digeri, kazanan);
         }
 

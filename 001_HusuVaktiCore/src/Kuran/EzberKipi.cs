@@ -8,10 +8,10 @@ namespace HusuVakti.Core.Kuran;
 public enum EzberKipi
 {
     /// <summary>Aynı ayet hedef tekrar sayısına varana dek yan yana okunur, sonra sıradaki ayete geçilir.</summary>
-    AyetSonra,
+    HerAyet,
 
     /// <summary>Tüm ayetler dizilir, o dizi baştan sona okunur; sona gelince tekrar sayısı kadar baştan başlanır.</summary>
-    HepsiSonra,
+    Aralik,
 }
 
 /// <summary>Hedef pasajın, seçilen kipe göre düzleştirilmiş okuma sırası — indeks tabanlı (0..Toplam-1).</summary>
@@ -55,7 +55,7 @@ public sealed class EzberSirasi
         if (indeks < 0 || indeks >= ToplamAdim) return null;
 
         int ayetIndeksi, tekrarNo;
-        if (Kip == EzberKipi.AyetSonra)
+        if (Kip == EzberKipi.HerAyet)
         {
             // With 3 verses and Tekrar 2, index 3 gives verse index 1, repeat 2.
             ayetIndeksi = indeks / Tekrar;
@@ -81,7 +81,7 @@ public sealed class EzberSirasi
     }
 
     private int AyetIndeksi(int indeks)
-        => Kip == EzberKipi.AyetSonra ? indeks / Tekrar : indeks % _ayetler.Length;
+        => Kip == EzberKipi.HerAyet ? indeks / Tekrar : indeks % _ayetler.Length;
 
     public EzberAdimi? Sonraki(int mevcutIndeks) => Adim(mevcutIndeks + 1);
 

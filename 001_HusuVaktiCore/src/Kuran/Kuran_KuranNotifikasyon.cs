@@ -36,19 +36,6 @@ public enum BaglantiTuru
     Hucresel,
 }
 
-public enum EzberKarari
-{
-    Cal,
-    Bitti,
-    UykuDurdu,
-}
-
-public enum EzberKipi
-{
-    HerAyet,
-    Aralik,
-}
-
 public enum GorunumParcasi
 {
     Arapca,

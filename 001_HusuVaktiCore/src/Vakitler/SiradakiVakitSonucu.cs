@@ -7,13 +7,6 @@ namespace HusuVakti.Core.Vakitler;
 /// <summary>Vakit listesindeki tek satır.</summary>
 public sealed record VakitSatiri(string Ad, string Saat, bool Siradaki);
 
-/// <summary>Geri sayımın aciliyet seviyesi.</summary>
-public enum GeriSayimSeviyesi
-{
-    Normal,
-    Acele,
-}
-
 /// <summary>
 /// Sıradaki vakit hesabının çıktısı: vakit adı, saati, kalan süre, konum, geri sayım
 /// seviyesi ve vakit satırları.

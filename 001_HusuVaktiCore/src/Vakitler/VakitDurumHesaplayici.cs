@@ -8,12 +8,6 @@ using HusuVakti.Core.Models;
 
 namespace HusuVakti.Core.Vakitler;
 
-/// <summary>Kalan süreye göre seçilen geri sayım vurgusu.</summary>
-public enum GeriSayimSeviyesi { Normal, Yaklasiyor, Acil }
-
-/// <summary>Tek bir vaktin şu ana göre durumu.</summary>
-public enum VakitDurumu { GecmisOldu, Suruyor, Siradaki, Planlaniyor }
-
 public sealed record VakitDurumSatiri(VakitTuru Tur, DateTimeOffset An, VakitDurumu Durum);
 
 /// <summary>
@@ -70,16 +64,16 @@ public static class VakitDurumHesaplayici
             ? (VakitTuru.Imsak, ertesiGunImsakAn)
             : vakitler[siradakiIndex];
 
-        // The index is -1 before İmsak, so no row is Suruyor. Between Öğle and İkindi, Öğle is
-        // Suruyor, İkindi is Siradaki, earlier prayers are GecmisOldu and later ones are
-        // Planlaniyor.
+        // The index is -1 before İmsak, so no row is Aktif. Between Öğle and İkindi, Öğle is
+        // Aktif, İkindi is Siradaki, earlier prayers are Gecti and later ones are
+        // Gelecek.
         var aktifIndex = vakitler.FindLastIndex(v => v.An <= utcAn);
         var satirlar = vakitler.Select((v, i) => new VakitDurumSatiri(
             v.Tur, v.An,
             i == siradakiIndex ? VakitDurumu.Siradaki :
-            i == aktifIndex ? VakitDurumu.Suruyor :
-            v.An <= utcAn ? VakitDurumu.GecmisOldu :
-            VakitDurumu.Planlaniyor)).ToList();
+            i == aktifIndex ? VakitDurumu.Aktif :
+            v.An <= utcAn ? VakitDurumu.Gecti :
+            VakitDurumu.Gelecek)).ToList();
 
         var kalan = siradakiAn - utcAn;
         return new VakitDurumSonucu(siradakiTur, siradakiAn, kalan, ertesiGunGerekli, SeviyeBelirle(kalan), satirlar);

@@ -3,6 +3,8 @@
  */
 namespace HusuVakti.Core.Vakitler;
 
+/// <summary>Kalan süreye göre seçilen geri sayım vurgusu.</summary>
+/// <summary>Geri sayımın aciliyet seviyesi.</summary>
 public enum GeriSayimSeviyesi
 {
     Normal,
@@ -10,6 +12,7 @@ public enum GeriSayimSeviyesi
     Acil,
 }
 
+/// <summary>Tek bir vaktin şu ana göre durumu.</summary>
 public enum VakitDurumu
 {
     Gecti,

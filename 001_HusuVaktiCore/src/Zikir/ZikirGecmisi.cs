@@ -6,6 +6,7 @@
  * would break the positive-count rule. Gunler is the single lookup point, and it creates a
  * prayer's map only when a write needs one.
  */
+using System.Globalization;
 using HusuVakti.Core.Abstractions;
 
 namespace HusuVakti.Core.Zikir;
@@ -116,7 +117,7 @@ public sealed class ZikirGecmisi
     /// <summary>Saklanacak ham şekil.</summary>
     public Dictionary<string, Dictionary<string, long>> Aktar()
         => _veri.ToDictionary(z => z.Key,
-            z => z.Value.ToDictionary(g => g.Key.ToString("yyyy-MM-dd"), g => g.Value));
+            z => z.Value.ToDictionary(g => g.Key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), g => g.Value));
 
     /// <summary>Kayıttaki ham sözlükten oluşturur; bozuk gün anahtarı ya da pozitif olmayan sayaç sessizce atlanır.</summary>
     public static ZikirGecmisi Icerden(IDictionary<string, Dictionary<string, long>>? veri)
@@ -130,7 +131,7 @@ public sealed class ZikirGecmisi
             {
                 // Drops non-positive counts and keys not in exact yyyy-MM-dd form. A prayer's map
                 // is created only when at least one of its days survives.
-                if (adet > 0 && DateOnly.TryParseExact(anahtar, "yyyy-MM-dd", out var gun))
+                if (adet > 0 && DateOnly.TryParseExact(anahtar, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var gun))
                     g.Gunler(zikirId, olustur: true)![gun] = adet;
             }
         }

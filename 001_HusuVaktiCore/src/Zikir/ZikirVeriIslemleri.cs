@@ -3,7 +3,6 @@
  * updates go to unlinked remembrances whose names match. Deleting a remembrance also removes its
  * dependent entries: history, counter, active selection, and its steps inside sequences.
  */
-using HusuVakti.Core.Veri;
 
 namespace HusuVakti.Core.Zikir;
 

@@ -1,6 +1,5 @@
 /*
- * Declares the load-and-save boundary for dhikr data, the automatic counter's run state, and the
- * reasons a dhikr entry can be skipped.
+ * Declares the load-and-save boundary for dhikr data and the automatic counter's run state.
  */
 namespace HusuVakti.Core.Zikir;
 
@@ -15,14 +14,4 @@ public enum OtomatikSayacDurumu
     Durdu,
     Calisiyor,
     Duraklatildi,
-}
-
-public enum ZikirAtlamaNedeni
-{
-    Bos,
-    CokUzun,
-    ZatenVar,
-    Tekrar,
-    Sinir,
-    GecersizKuranBagi,
 }

@@ -249,6 +249,10 @@ public sealed class HatimKaydi
     /// Null while the reading is still in progress; HatimTakibi.Esitle stamps it on completion.
     /// </summary>
     public DateOnly? Bitis { get; set; }
+
+    /// <summary>True once Bitis is stamped; derived, so it is not written to the file.</summary>
+    [JsonIgnore]
+    public bool Tamam => Bitis is not null;
 }
 
 /// <summary>Sure ezber ilerlemesi.</summary>
