@@ -3,12 +3,14 @@ using HusuVakti.App.Config;
 using HusuVakti.App.Pages;
 using HusuVakti.App.Services;
 using HusuVakti.App.ViewModels;
-using HusuVakti.App.WinUI;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.LifecycleEvents;
 using HusuVakti.Core.Abstractions;
 using HusuVakti.Core.Ag;
 using HusuVakti.Core.Namaz;
+#if WINDOWS
+using HusuVakti.App.WinUI;
+#endif
 
 namespace HusuVakti.App;
 

@@ -7,7 +7,9 @@ using System;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Windows.UI.ViewManagement;
+#endif
 
 namespace HusuVakti.App.Controls;
 
@@ -23,6 +25,7 @@ public static class NabizYardimcisi
     // Sistemde animasyonlar aciksa true; ayar okunamazsa da true.
     public static bool AnimasyonlarAcik()
     {
+#if WINDOWS
         try
         {
             return new UISettings().AnimationsEnabled;
@@ -31,6 +34,9 @@ public static class NabizYardimcisi
         {
             return true;
         }
+#else
+        return true;
+#endif
     }
 
     // 1800 ms'lik gidis-donus; her 16 ms'de bir uygula(alfa) cagrilir.

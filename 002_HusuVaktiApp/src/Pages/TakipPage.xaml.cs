@@ -1,8 +1,3 @@
-#if WINDOWS
-using WinRT.Interop;
-#endif
-using CommunityToolkit.Maui.Views;
-using HusuVakti.Core.Services;
 using HusuVakti.Core.Models;
 
 namespace HusuVakti.App.Pages;

@@ -989,11 +989,14 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
 
     // — hardware space / volume key adımı —
 
+#if WINDOWS
     private Microsoft.UI.Xaml.UIElement? _winIcerik;
+#endif
 
     /// <summary>Tuşlar pencerenin içerik kökünde dinlenir.</summary>
     private void WinTusBagla()
     {
+#if WINDOWS
 #pragma warning disable CA1416, CA1422
         // Detaches first so repeated appearances do not stack handlers.
         WinTusCoz();
@@ -1003,14 +1006,19 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
         _winIcerik = icerik;
         icerik.KeyDown += WinTusaBasildi;
 #pragma warning restore CA1416, CA1422
+#endif
     }
 
     private void WinTusCoz()
     {
+#if WINDOWS
         if (_winIcerik is null) return;
         _winIcerik.KeyDown -= WinTusaBasildi;
         _winIcerik = null;
+#endif
     }
+
+#if WINDOWS
 
     private void WinTusaBasildi(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
@@ -1039,4 +1047,5 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
 #pragma warning restore CA1416
         }
     }
+#endif
 }

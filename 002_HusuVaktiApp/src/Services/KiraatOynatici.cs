@@ -46,7 +46,9 @@ public sealed class KiraatOynatici
  /// </summary>
  MediaElement? _medya; // sayfa ağacına eklenmiyor.
  IElementHandler? _handler;
+#if WINDOWS
  KiraatOynaticiPlatform? _platform;
+#endif
  /// <summary>
  /// Completed with true by MediaOpened, and with false by MediaFailed or by MedyaBirak;
  /// KaynakYukleVeBekleAsync waits on it for at most 5 seconds.
@@ -782,8 +784,10 @@ public sealed class KiraatOynatici
  _handler = handler;
  // The platform wrapper receives callbacks so system media controls can pause, resume and change
  // verse.
+#if WINDOWS
  _platform = new KiraatOynaticiPlatform(handler, () => Devam(), () => Duraklat(),
  () => OncekiAyetAsync(), () => SonrakiAyetAsync());
+#endif
  return medya;
  }
 
@@ -798,7 +802,9 @@ public sealed class KiraatOynatici
  _mediaAcildiTcs?.TrySetResult(false); // bekleyen yükleme takılı kalmasın
  try
  {
+#if WINDOWS
  _platform?.Birak(); _platform = null;
+#endif
  medya.MediaOpened -= Medya_MediaOpened;
  medya.MediaEnded -= Medya_MediaEnded;
  medya.MediaFailed -= Medya_MediaFailed;
@@ -815,7 +821,12 @@ public sealed class KiraatOynatici
  medya.MetadataArtist = Sanatci;
  }
 
- void BaslikGuncelle() => _platform?.BaslikGuncelle(Baslik(_calanAyet), Sanatci);
+ void BaslikGuncelle()
+ {
+#if WINDOWS
+ _platform?.BaslikGuncelle(Baslik(_calanAyet), Sanatci);
+#endif
+ }
 
  string Baslik(int ayetNo)
  => $"{_sureAdi} · {Math.Max(ayetNo, 1)}. âyet";
@@ -832,7 +843,9 @@ public sealed class KiraatOynatici
  _yukluYol = yol;
  // Waits for opening or 5 seconds, whichever comes first; the result is not inspected.
  await Task.WhenAny(_mediaAcildiTcs.Task, Task.Delay(5000));
+#if WINDOWS
  _platform?.BaslikGuncelle(Baslik(_calanAyet > 0 ? _calanAyet : 1), Sanatci);
+#endif
  }
 
  bool DonguAcik() => OynaticiDurumMakinesi.DonguAcikMi(_tekrar, _uyku.Kip, _durum.Kip);
@@ -844,7 +857,9 @@ public sealed class KiraatOynatici
 
  void Bildir()
  {
+#if WINDOWS
  _platform?.DurumGuncelle(_durum.Durum == OynaticiDurumu.Caliyor, _durum.Etkin);
+#endif
  DurumDegisti?.Invoke();
  }
 

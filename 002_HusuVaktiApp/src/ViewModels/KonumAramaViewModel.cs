@@ -1,0 +1,98 @@
+/*
+ * Backs the location picker. Typing into AramaMetni asks the API's place search through the shared
+ * HttpClient (a newer query cancels the older one) and fills Sonuclar. Sec stores a result through
+ * KonumDeposu; SecGpsAsync stores a GPS point as a raw point (Id 0) with the device's own IANA time
+ * zone.
+ */
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Globalization;
+using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
+using HusuVakti.App.Models;
+using HusuVakti.App.Services;
+
+namespace HusuVakti.App.ViewModels;
+
+public sealed class KonumAramaViewModel : INotifyPropertyChanged
+{
+    private readonly HttpClient _http;
+    private readonly KonumDeposu _depo;
+    private CancellationTokenSource? _arama;
+    private string _aramaMetni = "";
+    private string _durumMesaji = "Şehir veya ilçe adı yaz.";
+
+    public KonumAramaViewModel(HttpClient http, KonumDeposu depo)
+    {
+        _http = http;
+        _depo = depo;
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public ObservableCollection<KonumSonucu> Sonuclar { get; } = new();
+
+    public string AramaMetni
+    {
+        get => _aramaMetni;
+        set
+        {
+            if (_aramaMetni == value) return;
+            _aramaMetni = value ?? "";
+            Degisti();
+            _ = AraAsync(_aramaMetni);
+        }
+    }
+
+    public string DurumMesaji
+    {
+        get => _durumMesaji;
+        private set { _durumMesaji = value; Degisti(); }
+    }
+
+    /// <summary>Searches for the text; a blank text asks for nothing and says why.</summary>
+    public async Task AraAsync(string metin)
+    {
+        _arama?.Cancel();
+        var arama = _arama = new CancellationTokenSource();
+        var q = metin.Trim();
+        Sonuclar.Clear();
+        if (q.Length == 0)
+        {
+            DurumMesaji = "Aramak için şehir veya ilçe adı yaz.";
+            return;
+        }
+
+        DurumMesaji = "Aranıyor…";
+        try
+        {
+            var sonuclar = await _http.GetFromJsonAsync<List<KonumSonucu>>(
+                "/api/locations/search?q=" + Uri.EscapeDataString(q), arama.Token) ?? [];
+            if (arama.IsCancellationRequested) return;
+            foreach (var s in sonuclar) Sonuclar.Add(s);
+            DurumMesaji = sonuclar.Count == 0 ? $"\"{q}\" için sonuç bulunamadı." : $"{sonuclar.Count} sonuç";
+        }
+        catch (OperationCanceledException) when (arama.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or System.Text.Json.JsonException)
+        {
+            if (!arama.IsCancellationRequested) DurumMesaji = "Sunucuya ulaşılamadı; konum araması şu an yapılamıyor.";
+        }
+    }
+
+    public void Sec(KonumSonucu sonuc) =>
+        _depo.Kaydet(new SeciliKonum(sonuc.Id, sonuc.GorunenAd, sonuc.Lat, sonuc.Lon, sonuc.Timezone));
+
+    public Task SecGpsAsync(double lat, double lon)
+    {
+        var yerel = TimeZoneInfo.Local;
+        var dilim = yerel.HasIanaId || !TimeZoneInfo.TryConvertWindowsIdToIanaId(yerel.Id, out var iana) ? yerel.Id : iana;
+        var ad = string.Create(CultureInfo.InvariantCulture, $"Konumum ({lat:F2}, {lon:F2})");
+        _depo.Kaydet(new SeciliKonum(0, ad, lat, lon, dilim));
+        return Task.CompletedTask;
+    }
+
+    private void Degisti([CallerMemberName] string? ad = null) =>
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(ad));
+}
