@@ -79,11 +79,11 @@ public partial class MiniOynatici : ContentView
         var etiket = OynaticiCubukMantigi.CalanEtiketi(_oynatici.SureAdi, _oynatici.CalanAyet);
         CalanEtiketi.Text = etiket;
         // Preparing counts as playing, so the button shows pause while loading.
-        var oynatiyor = _oynatici.Durum is OynaticiDurumu.Oynatiyor or OynaticiDurumu.Hazirlaniyor;
+        var oynatiyor = _oynatici.Durum is OynaticiDurumu.Caliyor or OynaticiDurumu.Yukleniyor;
         DurumEtiketi.Text = _oynatici.Durum switch
         {
-            OynaticiDurumu.Hazirlaniyor => "Hazırlanıyor…",
-            OynaticiDurumu.Oynatiyor => "Dinleniyor",
+            OynaticiDurumu.Yukleniyor => "Hazırlanıyor…",
+            OynaticiDurumu.Caliyor => "Dinleniyor",
             _ => "Duraklatıldı",
         };
         OynatSimgesi.Data = oynatiyor ? DuraklatGeo : OynatGeo;
@@ -96,21 +96,21 @@ public partial class MiniOynatici : ContentView
         if (_oynatici is null) return;
         switch (_oynatici.Durum)
         {
-            case OynaticiDurumu.Oynatiyor:
-                _ = _oynatici.Duraklat();
+            case OynaticiDurumu.Caliyor:
+                _oynatici.Duraklat();
                 break;
             case OynaticiDurumu.Duraklatildi:
-                _ = _oynatici.Devam();
+                _oynatici.Devam();
                 break;
-            case OynaticiDurumu.Hazirlaniyor:
+            case OynaticiDurumu.Yukleniyor:
                 // Yükleme takılı kalırsa kullanıcı çıkabilsin.
-                _ = _oynatici.Durdur();
+                _oynatici.Durdur();
                 break;
         }
     }
 
     void Durdur_Clicked(object? sender, EventArgs e) =>
-        _ = _oynatici?.Durdur();
+        _oynatici?.Durdur();
 
     async void Govde_Clicked(object? sender, EventArgs e)
     {

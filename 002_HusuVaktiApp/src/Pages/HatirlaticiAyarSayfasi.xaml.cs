@@ -40,7 +40,7 @@ public partial class HatirlaticiAyarSayfasi : ContentPage
 		SahurAnahtari.IsToggled = _ayar[HatirlaticiTuru.Sahur].Acik;
 		SahurRamazanAnahtari.IsToggled = _ayar[HatirlaticiTuru.Sahur].YalnizRamazan;
 		TeheccudAnahtari.IsToggled = _ayar[HatirlaticiTuru.Teheccud].Acik;
-		PazPerAnahtari.IsToggled = _ayar[HatirlaticiTuru.PazartesiPersembe].Acik;
+		PazPerAnahtari.IsToggled = _ayar[HatirlaticiTuru.PazartesiPersembeOrucu].Acik;
 		TebrikAnahtari.IsToggled = _tebrik.Acik;
 		_yukleniyor = false;
 		GorunumuUygula();
@@ -50,7 +50,7 @@ public partial class HatirlaticiAyarSayfasi : ContentPage
 	{
 		Satir(HatirlaticiTuru.Sahur, SahurAnahtari, SahurDakikaSatiri, SahurDakika, SahurNot);
 		Satir(HatirlaticiTuru.Teheccud, TeheccudAnahtari, TeheccudDakikaSatiri, TeheccudDakika, TeheccudNot);
-		Satir(HatirlaticiTuru.PazartesiPersembe, PazPerAnahtari, PazPerDakikaSatiri, PazPerDakika, PazPerNot);
+		Satir(HatirlaticiTuru.PazartesiPersembeOrucu, PazPerAnahtari, PazPerDakikaSatiri, PazPerDakika, PazPerNot);
 		SahurRamazanSatiri.IsVisible = SahurAnahtari.IsToggled;
 		TebrikNot.Text = TebrikAnahtari.IsToggled ? "Cuma ve dini günlerde 09:00'da bir kez" : "Kapalı";
 	}
@@ -86,9 +86,9 @@ public partial class HatirlaticiAyarSayfasi : ContentPage
 
 	private void TeheccudArttir_Clicked(object sender, EventArgs e) => Adimla(HatirlaticiTuru.Teheccud, 1);
 
-	private void PazPerAzalt_Clicked(object sender, EventArgs e) => Adimla(HatirlaticiTuru.PazartesiPersembe, -1);
+	private void PazPerAzalt_Clicked(object sender, EventArgs e) => Adimla(HatirlaticiTuru.PazartesiPersembeOrucu, -1);
 
-	private void PazPerArttir_Clicked(object sender, EventArgs e) => Adimla(HatirlaticiTuru.PazartesiPersembe, 1);
+	private void PazPerArttir_Clicked(object sender, EventArgs e) => Adimla(HatirlaticiTuru.PazartesiPersembeOrucu, 1);
 
 	private async void Kaydet_Clicked(object sender, EventArgs e)
 	{
@@ -96,7 +96,7 @@ public partial class HatirlaticiAyarSayfasi : ContentPage
 		{
 			[HatirlaticiTuru.Sahur] = SahurAnahtari.IsToggled,
 			[HatirlaticiTuru.Teheccud] = TeheccudAnahtari.IsToggled,
-			[HatirlaticiTuru.PazartesiPersembe] = PazPerAnahtari.IsToggled
+			[HatirlaticiTuru.PazartesiPersembeOrucu] = PazPerAnahtari.IsToggled
 		};
 
 		// Because of short-circuiting, saving with every switch off never asks for permission.

@@ -415,7 +415,7 @@ public partial class MiniSayfa : ContentPage
         var (kart, ikincil, pulse) = durum.Seviye switch
         {
             GeriSayimSeviyesi.Acil => (_kizilMat, _kizilMat, true),
-            GeriSayimSeviyesi.Yakin => (_amber, _amber, false),
+            GeriSayimSeviyesi.Yaklasiyor => (_amber, _amber, false),
             _ => (_gold, _goldLight, false),
         };
         NabizDurumunuGuncelle(durum.Seviye == GeriSayimSeviyesi.Acil);
@@ -449,7 +449,7 @@ public partial class MiniSayfa : ContentPage
                     label.TextColor = _gold;
                     label.FontAttributes = FontAttributes.Bold;
                     break;
-                case VakitDurumu.Bugun:
+                case VakitDurumu.Aktif:
                     grid.Opacity = 1;
                     label.TextColor = _goldDark;
                     label.FontAttributes = FontAttributes.None;
@@ -687,6 +687,14 @@ public partial class MiniSayfa : ContentPage
     /// <summary>
     /// The opacity panel is added after the scroll view, so it draws on top of it.
     /// </summary>
+    // The views that InitializeComponent below builds in code (this page has no XAML).
+    private Border LogoKutusu, MiniSayimKart, MiniVirdKart, OpaklikPanel;
+    private Label MarkaEtiketi, UltraUyariIkonu, UltraSayac, UltraAd, MiniKonum, MiniHicri, MiniSiradakiAd, MiniUyariIkonu, MiniGeriSayim, MiniImsakSaat, MiniGunesSaat, MiniOgleSaat, MiniIkindiSaat, MiniAksamSaat, MiniYatsiSaat, MiniVirdMetin, MiniZikirAd, MiniZikirSayim, MiniAyetKaynak, MiniAyetArapca, MiniAyetMetin, MiniHadisKaynak, MiniHadisMetin, MiniDuaKaynak, MiniDuaMetin, OpaklikYuzdeEtiketi;
+    private Grid UltraSatir, MiniImsakSatir, MiniGunesSatir, MiniOgleSatir, MiniIkindiSatir, MiniAksamSatir, MiniYatsiSatir, MiniZikirKart, MiniAyetKart, MiniHadisKart, MiniDuaKart;
+    private Button OpaklikButon, UltraToggleButon, UstteTutButon, MiniZikirButon;
+    private VerticalStackLayout KonumSatiri, MiniVakitListesi, MiniGunlukKartlar;
+    private Slider OpaklikKaydirici;
+
     private void InitializeComponent()
     {
         Title = "Huşû Vakti — Mini";

@@ -169,7 +169,7 @@ public partial class SesIndirmeSayfasi : ContentPage
             ? BaglantiTuru.Wifi
             : profiles.Contains(ConnectionProfile.Cellular)
                 ? BaglantiTuru.Hucresel
-                : BaglantiTuru.Digeri;
+                : BaglantiTuru.Bilinmiyor;
     }
 
     private void BaglantiNotunuGuncelle()
@@ -245,9 +245,9 @@ public partial class SesIndirmeSayfasi : ContentPage
         }
         catch (Exception)
         {
-            // Any exception is reported as KalanIndirmeVar with every key remaining, which maps to
+            // Any exception is reported as HataEsigi with every key remaining, which maps to
             // the last message below.
-            sonuc = new IndirmeSonucu(IndirmeDurumu.KalanIndirmeVar, 0, 0, anahtarlar);
+            sonuc = new IndirmeSonucu(IndirmeDurumu.HataEsigi, 0, 0, anahtarlar);
         }
 
         _calisiyor = false;
@@ -257,10 +257,10 @@ public partial class SesIndirmeSayfasi : ContentPage
         DuraklatButonu.IsEnabled = false;
         var mesaj = sonuc.Durum switch
         {
-            IndirmeDurumu.Tamamlandi when sonuc.Hatali == 0 => "Tamamlandı. Sesler cihazda.",
-            IndirmeDurumu.Tamamlandi => $"Bitti; {sonuc.Hatali} âyet indirilemedi. Yeniden dene.",
-            IndirmeDurumu.Duraklatildi => "Duraklatıldı. Kaldığı yerden sürdürebilirsin.",
-            IndirmeDurumu.BaglantiSartiSaglanmadi => WifiAnahtari.IsToggled
+            IndirmeDurumu.Tamam when sonuc.Hatali == 0 => "Tamamlandı. Sesler cihazda.",
+            IndirmeDurumu.Tamam => $"Bitti; {sonuc.Hatali} âyet indirilemedi. Yeniden dene.",
+            IndirmeDurumu.Iptal => "Duraklatıldı. Kaldığı yerden sürdürebilirsin.",
+            IndirmeDurumu.BaglantiEngeli => WifiAnahtari.IsToggled
                 ? "Wi-Fi bağlantısı koptu; durdu. Bağlanınca sürdür."
                 : "Bağlantı koptu; durdu. Bağlanınca sürdür.",
             _ => "Art arda hata: bağlantıyı kontrol edip yeniden dene."
@@ -269,7 +269,7 @@ public partial class SesIndirmeSayfasi : ContentPage
         // and "Devam et" must be set after it.
         await PlaniHesaplaAsync();
         Durum.Text = mesaj;
-        if (sonuc.Durum != IndirmeDurumu.Tamamlandi || sonuc.Hatali > 0)
+        if (sonuc.Durum != IndirmeDurumu.Tamam || sonuc.Hatali > 0)
         {
             BaslatButonu.Text = "Devam et";
         }

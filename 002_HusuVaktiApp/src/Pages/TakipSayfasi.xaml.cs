@@ -149,7 +149,7 @@ public partial class TakipSayfasi : ContentPage
         if (!string.IsNullOrWhiteSpace(Arama.Text) && _sureler.Count > 0)
         {
             var uygun = SureArama.Ara(_sureler, Arama.Text).Select(s => s.No).ToHashSet();
-            tablo = tablo.Where(x => uygun.Contains(x.SureNo));
+            tablo = tablo.Where(x => uygun.Contains(x.SureNo)).ToList();
         }
         // Sorting runs after filtering, so it orders only the matching rows.
         if (_enCokOkunana) tablo = TakipTablosu.EnCokOkunana(tablo);

@@ -203,7 +203,7 @@ public sealed class KiraatOynatici
  EzberTemizle();
  // A user request for the verse already playing or paused toggles it instead of restarting.
  // EzberTemizle runs first, so any user-started verse ends a memorisation session.
- bool ayni = _durum.Kip == OynaticiKipi.Ayet && _durum.Etkin && _sureNo == sureNo && _calanAyet == ayetNo
+ bool ayni = _durum.Kip == OynaticiKipi.TekAyet && _durum.Etkin && _sureNo == sureNo && _calanAyet == ayetNo
  && _durum.Durum is OynaticiDurumu.Caliyor or OynaticiDurumu.Duraklatildi;
  if (ayni)
  {
@@ -220,7 +220,7 @@ public sealed class KiraatOynatici
  /// </summary>
  async Task<bool> AyetCalIcAsync(int sureNo, int ayetNo)
  {
- int nesil = Yeniden(OynaticiKipi.Ayet, sureNo);
+ int nesil = Yeniden(OynaticiKipi.TekAyet, sureNo);
  try
  {
  if (!await SureBilgisiniYukleAsync(sureNo, nesil) || nesil != _nesil) return false;
@@ -324,7 +324,7 @@ public sealed class KiraatOynatici
  double ust = birlesik.ToplamSure;
  // In verse mode seeking stays inside the window, and the upper limit sits 0.1 s before the end,
  // below the 0.05 s end threshold in TakipTick.
- if (_durum.Kip == OynaticiKipi.Ayet && _calanAyet >= 1 && _calanAyet <= birlesik.AyetBaslangic.Count)
+ if (_durum.Kip == OynaticiKipi.TekAyet && _calanAyet >= 1 && _calanAyet <= birlesik.AyetBaslangic.Count)
  { alt = birlesik.AyetBaslangic[_calanAyet - 1]; ust = _tekAyetBitis > 0 ? _tekAyetBitis - 0.1 : ust; }
 
  // Math.Max keeps the upper bound at or above the lower one, since Math.Clamp throws when min
@@ -340,7 +340,7 @@ public sealed class KiraatOynatici
  {
  BirlesikSure? birlesik = _birlesik;
  if (!Etkin || birlesik == null || Durum == OynaticiDurumu.Yukleniyor) return;
- if (_durum.Kip == OynaticiKipi.Ayet)
+ if (_durum.Kip == OynaticiKipi.TekAyet)
  {
  // Clamped to 1.._ayetSayisi; at verse 1 with -1 the target equals the current verse and nothing
  // happens. AyetCalAsync also ends any memorisation session.
@@ -368,7 +368,7 @@ public sealed class KiraatOynatici
  /// </summary>
  void UykuZamanlayiciGuncelle()
  {
- if (_uyku.Kip == UykuKipi.Sureli)
+ if (_uyku.Kip == UykuKipi.Sure)
  {
  if (_uykuTimer == null)
  {
@@ -435,7 +435,7 @@ public sealed class KiraatOynatici
  {
  // When the session stops because the sleep mode ends it, the chapter of the first step is
  // reported to the tracking service as a completed round.
- int uykuSure = sonuc.Karar == EzberKarari.UykuSonuDur ? oturum.Sira.Adim(0)?.SureNo ?? 0 : 0;
+ int uykuSure = sonuc.Karar == EzberKarari.UykuDurdu ? oturum.Sira.Adim(0)?.SureNo ?? 0 : 0;
  UykuZamanlayiciGuncelle();
  Durdur();
  if (uykuSure > 0)
@@ -488,7 +488,7 @@ public sealed class KiraatOynatici
  double sesBasladi = _medya?.Position.TotalSeconds ?? 0;
  await Task.Delay(TimeSpan.FromSeconds(3));
  if (segmentDamgasi != _segmentBasladi || _ezber == null || _tekAyetBitis < 0
- || _durum.Kip != OynaticiKipi.Ayet || _durum.Durum != OynaticiDurumu.Caliyor || _medya == null) return;
+ || _durum.Kip != OynaticiKipi.TekAyet || _durum.Durum != OynaticiDurumu.Caliyor || _medya == null) return;
  if (_medya.Position.TotalSeconds - sesBasladi < 0.2) EzberSegmentBitti();
  }
  catch { /* yedek denetim sessizce biter */ }
@@ -529,7 +529,7 @@ public sealed class KiraatOynatici
  if (medya == null || birlesik == null || _durum.Durum != OynaticiDurumu.Caliyor) return;
  double konum = medya.Position.TotalSeconds;
 
- if (_durum.Kip == OynaticiKipi.Ayet)
+ if (_durum.Kip == OynaticiKipi.TekAyet)
  {
  // A position 0.05 s before the window end counts as the end. Outside memorisation, the finished
  // verse is cleared and the media released.
@@ -599,7 +599,7 @@ public sealed class KiraatOynatici
  try
  {
  if (nesil != _nesil) return; // arada Durdur() ya da yeniden çalma olmuş
- if (_ezber != null && _durum.Kip == OynaticiKipi.Ayet)
+ if (_ezber != null && _durum.Kip == OynaticiKipi.TekAyet)
  {
  // In memorisation, the end counts only if at least half the segment's wall-clock time has passed,
  // for example 2 s of a 4-second segment.
@@ -778,7 +778,11 @@ public sealed class KiraatOynatici
  medya.StateChanged += Medya_StateChanged;
  // Creating the handler directly from the MAUI context lets the element play without being on a
  // page.
+#if WINDOWS
  IPlatformViewHandler handler = medya.ToHandler(mauiBaglami);
+#else
+ IElementHandler handler = medya.ToHandler(mauiBaglami);
+#endif
  _ = handler.PlatformView; // platform görünümünü hemen oluşturur
  _medya = medya;
  _handler = handler;
@@ -882,7 +886,7 @@ public sealed class KiraatOynatici
  {
  BirlesikSure? birlesik = _birlesik;
  if (birlesik == null) return (0, 0);
- if (_durum.Kip == OynaticiKipi.Ayet && _calanAyet >= 1 && _calanAyet <= birlesik.AyetBaslangic.Count)
+ if (_durum.Kip == OynaticiKipi.TekAyet && _calanAyet >= 1 && _calanAyet <= birlesik.AyetBaslangic.Count)
  {
  double alt = birlesik.AyetBaslangic[_calanAyet - 1];
  // When no window end lies beyond the start, for example -1 after the end, the whole chapter

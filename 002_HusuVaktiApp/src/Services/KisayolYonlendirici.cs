@@ -44,7 +44,7 @@ public sealed class KisayolYonlendirici
     public async Task<string> YolCozAsync(KisayolHedefi hedef)
     {
         // Zikir targets return early without reading preferences or touching the database.
-        if (hedef.Tur == KisayolTuru.Zikir)
+        if (hedef.Tur == KisayolTuru.Zikirmatik)
         {
             return ZikirGiris.AcilisYolu();
         }
@@ -61,7 +61,7 @@ public sealed class KisayolYonlendirici
         }
         (int Sure, int Ayet)? gunun = null;
         // The verse of the day is fetched only for this target; any failure leaves gunun null.
-        if (hedef.Tur == KisayolTuru.Gunun)
+        if (hedef.Tur == KisayolTuru.GununAyeti)
         {
             try
             {

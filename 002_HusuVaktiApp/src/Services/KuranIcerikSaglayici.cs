@@ -39,7 +39,7 @@ public sealed class KuranIcerikSaglayici : IIcerikSaglayici
             _gununAyeti = gunun is null
                 ? null
                 : new IcerikModeli(IcerikTuru.Ayet, gunun.Arapca, gunun.Okunus, gunun.Meal,
-                    $"{gunun.SureNo}:{gunun.AyetNo}");
+                    $"{gunun.SureNo}:{gunun.AyetNo}", Tema: "");
         }
         catch (Exception)
         {

@@ -216,7 +216,7 @@ public sealed class TakipServisi
             // Bir suredeki son ayet = okundu kabul edilir.
             if (sureNo is < 1 or > 114 || ayetNo != sayilar[sureNo])
                 return;
-            OkumaKaydet(sureNo, OkumaKaynagi.Anlam);
+            OkumaKaydet(sureNo, OkumaKaynagi.Ayet);
         }
         catch (Exception ex)
         {
@@ -236,7 +236,7 @@ public sealed class TakipServisi
             // reports as finished on this page is recorded as read from the mushaf.
             foreach (var sureNo in OkumaTakibi.SayfadaBitenSureler(
                          konumlar, s => s is >= 1 and <= 114 ? sayilar[s] : 0))
-                OkumaKaydet(sureNo, OkumaKaynagi.Mushaf);
+                OkumaKaydet(sureNo, OkumaKaynagi.Sayfa);
         }
         catch (Exception ex)
         {
