@@ -193,7 +193,7 @@ public partial class MainPage : ContentPage
     }
 
     private void NamazIsaretleriniGuncelle(
-        IReadOnlyList<VakitDurumSatiri> satirlar)
+        IReadOnlyList<VakitDurumSatiri>? satirlar)
     {
         // A null list leaves the cached statuses untouched, and the marks are redrawn from the
         // cache.
@@ -224,7 +224,7 @@ public partial class MainPage : ContentPage
             var yaniksi = vakit == FarzVakti.Yatsi && namazGunu < bugun;
             var durum = yaniksi ? null : NamazDurumu(tur);
             var gosterilebilir = yaniksi ||
-                durum is VakitDurumu.Vakit or VakitDurumu.Vakit_Tuketildi;
+                durum is VakitDurumu.Aktif or VakitDurumu.Gecti;
             var kilindi = gosterilebilir && _namaz.Defter.Kilindi(gun, vakit);
             // The mark is empty when the card is not shown, a check when the prayer is performed,
             // and a circle otherwise.
@@ -260,6 +260,28 @@ public partial class MainPage : ContentPage
         {
             KazaOneriGuncelle();
         }
+    }
+
+    /// <summary>
+    /// Marks the prayer as performed, or unmarks it, on the day its card shows, then saves and
+    /// redraws the marks. A card that shows no mark is left alone.
+    /// </summary>
+    private void NamazDegistir(VakitTuru tur, FarzVakti vakit)
+    {
+        var (bugun, namazGunu) = NamazGunleri();
+        var yaniksi = vakit == FarzVakti.Yatsi && namazGunu < bugun;
+        if (!yaniksi && NamazDurumu(tur) is not (VakitDurumu.Aktif or VakitDurumu.Gecti)) return;
+        _namaz.Defter.Degistir(yaniksi ? namazGunu : bugun, vakit);
+        try
+        {
+            _namaz.Kaydet();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Gunluk.Hata("namaz", ex, "kayıt hatası");
+            VeriDurumu.Text = "Kaydedilemedi.";
+        }
+        NamazIsaretleriniGuncelle(null);
     }
 
     private void KazaOneriGuncelle()
@@ -724,12 +746,12 @@ public partial class MainPage : ContentPage
         // and any other level uses gold.
         var (sayacRengi, ikonRengi, uyariGorunur) = sonuc.Seviye switch
         {
-            GeriSayimSeviyesi.Uyari30Dk => (_amber, _amber, false),
-            GeriSayimSeviyesi.Acil10Dk => (_kizilMat, _kizilMat, true),
+            GeriSayimSeviyesi.Yaklasiyor => (_amber, _amber, false),
+            GeriSayimSeviyesi.Acil => (_kizilMat, _kizilMat, true),
             _ => (_gold, _goldLight, false)
         };
 
-        NabizDurumunuGuncelle(sonuc.Seviye == GeriSayimSeviyesi.Acil10Dk);
+        NabizDurumunuGuncelle(sonuc.Seviye == GeriSayimSeviyesi.Acil);
         // While pulsing, the card stroke is driven by the pulse callback, so the tick does not
         // overwrite it.
         if (!_nabizAktif)
@@ -740,12 +762,12 @@ public partial class MainPage : ContentPage
         foreach (VakitDurumSatiri satir in sonuc.Vakitler)
         {
             // Every type in sonuc.Vakitler must have a row in _satirlar; First throws otherwise.
-            var (_, kart, etiket) = _satirlar.First(s => s.Tur == satir.Tur);
+            var (_, kart, etiket) = _satirlar.First(s => s.tur == satir.Tur);
             switch (satir.Durum)
             {
                 // Past times are dimmed to 0.48 opacity. The next time gets a dark-gold border,
                 // and the current time gets a 2-wide gold border.
-                case VakitDurumu.Gecmis:
+                case VakitDurumu.Gecti:
                     kart.Opacity = 0.48;
                     kart.Stroke = _cizgi;
                     kart.StrokeThickness = 1;

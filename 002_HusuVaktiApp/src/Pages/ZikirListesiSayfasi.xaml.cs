@@ -516,10 +516,10 @@ public partial class ZikirListesiSayfasi : ContentPage
     /// </summary>
     private static string AtlamaNedeniMetni(ZikirAtlamaNedeni n) => n switch
     {
-        ZikirAtlamaNedeni.Uzun => "çok uzun, en çok 150 karakter",
-        ZikirAtlamaNedeni.AdMevcut => "listede zaten var",
-        ZikirAtlamaNedeni.TekrarEden => "metinde tekrar",
-        ZikirAtlamaNedeni.SatirLimiti => "en çok 300 satır işlenir",
+        ZikirAtlamaNedeni.CokUzun => "çok uzun, en çok 150 karakter",
+        ZikirAtlamaNedeni.ZatenVar => "listede zaten var",
+        ZikirAtlamaNedeni.Tekrar => "metinde tekrar",
+        ZikirAtlamaNedeni.Sinir => "en çok 300 satır işlenir",
         ZikirAtlamaNedeni.GecersizKuranBagi => "Kur'an bağı geçersiz",
         _ => "boş",
     };

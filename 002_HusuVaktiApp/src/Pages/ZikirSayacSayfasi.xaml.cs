@@ -307,6 +307,35 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
 
     private void GeriAl_Clicked(object? sender, EventArgs e) => GeriAl();
 
+    /// <summary>Son sayımı geri alır: sayaç ya da tesbihat sırası bir geri, günün kaydı bir eksik.</summary>
+    private void GeriAl()
+    {
+        if (_ayarAcik || _bulunamadi) return;
+        var adimDegisti = false;
+        if (_sira is not null && _tesbihat is not null)
+        {
+            var adim = _sira.AdimIndex;
+            if (_sira.GeriAl() is null) return;
+            adimDegisti = adim != _sira.AdimIndex;
+            _servis.TesbihatIlerlemeKaydet(_tesbihat.Id, _sira);
+        }
+        else if (_sayac is not null && _zikir is not null)
+        {
+            if (!_sayac.GeriAl()) return;
+            _servis.SayacKaydet(_zikir.Id, _sayac);
+        }
+        else return;
+
+        // The undone count is taken off the day it was credited to, even after midnight.
+        if (_gunYigini.Last is { } son)
+        {
+            _gunYigini.RemoveLast();
+            _servis.GundenDus(son.Value.ZikirId, son.Value.Gun);
+        }
+        Guncelle();
+        if (adimDegisti) _ = DuaMetniniGosterAsync();
+    }
+
     private void Sifirla_Clicked(object? sender, EventArgs e)
     {
         if (_ayarAcik) return;
@@ -400,7 +429,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
         // counts.
         _ogrenici.Dokunus(_servis.Saat);
         // No suggestion appears after the user dismissed one, or while auto-counting is running.
-        if (_oneriSusturuldu || _otomatik.Durum == OtomatikSayacDurumu.Dilliyor) return;
+        if (_oneriSusturuldu || _otomatik.Durum == OtomatikSayacDurumu.Calisiyor) return;
 
         var tempo = _ogrenici.OneriMs();
         // Null means the learner has no steady rhythm yet.
@@ -448,7 +477,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
         switch (_otomatik.Durum)
         {
             case OtomatikSayacDurumu.Durdu: _otomatik.Baslat(); break;
-            case OtomatikSayacDurumu.Dilliyor: _otomatik.Duraklat(); break;
+            case OtomatikSayacDurumu.Calisiyor: _otomatik.Duraklat(); break;
             case OtomatikSayacDurumu.Duraklatildi: _otomatik.Devam(); break;
         }
     }
@@ -472,11 +501,11 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
     {
         OtomatikBaslatDugme.Text = _otomatik.Durum switch
         {
-            OtomatikSayacDurumu.Dilliyor => "Duraklat",
+            OtomatikSayacDurumu.Calisiyor => "Duraklat",
             OtomatikSayacDurumu.Duraklatildi => "Devam",
             _ => "Başlat"
         };
-        if (_otomatik.Durum == OtomatikSayacDurumu.Dilliyor)
+        if (_otomatik.Durum == OtomatikSayacDurumu.Calisiyor)
         {
             OneriKutu.IsVisible = false;
             // Restarted so the first tick measures time since starting and not time since an
@@ -564,7 +593,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
 
     private string OtomatikDurumMetni() => _otomatik.Durum switch
     {
-        OtomatikSayacDurumu.Dilliyor => $"Otomatik · {TempoMetni(_otomatik.AralikMs)}",
+        OtomatikSayacDurumu.Calisiyor => $"Otomatik · {TempoMetni(_otomatik.AralikMs)}",
         OtomatikSayacDurumu.Duraklatildi => "Otomatik duraklatıldı",
         _ => ""
     };

@@ -207,7 +207,7 @@ public static class TrayYonetici
         MiniPencereYonetici.GorunumuAnaKaydet();
         // Navigation runs fire-and-forget. The faulted-only continuation observes a failure, so it
         // is dropped instead of staying as an unobserved task exception.
-        _ = yonlendirici.GitAsync(new KisayolHedefi(tur)).ContinueWith(
+        _ = yonlendirici.GitAsync(new KisayolHedefi(tur, null)).ContinueWith(
             static _ => { }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
