@@ -2,6 +2,7 @@
  * Turns one day's six prayer times into planned notifications, one at each time, with fixed ids
  * 1 to 6 (before the vird block at 101, the reminder blocks at 201 and the greetings at 301).
  */
+using System.Globalization;
 using HusuVakti.Core.Models;
 using HusuVakti.Core.Vakitler;
 
@@ -20,6 +21,6 @@ public static class VakitBildirimPlani
                 Kimlik(tur),
                 HatirlaticiPlanlayici.YerelAn(gun.Tarih.ToDateTime(gun.Saat(tur)), dilim),
                 $"{VakitMetinleri.TurkceAd(tur)} vakti",
-                $"{VakitMetinleri.TurkceAd(tur)} vakti girdi ({gun.Saat(tur):HH:mm})."))
+                $"{VakitMetinleri.TurkceAd(tur)} vakti girdi ({gun.Saat(tur).ToString("HH:mm", CultureInfo.InvariantCulture)})."))
             .ToArray();
 }
