@@ -1,9 +1,0 @@
-using HusuVakti.Core.Kible;
-
-namespace HusuVakti.Tests;
-
-public class CoreSmokeTests
-{
-    [Fact]
-    public void Builds() => Assert.True(true);
-}
