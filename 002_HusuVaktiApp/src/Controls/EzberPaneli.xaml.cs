@@ -145,6 +145,15 @@ public partial class EzberPaneli : ContentView
         return (baslangic, bitis);
     }
 
+    /// <summary>
+    /// Geçerli aralıkta uyarı gizlenir; geçersizde sûrenin sınırları yazılır.
+    /// </summary>
+    void AralikDogrula()
+    {
+        AralikUyari.IsVisible = AralikOku() is null;
+        AralikUyari.Text = $"Başlangıç ve bitiş 1–{_ayetSayisi} arasında olmalı; bitiş başlangıçtan küçük olamaz.";
+    }
+
     void TekrarAzalt_Clicked(object? sender, EventArgs e) => TekrarAyarla(_tekrar - 1);
     void TekrarArttir_Clicked(object? sender, EventArgs e) => TekrarAyarla(_tekrar + 1);
 

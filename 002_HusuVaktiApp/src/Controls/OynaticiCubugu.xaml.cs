@@ -154,7 +154,7 @@ public partial class OynaticiCubugu : ContentView
     {
         // Clearing the percent once preparation ends means the next preparation starts at the
         // generic text, not at an old percentage.
-        if (_oynatici?.Durum != OynaticiDurumu.Hazirlaniyor) _hazirlikYuzde = -1;
+        if (_oynatici?.Durum != OynaticiDurumu.Yukleniyor) _hazirlikYuzde = -1;
         Guncelle();
     }
 
@@ -188,19 +188,19 @@ public partial class OynaticiCubugu : ContentView
         var etiket = etkin
             ? OynaticiCubukMantigi.CalanEtiketi(sureAdi, _oynatici.CalanAyet)
             : sureAdi.Length > 0 ? sureAdi : "Sûreyi dinle";
-        if (_oynatici.Durum == OynaticiDurumu.Hazirlaniyor)
+        if (_oynatici.Durum == OynaticiDurumu.Yukleniyor)
             etiket += _hazirlikYuzde >= 0 ? $" · indiriliyor %{_hazirlikYuzde}" : " · hazırlanıyor…";
         CalanEtiketi.Text = etiket;
         SemanticProperties.SetDescription(CalanEtiketi, etkin ? "Çalan: " + etiket : etiket);
 
         // The preparing state counts as playing, so the button shows the pause shape; pressing it
         // in that state cancels through Durdur, as Oynat_Clicked shows.
-        bool oynar = _oynatici.Durum is OynaticiDurumu.Hazirlaniyor or OynaticiDurumu.Oynuyor;
+        bool oynar = _oynatici.Durum is OynaticiDurumu.Yukleniyor or OynaticiDurumu.Caliyor;
         var oynatAciklamasi = _oynatici.Durum switch
         {
-            OynaticiDurumu.Oynuyor => "Duraklat",
-            OynaticiDurumu.Hazirlaniyor => "Hazırlanıyor, iptal et",
-            OynaticiDurumu.Duraklat => "Devam et",
+            OynaticiDurumu.Caliyor => "Duraklat",
+            OynaticiDurumu.Yukleniyor => "Hazırlanıyor, iptal et",
+            OynaticiDurumu.Duraklatildi => "Devam et",
             _ => "Sûreyi oynat",
         };
         // The compact and expanded play buttons share one state and always show the same geometry.
@@ -222,6 +222,17 @@ public partial class OynaticiCubugu : ContentView
         SemanticProperties.SetDescription(HizButonu, $"Oynatma hızı {hizMetni}, değiştir");
         TekrarGorselGuncelle();
         IlerlemeGuncelle();
+    }
+
+    /// <summary>
+    /// İlk ve son sûrede önceki / sonraki sûre düğmesi kapanır; durdurma yalnız oynatıcı etkinken
+    /// bir iş görür.
+    /// </summary>
+    private void SureDugmeleriGuncelle(int sureNo)
+    {
+        OncekiSureButonu.IsEnabled = SureGezinme.Onceki(sureNo) is not null;
+        SonrakiSureButonu.IsEnabled = SureGezinme.Sonraki(sureNo) is not null;
+        DurdurButonu.IsEnabled = _oynatici?.Etkin == true;
     }
 
     private void TekrarGorselGuncelle()
@@ -288,13 +299,13 @@ public partial class OynaticiCubugu : ContentView
         {
             switch (_oynatici.Durum)
             {
-                case OynaticiDurumu.Oynuyor:
+                case OynaticiDurumu.Caliyor:
                     _oynatici.Duraklat();
                     return;
-                case OynaticiDurumu.Duraklat:
+                case OynaticiDurumu.Duraklatildi:
                     _oynatici.Devam();
                     return;
-                case OynaticiDurumu.Hazirlaniyor:
+                case OynaticiDurumu.Yukleniyor:
                     _oynatici.Durdur();
                     return;
                 default:

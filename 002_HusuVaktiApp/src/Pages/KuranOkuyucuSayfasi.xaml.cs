@@ -539,6 +539,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
             // is left unselected, and `FindIndex` gives -1 when the surah is not in `_sureler`.
             _pickerProgramatik = true;
             AyetSecici.ItemsSource = Enumerable.Range(1, _aktifSure.AyetSayisi).Select(i => i.ToString()).ToList();
+            _ayetSeciciSure = sureNo;
             AyetSecici.SelectedIndex = -1;
             SureSecici.SelectedIndex = _sureler.ToList().FindIndex(s => s.No == sureNo);
             _pickerProgramatik = false;
@@ -930,7 +931,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
                     return;
                 }
                 uzunBasildi = true;
-                CuzOkunduDegistir(cuzNo);
+                CuzIsaretiDegistir(cuzNo);
             };
             buton.Released += (_, _) => basmaCts?.Cancel();
             buton.Clicked += (_, _) =>
@@ -942,12 +943,12 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
                     uzunBasildi = false;
                     return;
                 }
-                _ = CuzAcAsync(cuzNo);
+                _ = CuzBasiniAcAsync(cuzNo);
             };
 
             var sagTik = new TapGestureRecognizer { Buttons = ButtonsMask.Secondary };
             // A secondary-button tap toggles the read mark without opening the part.
-            sagTik.Tapped += (_, _) => CuzOkunduDegistir(cuzNo);
+            sagTik.Tapped += (_, _) => CuzIsaretiDegistir(cuzNo);
             buton.GestureRecognizers.Add(sagTik);
 
             Grid.SetColumn(buton, i % 5);
@@ -1086,7 +1087,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
             else if (SayfaKonumu.AyettenSayfaya(await _saglayici.AyetinSayfasiAsync(sureNo, ayetNo)) is { } ham)
             {
                 // İkişer basımda ayet gösterilen çiftin içindeyse çift yerinde kalır.
-                if (_ikiSayfa && SayfaCifti.Cift(ham) is { } c && c.Sol == _sayfaNo) hedefKare = c.Sol;
+                if (_ikiSayfa && SayfaCifti.Cift(ham) is { } c && c.Onceki == _sayfaNo) hedefKare = c.Onceki;
                 else hedefKare = ham;
             }
             else return;
@@ -1147,7 +1148,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
             // Ayar kapalıysa ekran hiç açık tutulmaz; Windows'ta yalnız sürekli
             // çalarken açık tutulur.
             var acik = Preferences.Get(AnahtarEkranAcik, true);
-            var oynatiliyor = _oynatici.Kip == OynaticiKipi.Surekli && _oynatici.Etkin;
+            var oynatiliyor = _oynatici.Kip == OynaticiKipi.Sure && _oynatici.Etkin;
             // Example: with the setting on, Windows with paused playback gives false, while
             // Android gives true whatever the player does.
             DeviceDisplay.Current.KeepScreenOn = acik && (DeviceInfo.Platform != DevicePlatform.WinUI || oynatiliyor);
@@ -1285,7 +1286,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
             case HusuVakti.App.WinUI.OkuyucuKisayol.Sag:
             {
                 if (PanelAcikMi || !okuma) return false;
-                var hareket = kisayol == HusuVakti.App.WinUI.OkuyucuKisayol.Sol ? YatayHareket.Geri : YatayHareket.Ileri;
+                var hareket = kisayol == HusuVakti.App.WinUI.OkuyucuKisayol.Sol ? YatayHareket.Sol : YatayHareket.Sag;
                 if (_gorunum == OkuyucuGorunumu.Sayfa)
                 {
                     // Sayfa görünümü: yön tuşu jestle aynı yolu izler.
@@ -1293,7 +1294,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
                     return true;
                 }
                 // Metin görünümü: önceki/sonraki ayet; yön kaydırma yönü tercihine göre.
-                var sonraki = (hareket == YatayHareket.Geri) == (KaydirmaYonuSec() == KaydirmaYonu.SagdanSola);
+                var sonraki = (hareket == YatayHareket.Sol) == (KaydirmaYonuSec() == KaydirmaYonu.Ters);
                 AyetKaydir(sonraki);
                 return true;
             }
@@ -1417,7 +1418,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
                 _ = TakipSayfasiAsync(sureNo, ayetNo);
             // Sürekli çalmada ya da ezberde çalan ayet listenin görünür
             // alanına getirilir.
-            if (ayetNo > 0 && (_oynatici.Kip == OynaticiKipi.Surekli || _oynatici.EzberEtkin))
+            if (ayetNo > 0 && (_oynatici.Kip == OynaticiKipi.Sure || _oynatici.EzberEtkin))
             {
                 // The playing row is searched in AyetListesi first, then in AyetListesiSol. A row
                 // found in neither is not scrolled.
@@ -1530,6 +1531,343 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         SureIndirButonu.Text = _onbellek.BirlesikVarMi(sureNo) ? "İndirildi ✓" : "⤓ İndir";
     }
 
+}
+
+/*
+ * The page view and the settings sheet. SayfaAcAsync shows one Mushaf page, or on a wide screen
+ * the odd-even spread, from a small page cache, and keeps the pickers, the surah header and the
+ * last-read place in step; a newer request makes an older one drop its result. The settings
+ * sheet's handlers write the reader preferences that the constructor reads, and GorselleriYenile
+ * carries sizes, line spacing and layers to every row and redraws the segment buttons. The
+ * memorisation panel is docked under the lists while _ezberPanelAcik is set.
+ */
+public partial class KuranOkuyucuSayfasi
+{
+    private static bool AnimasyonAcik => Controls.NabizYardimcisi.AnimasyonlarAcik();
+
+    private IEnumerable<AyetSatiri> TumSatirlar() => _ayetler.Concat(_ayetlerSol);
+
+    private KaydirmaYonu KaydirmaYonuSec() => SayfaKonumu.YonSec(_kaydirmaTers);
+
+    /// <summary>Satır aralığı seviyesinin (0 dar, 1 normal, 2 geniş) Arapça ve meal satır yükseklikleri.</summary>
+    private static (double arapca, double meal) SatirCifti(int seviye) => seviye switch
+    {
+        0 => (1.5, 1.2),
+        2 => (2.2, 1.7),
+        _ => (1.8, 1.4),
+    };
+
+    private void YukleniyorGoster(bool goster) => Yukleniyor.IsVisible = Yukleniyor.IsRunning = goster;
+
+    /// <summary>
+    /// Yatay hareketin sayfa hedefi; ikişer sayfada bir çift atlanır. O yönde sayfa yoksa null.
+    /// </summary>
+    private int? SayfaHedefi(YatayHareket hareket) => _ikiSayfa
+        ? SayfaCifti.Adim(_sayfaNo, ileri: (hareket == YatayHareket.Sag) == (KaydirmaYonuSec() == KaydirmaYonu.Mushaf))
+        : SayfaGezinme.KaydirmaHedefi(_sayfaNo, KaydirmaYonuSec(), hareket);
+
+    /// <summary>
+    /// Sayfa görünümünün motoru. Sayfayı (geniş ekranda tek sayılı sayfayla başlayan çifti) yükler,
+    /// satırları kurar, sûre bilgisini ve seçicileri günceller, odak âyetine kaydırır.
+    /// </summary>
+    private async Task SayfaAcAsync(int sayfa, (int Sure, int Ayet)? odak, YatayHareket? hareket, bool animasyon)
+    {
+        if (_saglayici is null) return;
+        int istek = ++_sayfaIstek;
+        bool iki = SayfaCifti.GenisMi(Width);
+        int ilk = iki && SayfaCifti.Cift(sayfa) is { } cift ? cift.Onceki : SayfaGezinme.Kistir(sayfa);
+        try
+        {
+            YukleniyorGoster(true);
+            await SayfaSeciciKurAsync();
+            IReadOnlyList<AyetGorunumu> sag = await SayfaGetirAsync(ilk);
+            IReadOnlyList<AyetGorunumu> sol = iki ? await SayfaGetirAsync(ilk + 1) : System.Array.Empty<AyetGorunumu>();
+            // Beklerken yeni bir sayfa istendiyse bu sonuç bırakılır.
+            if (istek != _sayfaIstek || sag.Count == 0) return;
+
+            // Peş peşe ileri geçişte bırakılan sayfa (ikişer sayfada ikisi de) okundu sayılır.
+            int ayrilan = _ikiSayfa ? _sayfaNo + 1 : _sayfaNo;
+            if (SayfaKonumu.SayfaOkunduSayilir(ayrilan, ilk))
+                for (int s = _sayfaNo; s <= ayrilan; s++) _ilerleme.SayfaOkundu(s);
+
+            _sayfaNo = ilk;
+            _ikiSayfa = iki;
+            SatirlariDoldur(_ayetler, sag);
+            SatirlariDoldur(_ayetlerSol, sol);
+            var (sureNo, ayetNo) = odak ?? (sag[0].SureNo, sag[0].AyetNo);
+            Sure sure = _sureler.FirstOrDefault(s => s.No == sureNo) ?? _sureler[0];
+            _aktifSure = sure;
+            _sonGorunenAyetNo = ayetNo;
+            Cubuk.BaglamAyarla(sure.No, sure.TurkceAd);
+            SureBaslik.Text = $"{sure.No}. {sure.TurkceAd}  ·  sayfa {ilk}" + (iki ? $"–{ilk + 1}" : "");
+
+            _pickerProgramatik = true;
+            // Âyet seçicisi yalnız sûre değişince yeniden kurulur.
+            if (_ayetSeciciSure != sure.No)
+            {
+                AyetSecici.ItemsSource = Enumerable.Range(1, sure.AyetSayisi).Select(i => i.ToString()).ToList();
+                _ayetSeciciSure = sure.No;
+            }
+            SureSecici.SelectedIndex = _sureler.ToList().FindIndex(s => s.No == sure.No);
+            _pickerProgramatik = false;
+            _sayfaProgramatik = true;
+            SayfaSecici.SelectedIndex = ilk - 1;
+            _sayfaProgramatik = false;
+
+            SureUclariniGuncelle();
+            SureIndirButonuDurumunuGuncelle(sure.No);
+            ModuAyarla(true);
+            IkiSayfaDuzeniUygula();
+            SesGorselGuncelle();
+
+            // Yeni sayfa hareket yönünden kayarak gelir: sağa harekette soldan, sola harekette sağdan.
+            if (animasyon && hareket is { } h && AnimasyonAcik)
+            {
+                AyetListesi.TranslationX = AyetListesiSol.TranslationX = h == YatayHareket.Sag ? -Width : Width;
+                _ = AyetListesi.TranslateToAsync(0, 0, 250, Easing.CubicOut);
+                _ = AyetListesiSol.TranslateToAsync(0, 0, 250, Easing.CubicOut);
+            }
+            int hedefIndex = _ayetler.ToList().FindIndex(a => a.SureNo == sureNo && a.AyetNo == ayetNo);
+            if (hedefIndex > 0)
+                _ = HedefeKaydirAsync(hedefIndex);
+
+            // Önbellekte yalnız gösterilen sayfalar ve komşuları kalır.
+            var tut = SayfaKonumu.TutulacakSayfalar(ilk).Concat(SayfaKonumu.TutulacakSayfalar(ilk + 1)).ToHashSet();
+            foreach (int eski in _sayfaOnbellek.Keys.Where(k => !tut.Contains(k)).ToList())
+                _sayfaOnbellek.Remove(eski);
+            SonOkunaniKaydet();
+        }
+        finally
+        {
+            YukleniyorGoster(false);
+        }
+    }
+
+    private async Task<IReadOnlyList<AyetGorunumu>> SayfaGetirAsync(int sayfa)
+    {
+        if (!_sayfaOnbellek.TryGetValue(sayfa, out var ayetler))
+            _sayfaOnbellek[sayfa] = ayetler = await _saglayici!.SayfaAyetleriAsync(sayfa);
+        return ayetler;
+    }
+
+    /// <summary>
+    /// Sayfa seçicisi bir kez kurulur; cüz aralıklarının hepsi bulunduysa her sayfanın cüzü de yazılır.
+    /// </summary>
+    private async Task SayfaSeciciKurAsync()
+    {
+        if (_sayfaSeciciKuruldu || _saglayici is null) return;
+        _sayfaSeciciKuruldu = true;
+        var araliklar = new List<SayfaAraligi>();
+        for (int cuz = 1; cuz <= 30; cuz++)
+            if (await _saglayici.CuzSayfaAraligiAsync(cuz) is { } aralik) araliklar.Add(aralik);
+        if (araliklar.Count == 30) _cuzAraliklari = araliklar;
+        SayfaSecici.ItemsSource = Enumerable.Range(1, SayfaGezinme.SayfaSayisi)
+            .Select(s => SayfaKonumu.CuzBul(s, _cuzAraliklari) is { } c ? $"{s}. sayfa · {c}. cüz" : $"{s}. sayfa")
+            .ToList();
+    }
+
+    private void SatirlariDoldur(ObservableCollection<AyetSatiri> hedef, IReadOnlyList<AyetGorunumu> ayetler)
+    {
+        var (arapcaSatir, mealSatir) = SatirCifti(_satirSeviye);
+        hedef.Clear();
+        foreach (AyetGorunumu ayet in ayetler)
+        {
+            var satir = new AyetSatiri(ayet, _arapcaBoyut, _mealBoyut, arapcaSatir, mealSatir);
+            satir.EzberGizliAyarla(_ezberArapcaGizli, _tercih);
+            satir.YerImi = _depo.YerImiVar(ayet.SureNo, ayet.AyetNo);
+            // Sayfada başlayan sûrenin adı ilk âyetinin üstünde gösterilir.
+            if (ayet.AyetNo == 1 && _sureler.FirstOrDefault(s => s.No == ayet.SureNo) is { } sure)
+                satir.SureBasligiAta($"{sure.No}. {sure.TurkceAd}");
+            hedef.Add(satir);
+        }
+    }
+
+    /// <summary>Genişlik iki sayfa eşiğini geçtiyse açık sayfa yeni düzende yeniden açılır.</summary>
+    private void IkiSayfaEsigiKontrol()
+    {
+        if (_gorunum == OkuyucuGorunumu.Sayfa && _sayfaNo > 0 && SayfaCifti.GenisMi(Width) != _ikiSayfa)
+            _ = SayfaAcAsync(_sayfaNo, null, null, false);
+    }
+
+    private void IkiSayfaDuzeniUygula()
+    {
+        AyetListesiSol.IsVisible = _ikiSayfa && AyetListesi.IsVisible;
+        Grid.SetColumnSpan(AyetListesi, _ikiSayfa ? 1 : 2);
+        SayfaYonuGuncelle();
+    }
+
+    /// <summary>
+    /// Mushaf yönünde çiftin ilk sayfası (AyetListesi) sağda, ikincisi solda; Ters yönde tersi.
+    /// </summary>
+    private void SayfaYonuGuncelle()
+    {
+        bool mushaf = KaydirmaYonuSec() == KaydirmaYonu.Mushaf;
+        Grid.SetColumn(AyetListesi, _ikiSayfa && mushaf ? 1 : 0);
+        Grid.SetColumn(AyetListesiSol, mushaf ? 0 : 1);
+    }
+
+    /// <summary>İlk ve son sûrede önceki / sonraki sûre düğmesi kapanır.</summary>
+    private void SureUclariniGuncelle()
+    {
+        OncekiSureDugmesi.IsEnabled = _aktifSure is { } s && SureGezinme.Onceki(s.No) is not null;
+        SonrakiSureDugmesi.IsEnabled = _aktifSure is { } t && SureGezinme.Sonraki(t.No) is not null;
+    }
+
+    /// <summary>
+    /// Boyut, satır aralığı ve katmanları bütün satırlara taşır, ayar düğmelerini yeniden boyar.
+    /// </summary>
+    private void GorselleriYenile()
+    {
+        var (arapcaSatir, mealSatir) = SatirCifti(_satirSeviye);
+        foreach (AyetSatiri satir in TumSatirlar())
+        {
+            satir.ArapcaBoyut = _arapcaBoyut;
+            satir.MealBoyut = _mealBoyut;
+            satir.ArapcaSatir = arapcaSatir;
+            satir.MealSatir = mealSatir;
+            satir.TercihUygula(_tercih);
+        }
+        SegmentGorsel(KatmanArapca, _tercih.Arapca);
+        SegmentGorsel(KatmanOkunus, _tercih.Okunus);
+        SegmentGorsel(KatmanMeal, _tercih.Meal);
+        SegmentGorsel(TemaGunduz, TemaYonetici.Aktif == Tema.Gunduz);
+        SegmentGorsel(TemaGece, TemaYonetici.Aktif == Tema.Gece);
+        SegmentGorsel(TemaSepia, TemaYonetici.Aktif == Tema.Sepia);
+        GorunumSegmentGuncelle();
+    }
+
+    private void GorunumSegmentGuncelle()
+    {
+        SegmentGorsel(GorunumAyet, _gorunum == OkuyucuGorunumu.Ayet);
+        SegmentGorsel(GorunumSayfa, _gorunum == OkuyucuGorunumu.Sayfa);
+    }
+
+    private static void SegmentGorsel(Button buton, bool secili)
+    {
+        buton.BackgroundColor = secili ? Renk("OkuyucuVurgu") : Colors.Transparent;
+        buton.TextColor = Renk(secili ? "OkuyucuVurguMetin" : "OkuyucuMetin");
+        buton.BorderColor = Renk("OkuyucuCizgi");
+        buton.BorderWidth = secili ? 0 : 1;
+    }
+
+    /// <summary>Hatim panelindeki yer imleri; dokunulan âyet açılır ve panel kapanır.</summary>
+    private void YerImiListesiDoldur()
+    {
+        YerImiListesi.Clear();
+        foreach (var (sure, ayet) in _depo.YerImleri())
+        {
+            string ad = _sureler.FirstOrDefault(s => s.No == sure)?.TurkceAd ?? $"Sûre {sure}";
+            var buton = new Button
+            {
+                Text = $"★ {sure}. {ad} · {ayet}. âyet",
+                FontSize = 14,
+                MinimumHeightRequest = 44,
+                CornerRadius = 10,
+            };
+            SegmentGorsel(buton, false);
+            buton.Clicked += async (_, _) =>
+            {
+                await SureAcAsync(sure, ayet);
+                await PaneliKapat(HatimOverlay, HatimPanel, HatimScrim);
+            };
+            YerImiListesi.Add(buton);
+        }
+        if (YerImiListesi.Count == 0)
+            YerImiListesi.Add(new Label { Text = "Henüz yer imi yok; âyetteki ☆ ile eklenir.", FontSize = 13, TextColor = Renk("OkuyucuMuted") });
+    }
+
+    /// <summary>
+    /// Ezber panelinin "Arapçayı gizle" denetçisi: okunuş ve meal kapalıyken gizleme reddedilir.
+    /// </summary>
+    private bool EzberArapcaGizle(bool gizle)
+    {
+        if (gizle && !_tercih.Okunus && !_tercih.Meal) return false;
+        _ezberArapcaGizli = gizle;
+        foreach (AyetSatiri satir in TumSatirlar())
+            satir.EzberGizliAyarla(gizle, _tercih);
+        return true;
+    }
+
+    /// <summary>Panel kapanınca gizlenen Arapça geri gelir, anahtarı görünmeyen bir gizleme kalmaz.</summary>
+    private Task EzberPaneliKapatAsync()
+    {
+        _ezberPanelAcik = false;
+        EzberPanel.IsVisible = false;
+        EzberPanel.GizleSifirla();
+        return Task.CompletedTask;
+    }
+
+    // Ezber bitince ya da durdurulunca gizlenen Arapça geri gelir.
+    private void Oynatici_EzberBitti() => MainThread.BeginInvokeOnMainThread(EzberPanel.GizleSifirla);
+
+    // ----- Ayar paneli -----
+
+    /// <summary>± düğmelerinin CommandParameter'ı: "-1" ya da "1".</summary>
+    private static int Yon(object? sender) => sender is Button { CommandParameter: string p } ? int.Parse(p) : 0;
+
+    private void ArapcaBoyut_Clicked(object? sender, EventArgs e)
+    {
+        _arapcaBoyut = Kistir(_arapcaBoyut + Yon(sender) * ArapcaAdim, ArapcaMin, ArapcaMax);
+        Preferences.Set(AnahtarArapcaBoyut, _arapcaBoyut);
+        GorselleriYenile();
+    }
+
+    private void MealBoyut_Clicked(object? sender, EventArgs e)
+    {
+        _mealBoyut = Kistir(_mealBoyut + Yon(sender) * MealAdim, MealMin, MealMax);
+        Preferences.Set(AnahtarMealBoyut, _mealBoyut);
+        GorselleriYenile();
+    }
+
+    private void SatirAraligi_Clicked(object? sender, EventArgs e)
+    {
+        _satirSeviye = Math.Clamp(_satirSeviye + Yon(sender), 0, 2);
+        Preferences.Set(AnahtarSatir, _satirSeviye);
+        GorselleriYenile();
+    }
+
+    /// <summary>Son açık katman kapatılamaz (GorunumTercihi reddeder).</summary>
+    private void Katman_Clicked(object? sender, EventArgs e)
+    {
+        if (sender is Button { CommandParameter: string p } && Enum.TryParse(p, out GorunumParcasi parca))
+            _tercih.DegistirAcKapa(parca);
+        GorselleriYenile();
+    }
+
+    /// <summary>Açık sûre yeni görünümde, son görünen âyetten yeniden açılır.</summary>
+    private async void Gorunum_Clicked(object? sender, EventArgs e)
+    {
+        var yeni = ReferenceEquals(sender, GorunumSayfa) ? OkuyucuGorunumu.Sayfa : OkuyucuGorunumu.Ayet;
+        if (yeni == _gorunum) return;
+        _gorunum = yeni;
+        Preferences.Set(AnahtarGorunum, yeni == OkuyucuGorunumu.Sayfa ? 1 : 0);
+        GorunumSegmentGuncelle();
+        if (_aktifSure is { } sure)
+            await SureAcAsync(sure.No, _sonGorunenAyetNo);
+    }
+
+    private void KaydirmaTers_Toggled(object? sender, ToggledEventArgs e)
+    {
+        if (_kaydirmaProgramatik) return;
+        _kaydirmaTers = e.Value;
+        Preferences.Set(AnahtarKaydirmaTers, e.Value);
+        SayfaYonuGuncelle();
+    }
+
+    // TemaYonetici.Degisti → Tema_Degisti → GorselleriYenile.
+    private void Tema_Clicked(object? sender, EventArgs e)
+    {
+        if (sender is Button { CommandParameter: string p } && Enum.TryParse(p, out Tema tema))
+            TemaYonetici.Uygula(tema);
+    }
+
+    private async void EzberAc_Clicked(object? sender, EventArgs e)
+    {
+        if (_aktifSure is not { } sure) return;
+        EzberPanel.SureAyarla(sure.No, sure.TurkceAd, sure.AyetSayisi, _sonGorunenAyetNo);
+        _ezberPanelAcik = EzberPanel.IsVisible = true;
+        await PaneliKapat(AyarOverlay, AyarPanel, AyarScrim);
+    }
 }
 
 /*
