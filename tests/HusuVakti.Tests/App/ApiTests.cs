@@ -1,0 +1,60 @@
+using System.Globalization;
+using HusuVakti.App.Models;
+using HusuVakti.App.Services;
+using HusuVakti.App.ViewModels;
+using HusuVakti.Core.Abstractions;
+
+namespace HusuVakti.Tests;
+
+/// <summary>The app's own API clients against the API stand-in.</summary>
+public class ApiTests(ApiSunucusu sunucu) : IClassFixture<ApiSunucusu>
+{
+    private static readonly SeciliKonum Istanbul = new(1, "İstanbul", 41.01, 28.98, "Europe/Istanbul");
+
+    [Fact]
+    public async Task MonthOfTimes_ComesFromTheServer()
+    {
+        var saglayici = new ApiVakitSaglayici(sunucu.Istemci(), new VakitCacheDb(), new KonumDeposu(), new SystemClock());
+
+        var ay = await saglayici.GetAyAsync(Istanbul, 2026, 3);
+
+        Assert.False(ay.YerelHesap);
+        Assert.Equal(31, ay.Days.Count);
+        Assert.All(ay.Days, g => Assert.All(new[] { g.Imsak, g.Gunes, g.Ogle, g.Ikindi, g.Aksam, g.Yatsi },
+            s => TimeOnly.ParseExact(s, "HH:mm", CultureInfo.InvariantCulture)));
+        var gun = ay.Days.Single(g => g.Date == "2026-03-15");
+        Assert.Equal("13:18", gun.Ogle);
+        Assert.EndsWith("Ramazan 1447", gun.Hijri.Formatted);
+    }
+
+    [Fact]
+    public async Task LocationSearch_FindsAnkara_AndABlankSearchAsksNothing()
+    {
+        var vm = new KonumAramaViewModel(sunucu.Istemci(), new KonumDeposu());
+
+        await vm.AraAsync("Ankara");
+        var ankara = Assert.Single(vm.Sonuclar, s => s.Name == "Ankara");
+        Assert.Equal("Europe/Istanbul", ankara.Timezone);
+        Assert.Equal("TR", ankara.CountryCode);
+
+        await vm.AraAsync("   ");
+        Assert.Empty(vm.Sonuclar);
+        Assert.Contains("yaz", vm.DurumMesaji);
+    }
+
+    [Fact]
+    public async Task VerseAudio_ListsEachVerseInOrder_AndAMissingSurahIsNoData()
+    {
+        for (var ayet = 1; ayet <= 7; ayet++)
+            File.WriteAllBytes(Path.Combine(sunucu.SesKlasoru, $"001{ayet:000}.mp3"), [0xFF, 0xFB, 0x90, (byte)ayet]);
+        var saglayici = new ApiSesKiraatSaglayici(sunucu.Istemci());
+
+        var sesler = await saglayici.SureSesleriAsync(1, 7);
+
+        Assert.Equal(Enumerable.Range(1, 7), sesler.Select(s => s.AyetNo));
+        using var indirici = new HttpClient();
+        Assert.Equal(7, (await indirici.GetByteArrayAsync(sesler[6].Url))[3]);
+        await Assert.ThrowsAsync<SesKiraatVerisiYokException>(() => saglayici.SureSesleriAsync(2, 286));
+        await Assert.ThrowsAsync<SesKiraatVerisiYokException>(() => saglayici.SureSesleriAsync(1, 8));
+    }
+}
