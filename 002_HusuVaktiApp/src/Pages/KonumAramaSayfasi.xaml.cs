@@ -47,6 +47,7 @@ public partial class KonumAramaSayfasi : ContentPage
             GpsButon.IsEnabled = false;
             GpsButon.Text = "📍  Konum alınıyor…";
 
+#if ANDROID || IOS || MACCATALYST || WINDOWS || TIZEN
             var izin = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
             if (izin != PermissionStatus.Granted)
             {
@@ -54,6 +55,7 @@ public partial class KonumAramaSayfasi : ContentPage
                     "Konumunu otomatik kullanabilmek için konum iznine ihtiyaç var. Ayarlardan izin verebilir ya da şehir araması yapabilirsin.", "Tamam");
                 return;
             }
+#endif
 
             var konum = await Geolocation.Default.GetLocationAsync(
                 new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(15)));

@@ -7,14 +7,15 @@ using HusuVakti.Core.Abstractions;
 namespace HusuVakti.Tests;
 
 /// <summary>The app's own API clients against the API stand-in.</summary>
-public class ApiTests(ApiSunucusu sunucu) : IClassFixture<ApiSunucusu>
+[Collection("Uygulama")]
+public class ApiTests(Uygulama uygulama)
 {
     private static readonly SeciliKonum Istanbul = new(1, "İstanbul", 41.01, 28.98, "Europe/Istanbul");
 
     [Fact]
     public async Task MonthOfTimes_ComesFromTheServer()
     {
-        var saglayici = new ApiVakitSaglayici(sunucu.Istemci(), new VakitCacheDb(), new KonumDeposu(), new SystemClock());
+        var saglayici = new ApiVakitSaglayici(uygulama.Sunucu.Istemci(), new VakitCacheDb(), new KonumDeposu(), new SystemClock());
 
         var ay = await saglayici.GetAyAsync(Istanbul, 2026, 3);
 
@@ -30,7 +31,7 @@ public class ApiTests(ApiSunucusu sunucu) : IClassFixture<ApiSunucusu>
     [Fact]
     public async Task LocationSearch_FindsAnkara_AndABlankSearchAsksNothing()
     {
-        var vm = new KonumAramaViewModel(sunucu.Istemci(), new KonumDeposu());
+        var vm = new KonumAramaViewModel(uygulama.Sunucu.Istemci(), new KonumDeposu());
 
         await vm.AraAsync("Ankara");
         var ankara = Assert.Single(vm.Sonuclar, s => s.Name == "Ankara");
@@ -46,8 +47,8 @@ public class ApiTests(ApiSunucusu sunucu) : IClassFixture<ApiSunucusu>
     public async Task VerseAudio_ListsEachVerseInOrder_AndAMissingSurahIsNoData()
     {
         for (var ayet = 1; ayet <= 7; ayet++)
-            File.WriteAllBytes(Path.Combine(sunucu.SesKlasoru, $"001{ayet:000}.mp3"), [0xFF, 0xFB, 0x90, (byte)ayet]);
-        var saglayici = new ApiSesKiraatSaglayici(sunucu.Istemci());
+            File.WriteAllBytes(Path.Combine(uygulama.Sunucu.SesKlasoru, $"001{ayet:000}.mp3"), [0xFF, 0xFB, 0x90, (byte)ayet]);
+        var saglayici = new ApiSesKiraatSaglayici(uygulama.Sunucu.Istemci());
 
         var sesler = await saglayici.SureSesleriAsync(1, 7);
 
