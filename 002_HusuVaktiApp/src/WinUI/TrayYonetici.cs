@@ -30,6 +30,12 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using WinRT.Interop;
 using System.Windows.Input; // ICommand
+// MAUI's global usings also name these types; the tray means the WinUI ones.
+using Window = Microsoft.UI.Xaml.Window;
+using MenuFlyout = Microsoft.UI.Xaml.Controls.MenuFlyout;
+using MenuFlyoutItem = Microsoft.UI.Xaml.Controls.MenuFlyoutItem;
+using MenuFlyoutSeparator = Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator;
+using Visibility = Microsoft.UI.Xaml.Visibility;
 
 namespace HusuVakti.App.WinUI;
 
@@ -605,7 +611,7 @@ public static class TrayYonetici
         {
             _oynatici.Devam();
         }
-        else if (_oynatici.Durum == OynaticiDurumu.Oynatiliyor)
+        else if (_oynatici.Durum == OynaticiDurumu.Caliyor)
         {
             _oynatici.Duraklat();
         }
