@@ -58,4 +58,23 @@ public class ApiTests(Uygulama uygulama)
         await Assert.ThrowsAsync<SesKiraatVerisiYokException>(() => saglayici.SureSesleriAsync(2, 286));
         await Assert.ThrowsAsync<SesKiraatVerisiYokException>(() => saglayici.SureSesleriAsync(1, 8));
     }
+
+    [Fact]
+    public async Task TodayAndTomorrowsImsak_AcrossTheMonthEnd_AndOnTheDeviceWhenOffline()
+    {
+        var saglayici = new ApiVakitSaglayici(uygulama.Sunucu.Istemci(), new VakitCacheDb(), new KonumDeposu(), new SystemClock());
+        var ay = await saglayici.GetAyAsync(Istanbul, 2026, 4);
+
+        var sonGun = await saglayici.GetBugunVeErtesiImsakAsync(Istanbul, new DateOnly(2026, 3, 31));
+
+        Assert.False(sonGun.YerelHesap);
+        Assert.Equal(ay.Days.Single(g => g.Date == "2026-04-01").Imsak, sonGun.ErtesiImsak);
+
+        using var olu = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9") };
+        var cevrimdisi = new ApiVakitSaglayici(olu, new VakitCacheDb(), new KonumDeposu(), new SystemClock());
+        // Another id, so the month cached above is not what answers.
+        var yerel = await cevrimdisi.GetBugunVeErtesiImsakAsync(Istanbul with { Id = 2 }, new DateOnly(2026, 3, 15));
+        Assert.True(yerel.YerelHesap);
+        Assert.Equal("13:18", yerel.Bugun.Ogle);
+    }
 }
