@@ -415,10 +415,12 @@ public sealed class SesOnbellek
             int idx = (baslik2[2] >> 4) & 0x0F;
             int kbps = Mpeg1L3BitHizi[idx];
             if (kbps <= 0) return 0;
-            // süre = (ID3v2 sonrası boyut - 128 bayt ID3v1) * 8 / bit hızı
-            long sonUye = toplamBoyut - atla - 128;
-            // For files of 128 bytes or less after the tag, the whole file size is used instead.
-            if (sonUye <= 0) sonUye = toplamBoyut;
+            // süre = (ID3v2 sonrası boyut - varsa 128 bayt ID3v1) * 8 / bit hızı; birleştirme de
+            // etiketi yalnız "TAG" varsa kırpar.
+            long sonUye = toplamBoyut - atla;
+            Span<byte> etiket = stackalloc byte[3];
+            if (sonUye > 128 && fs.Seek(-128, SeekOrigin.End) > 0 && fs.Read(etiket) == 3 && etiket.SequenceEqual("TAG"u8))
+                sonUye -= 128;
             return (sonUye * 8.0) / (kbps * 1000.0);
         }
         catch
