@@ -104,30 +104,25 @@ function searchLocations(params) {
     if (rank < 3) found.push({ city, rank });
   }
   found.sort((a, b) => a.rank - b.rank || (b.city.c.pop || 0) - (a.city.c.pop || 0) || a.city.id - b.city.id);
-  return found.slice(0, 20).map(({ city: { c, id } }) => ({
-    id, name: c.city, adminName: c.province || '', countryCode: c.iso2, lat: c.lat, lon: c.lng, timezone: c.timezone,
-  }));
+  return found.slice(0, 20).map(({ city }) => place(city, city.c.timezone));
+}
+
+const place = ({ c, id }, timezone) =>
+  ({ id, name: c.city, adminName: c.province || '', countryCode: c.iso2, lat: c.lat, lon: c.lng, timezone });
+
+// The place nearest to a point (least haversine term), its zone from tz-lookup, in the search's reply shape.
+function nearestLocation(params) {
+  const rad = (d) => d * Math.PI / 180;
+  const lat = rad(numberParam(params, 'lat', -90, 90, false));
+  const lon = rad(numberParam(params, 'lon', -180, 180, false));
+  const term = ({ c }) => Math.sin((rad(c.lat) - lat) / 2) ** 2
+    + Math.cos(lat) * Math.cos(rad(c.lat)) * Math.sin((rad(c.lng) - lon) / 2) ** 2;
+  let best = null;
+  for (const city of cities) if (!best || term(city) < term(best)) best = city;
+  return best ? [place(best, tzLookup(best.c.lat, best.c.lng))] : [];
 }
 
 const sesFolder = () => process.env.SES_KLASORU || '';
-const sesName = (sure, ayet) => `${String(sure).padStart(3, '0')}${String(ayet).padStart(3, '0')}.mp3`;
-
-function kiraat(req, sureText) {
-  if (!/^\d+$/.test(sureText) || Number(sureText) < 1 || Number(sureText) > 114) {
-    throw new HttpError(400, 'sure must be an integer in 1..114');
-  }
-  const sure = Number(sureText);
-  const folder = sesFolder();
-  const list = [];
-  const host = req.headers.host || `127.0.0.1:${req.socket.localPort}`;
-  for (let ayet = 1; ayet <= 999 && folder; ayet++) {
-    const name = sesName(sure, ayet);
-    if (!fs.statSync(path.join(folder, name), { throwIfNoEntry: false })?.isFile()) break;
-    list.push({ ayetNo: ayet, url: `http://${host}/ses/${name}` });
-  }
-  if (list.length === 0) throw new HttpError(404, `no verse audio for surah ${sure}`);
-  return list;
-}
 
 function serveSes(req, res, name) {
   if (!/^\d{6}\.mp3$/.test(name)) throw new HttpError(400, 'file name must be SSSAAA.mp3');
@@ -148,7 +143,7 @@ function handle(req, res) {
   if (p === '/health') return sendJson(res, 200, { status: 'ok', service: 'husuvakti-api', version });
   if (p === '/api/timings/month') return sendJson(res, 200, timingsMonth(url.searchParams));
   if (p === '/api/locations/search') return sendJson(res, 200, searchLocations(url.searchParams));
-  if ((m = /^\/api\/kiraat\/([^/]*)$/.exec(p))) return sendJson(res, 200, kiraat(req, decodeURIComponent(m[1])));
+  if (p === '/api/locations/nearest') return sendJson(res, 200, nearestLocation(url.searchParams));
   if ((m = /^\/ses\/([^/]*)$/.exec(p))) return serveSes(req, res, decodeURIComponent(m[1]));
   throw new HttpError(404, `not found: ${p}`);
 }

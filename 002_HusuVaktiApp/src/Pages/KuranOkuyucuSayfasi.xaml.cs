@@ -1479,9 +1479,9 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         IReadOnlyList<AyetSesi> sesler;
         try
         {
-            // The verse count passed is that of the loaded list, so the open chapter must be
-            // sureNo.
-            sesler = await _sesKiraat.SureSesleriAsync(sureNo, _ayetler.Count);
+            // The verse count passed is that of the open surah (not of the loaded rows, which in
+            // page view are the page's), so the open surah must be sureNo.
+            sesler = await _sesKiraat.SureSesleriAsync(sureNo, _aktifSure!.AyetSayisi);
         }
         catch (SesKiraatVerisiYokException ex)
         {

@@ -1,10 +1,9 @@
 /*
- * Asks the API server for a surah's verse audio: GET /api/kiraat/{sure} gives [{ayetNo, url}] with
- * absolute URLs. A surah the server has no audio for (404), or whose list is not exactly verses 1..N,
- * becomes SesKiraatVerisiYokException.
+ * Maps each verse of a surah to its audio on the API server, /ses/{SSSAAA}.mp3 under the API base,
+ * from the surah and verse numbers alone: nothing is asked here, so verses already on the device
+ * play offline, and a verse the server lacks fails when it is downloaded.
  */
-using System.Net;
-using System.Net.Http.Json;
+using System.Globalization;
 using HusuVakti.Core.Abstractions;
 
 namespace HusuVakti.App.Services;
@@ -18,17 +17,7 @@ public sealed class ApiSesKiraatSaglayici : ISesKiraatSaglayici
         _http = http;
     }
 
-    public async Task<IReadOnlyList<AyetSesi>> SureSesleriAsync(int sureNo, int ayetSayisi, CancellationToken ct = default)
-    {
-        using var yanit = await _http.GetAsync($"/api/kiraat/{sureNo}", ct);
-        if (yanit.StatusCode == HttpStatusCode.NotFound)
-            throw new SesKiraatVerisiYokException($"{sureNo}. surenin kıraat sesi sunucuda yok.");
-        yanit.EnsureSuccessStatusCode();
-        var sesler = (await yanit.Content.ReadFromJsonAsync<List<AyetSesi>>(ct) ?? [])
-            .OrderBy(s => s.AyetNo).ToList();
-        if (sesler.Count != ayetSayisi
-            || sesler.Where((s, i) => s.AyetNo != i + 1 || !Uri.IsWellFormedUriString(s.Url, UriKind.Absolute)).Any())
-            throw new SesKiraatVerisiYokException($"{sureNo}. surenin kıraat sesi eksik.");
-        return sesler;
-    }
+    public Task<IReadOnlyList<AyetSesi>> SureSesleriAsync(int sureNo, int ayetSayisi, CancellationToken ct = default) =>
+        Task.FromResult<IReadOnlyList<AyetSesi>>(Enumerable.Range(1, ayetSayisi).Select(a => new AyetSesi(a,
+            new Uri(_http.BaseAddress!, string.Create(CultureInfo.InvariantCulture, $"/ses/{sureNo:000}{a:000}.mp3")).AbsoluteUri)).ToList());
 }

@@ -738,14 +738,10 @@ public sealed class KiraatOynatici
  {
  if (_birlesik != null && _birlesikSure == sureNo) return _birlesik;
 
- // A surah already joined on disk plays offline: SureyiBirlestirAsync returns it without the list.
- IReadOnlyList<AyetSesi> sesler = [];
- if (!_onbellek.BirlesikVarMi(sureNo))
- {
+ IReadOnlyList<AyetSesi> sesler;
  try { sesler = await _sesKiraat.SureSesleriAsync(sureNo, _ayetSayisi); }
  catch (SesKiraatVerisiYokException) { return null; }
  if (sesler.Count == 0) return null;
- }
 
  // Progress is forwarded only while the request is still current.
  var ilerleme = new Progress<(int Hazir, int Toplam)>(p =>

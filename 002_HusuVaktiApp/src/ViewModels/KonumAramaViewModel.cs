@@ -1,8 +1,8 @@
 /*
  * Backs the location picker. Typing into AramaMetni asks the API's place search through the shared
  * HttpClient (a newer query cancels the older one) and fills Sonuclar. Sec stores a result through
- * KonumDeposu; SecGpsAsync stores a GPS point as a raw point (Id 0) with the device's own IANA time
- * zone.
+ * KonumDeposu; SecGpsAsync asks the server for the place nearest a GPS point and stores it the same
+ * way.
  */
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -84,13 +84,13 @@ public sealed class KonumAramaViewModel : INotifyPropertyChanged
     public void Sec(KonumSonucu sonuc) =>
         _depo.Kaydet(new SeciliKonum(sonuc.Id, sonuc.GorunenAd, sonuc.Lat, sonuc.Lon, sonuc.Timezone));
 
-    public Task SecGpsAsync(double lat, double lon)
+    /// <summary>Asks the server for the place nearest the point and stores it as <see cref="Sec"/> does;
+    /// a failed request or an empty reply throws.</summary>
+    public async Task SecGpsAsync(double lat, double lon)
     {
-        var yerel = TimeZoneInfo.Local;
-        var dilim = yerel.HasIanaId || !TimeZoneInfo.TryConvertWindowsIdToIanaId(yerel.Id, out var iana) ? yerel.Id : iana;
-        var ad = string.Create(CultureInfo.InvariantCulture, $"Konumum ({lat:F2}, {lon:F2})");
-        _depo.Kaydet(new SeciliKonum(0, ad, lat, lon, dilim));
-        return Task.CompletedTask;
+        var yerler = await _http.GetFromJsonAsync<List<KonumSonucu>>(
+            string.Create(CultureInfo.InvariantCulture, $"/api/locations/nearest?lat={lat}&lon={lon}"));
+        Sec(yerler?.FirstOrDefault() ?? throw new InvalidOperationException("Bu nokta için yer bulunamadı."));
     }
 
     private void Degisti([CallerMemberName] string? ad = null) =>

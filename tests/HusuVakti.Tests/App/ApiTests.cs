@@ -44,7 +44,7 @@ public class ApiTests(Uygulama uygulama)
     }
 
     [Fact]
-    public async Task VerseAudio_ListsEachVerseInOrder_AndAMissingSurahIsNoData()
+    public async Task VerseAudio_MapsEachVerseToItsFileOnTheServer()
     {
         for (var ayet = 1; ayet <= 7; ayet++)
             File.WriteAllBytes(Path.Combine(uygulama.Sunucu.SesKlasoru, $"001{ayet:000}.mp3"), [0xFF, 0xFB, 0x90, (byte)ayet]);
@@ -55,8 +55,6 @@ public class ApiTests(Uygulama uygulama)
         Assert.Equal(Enumerable.Range(1, 7), sesler.Select(s => s.AyetNo));
         using var indirici = new HttpClient();
         Assert.Equal(7, (await indirici.GetByteArrayAsync(sesler[6].Url))[3]);
-        await Assert.ThrowsAsync<SesKiraatVerisiYokException>(() => saglayici.SureSesleriAsync(2, 286));
-        await Assert.ThrowsAsync<SesKiraatVerisiYokException>(() => saglayici.SureSesleriAsync(1, 8));
     }
 
     [Fact]

@@ -128,11 +128,15 @@ public class KiraatTests(Uygulama uygulama)
     }
 
     [Fact]
-    public void OneSurahDownloaded_ShowsProgress_AndThenPlaysWithoutTheServer()
+    public void OneSurahDownloadedInPageView_ShowsProgress_AndThenPlaysWithoutTheServer()
     {
         SureSesleri(113, [10, 10, 10, 10, 10]);
         Hazirla(113);
         Ac(113);
+        Komut("tap Aa");
+        Komut("tap Sayfa sayfa"); // page 604 also holds İhlâs and Nâs: 15 rows, Felak's 5 verses
+        Bekle(s => s.Contains("113. Felak  ·  sayfa 604"));
+        Preferences.Remove("kuran.gorunum"); // the next reader opens in verse view
         var dugme = Ui(() => uygulama.Host.GorunenSayfa!.FindByName<Button>("SureIndirButonu"));
         var metinler = new List<string>();
         dugme.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Button.Text)) metinler.Add(dugme.Text); };
@@ -188,6 +192,14 @@ public class KiraatTests(Uygulama uygulama)
         Assert.Equal(40, Directory.GetFiles(Kiraat, "078*.mp3").Length);
         Assert.Contains("[Devam et]", uygulama.Host.Goster());
         Komut("back", yazdir: false);
+
+        // The server no longer has an-Nebe': the downloaded verses play from the device.
+        foreach (var f in Directory.GetFiles(uygulama.Sunucu.SesKlasoru, "078*.mp3")) File.Delete(f);
+        Ac(78);
+        Komut("tap OynatButonu");
+        Bekle(s => s.Contains("Nebe · "));
+        Assert.Equal(OynaticiDurumu.Caliyor, Oynatici.Durum);
+        Ui(Oynatici.Durdur);
     }
 
     [Fact]
