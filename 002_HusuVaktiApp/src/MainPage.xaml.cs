@@ -439,8 +439,10 @@ public partial class MainPage : ContentPage
             yeni.IsVisible = true;
         }
 
-        // The old slot is hidden only after the new one is fully opaque. Its source is cleared and
-        // its opacity reset to 1, leaving it ready for the next swap.
+        // The old slot is hidden only after the new one is fully opaque, and only if no later swap
+        // (a return home during the fade) has made it the shown slot again. Its source is cleared
+        // and its opacity reset to 1, leaving it ready for the next swap.
+        if (ReferenceEquals(eski, _arkaplanAGosteriliyor ? ArkaplanA : ArkaplanB)) return;
         eski.IsVisible = false;
         eski.Source = null;
         eski.Opacity = 1;
