@@ -3,7 +3,6 @@
  */
 namespace HusuVakti.Core.Vakitler;
 
-/// <summary>Kalan süreye göre seçilen geri sayım vurgusu.</summary>
 /// <summary>Geri sayımın aciliyet seviyesi.</summary>
 public enum GeriSayimSeviyesi
 {

@@ -517,9 +517,7 @@ public partial class MiniSayfa : ContentPage
     private void Kapat_Clicked(object? sender, EventArgs e)
     {
 #if WINDOWS
-#if WINDOWS
         MiniPencereYonetici.Gizle();
-#endif
 #endif
     }
 
@@ -684,9 +682,6 @@ public partial class MiniSayfa : ContentPage
     static ColumnDefinitionCollection Sutunlar(params GridLength[] genislikler) =>
         new(genislikler.Select(g => new ColumnDefinition(g)).ToArray());
 
-    /// <summary>
-    /// The opacity panel is added after the scroll view, so it draws on top of it.
-    /// </summary>
     // The views that InitializeComponent below builds in code (this page has no XAML).
     private Border LogoKutusu, MiniSayimKart, MiniVirdKart, OpaklikPanel;
     private Label MarkaEtiketi, UltraUyariIkonu, UltraSayac, UltraAd, MiniKonum, MiniHicri, MiniSiradakiAd, MiniUyariIkonu, MiniGeriSayim, MiniImsakSaat, MiniGunesSaat, MiniOgleSaat, MiniIkindiSaat, MiniAksamSaat, MiniYatsiSaat, MiniVirdMetin, MiniZikirAd, MiniZikirSayim, MiniAyetKaynak, MiniAyetArapca, MiniAyetMetin, MiniHadisKaynak, MiniHadisMetin, MiniDuaKaynak, MiniDuaMetin, OpaklikYuzdeEtiketi;
@@ -695,6 +690,9 @@ public partial class MiniSayfa : ContentPage
     private VerticalStackLayout KonumSatiri, MiniVakitListesi, MiniGunlukKartlar;
     private Slider OpaklikKaydirici;
 
+    /// <summary>
+    /// The opacity panel is added after the scroll view, so it draws on top of it.
+    /// </summary>
     private void InitializeComponent()
     {
         Title = "Huşû Vakti — Mini";

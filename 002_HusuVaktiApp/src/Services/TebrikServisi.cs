@@ -85,7 +85,7 @@ public sealed class TebrikServisi
             return null;
         var liste = await _kaynak.GetirAsync();
         var bayram = TebrikPlani.GununTebrigi(bugun, liste);
-        // Only a Goster decision returns the greeting, and any other action yields null; showing
+        // Only a SimdiGoster decision returns the greeting, and any other action yields null; showing
         // is not stamped here, so DamgaVur has to be called separately.
         return TebrikKarari.Karar(bayram, bugun, simdi, Damga, false, null, plan) == TebrikEylemi.SimdiGoster
             ? bayram
