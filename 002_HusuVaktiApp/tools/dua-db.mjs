@@ -1,5 +1,5 @@
-// Builds ../src/Resources/Raw/hadis.db3 from hadis.sql (the table only: no hadith collection can be
-// had here) and ../src/Resources/Raw/dua.db3 from dua.sql (the dhikr formulas and duas that
+// Builds ../src/Resources/Raw/hadis.db3 from hadis.sql (10 short hadiths from Buhârî and Müslim)
+// and ../src/Resources/Raw/dua.db3 from dua.sql (the dhikr formulas and duas that
 // 001_HusuVaktiCore/src/Zikir/hazir-zikirler.json names), both in the layout that
 // 001_HusuVaktiCore/src/Hadisler/SqliteHadisServisi.cs reads, journal mode DELETE, with better-sqlite3.
 // Then checks that every catalogue entry resolves: its dua row exists, its name cut lies within
@@ -29,7 +29,9 @@ function build(sqlFile, dbFile) {
   return rows;
 }
 
-if (build("hadis.sql", "hadis.db3").length !== 0) throw new Error("hadis.db3: expected no rows");
+for (const r of build("hadis.sql", "hadis.db3")) {
+  if (!r.Arapca || !r.Turkce || !r.Sihhat || !r.Kaynak) throw new Error(`hadis ${r.Id}: empty text`);
+}
 const dua = new Map(build("dua.sql", "dua.db3").map((r) => [r.Id, r]));
 for (const r of dua.values()) {
   if (!r.Arapca || !r.Turkce || !r.Sihhat) throw new Error(`dua ${r.Id}: empty text`);

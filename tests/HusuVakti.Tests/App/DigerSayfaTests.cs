@@ -8,7 +8,6 @@ using HusuVakti.App.Pages;
 using HusuVakti.App.Services;
 using HusuVakti.Core.Abstractions;
 using HusuVakti.Core.DiniGunler;
-using HusuVakti.Core.Hadisler;
 using HusuVakti.Core.Hatirlama;
 using HusuVakti.Core.Kible;
 using HusuVakti.Core.Namaz;
@@ -41,51 +40,42 @@ public class DigerSayfaTests(Uygulama uygulama)
     private string[] Cikti() { lock (uygulama.Cikti) return uygulama.Cikti.ToArray(); }
 
     [Fact]
-    public async Task HadithBrowser_ListSearchDetailCommentaryNeighboursAndBack()
+    public void HadithBrowser_ListSearchDetailCommentaryNeighboursAndBack()
     {
-        // hadis.db3 ships empty and the app's own service already read it at start: rows go into
-        // the data folder's copy, and the page gets the factories DI would give a fresh app.
-        var yol = await HadisVeritabani.HazirlaAsync();
-        using (var db = new SQLite.SQLiteConnection(yol))
-            db.InsertAll(new[]
-            {
-                new Hadis { Id = 10, Sira = 1, Arapca = "إنما الأعمال بالنيات", Turkce = "Ameller niyetlere göredir.", Sihhat = "Sahih", Kaynak = "Buhârî, Bed'ü'l-vahy 1", Serh = "Niyet amelin özüdür." },
-                new Hadis { Id = 20, Sira = 2, Turkce = "Kolaylaştırınız, zorlaştırmayınız.", Sihhat = "Sahih", Kaynak = "Buhârî, İlim 11" },
-                new Hadis { Id = 5, Sira = 3, Turkce = "Müslüman, elinden ve dilinden Müslümanların emin olduğu kimsedir.", Sihhat = "Sahih", Kaynak = "Müslim, Îmân 64" },
-            }, "OR REPLACE");
+        // The shipped hadis.db3, through the route the home page's Hadis button takes.
         var hatalar = Host.Hatalar.Count;
-        var sayfa = Ac(() => new HadisSayfasi(new HadisServisiFabrikasi(), new DuaServisiFabrikasi()));
+        var sayfa = Host.Git("hadis");
 
         var liste = Ekran();
-        Assert.Contains("Hadis havuzu — 3 hadis", liste);
-        Assert.Contains("- 2 · Kolaylaştırınız, zorlaştırmayınız.", liste);
+        Assert.Contains("Hadis havuzu — 10 hadis", liste);
+        Assert.Contains("- 9 · Kolaylaştırın, güçleştirmeyin;", liste);
         Komut("type AramaKutusu ilim");   // the source is searched too, folded
-        Assert.Contains("- 2 · Kolaylaştırınız", Ekran());
+        Assert.Contains("- 9 · Kolaylaştırın", Ekran());
         Assert.DoesNotContain("Ameller", Ekran());
         Komut("type AramaKutusu ");
 
-        Komut("tap Ameller niyetlere göredir.");
+        Komut("tap Ameller ancak niyetlerle");
         var detay = Ekran();
-        Assert.Contains("Hadîs-i Şerîf\nSahih\nإنما الأعمال بالنيات\nAmeller", detay);
-        Assert.Contains("Kaynak: Buhârî, Bed'ü'l-vahy 1", detay);
-        Assert.DoesNotContain("Niyet amelin özüdür.", detay);
+        Assert.Contains("Hadîs-i Şerîf\nSahih\nإِنَّمَا الْأَعْمَالُ بِالنِّيَّاتِ", detay);
+        Assert.Contains("Kaynak: Buhârî, Bed'ü'l-vahy (1)", detay);
+        Assert.DoesNotContain("bu hadisle açar", detay);
         Komut("tap Şerhi göster ▾");
-        Assert.Contains("Niyet amelin özüdür.", Ekran());
+        Assert.Contains("bu hadisle açar", Ekran());
         Komut("tap Şerhi gizle ▴");
-        Assert.DoesNotContain("Niyet amelin özüdür.", Ekran());
+        Assert.DoesNotContain("bu hadisle açar", Ekran());
 
         Komut("tap ← Önceki");        // the first has no previous: it stays
-        Assert.Contains("Ameller niyetlere göredir.", Ekran());
+        Assert.Contains("Ameller ancak niyetlerle", Ekran());
         Komut("tap Sonraki →");
         Komut("tap Sonraki →");
         detay = Ekran();
-        Assert.Contains("Kaynak: Müslim, Îmân 64", detay);
+        Assert.Contains("Kaynak: Buhârî, Îmân (13)", detay);
         Assert.DoesNotContain("Şerhi göster", detay);   // no commentary, no button
         Komut("tap ← Önceki");
-        Assert.Contains("Kaynak: Buhârî, İlim 11", Ekran());
+        Assert.Contains("Kaynak: Buhârî, Îmân (10)", Ekran());
 
         Komut("back");                 // back from the detail is back to the list
-        Assert.Contains("Hadis havuzu — 3 hadis", Ekran());
+        Assert.Contains("Hadis havuzu — 10 hadis", Ekran());
         Komut("back");
         Assert.NotSame(sayfa, Host.GorunenSayfa);
         Assert.Equal(hatalar, Host.Hatalar.Count);

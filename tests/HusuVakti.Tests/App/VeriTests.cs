@@ -39,7 +39,9 @@ public class VeriTests
         Assert.Empty(secenekler.Dusenler);
         Assert.NotEmpty(secenekler.Tekliler);
         Assert.NotEmpty(Assert.Single(secenekler.Tesbihatlar).Adimlar);
-        Assert.Empty(await new SqliteHadisServisi(Raw("hadis.db3")).TumunuGetirAsync());
+        var hadisler = await new SqliteHadisServisi(Raw("hadis.db3")).TumunuGetirAsync();
+        Assert.Equal(10, hadisler.Count);
+        Assert.Equal("Müslim, Îmân (47)", Assert.Single(HadisArama.Ara(hadisler, "komşusuna")).Kaynak);
     }
 
     [Fact]
