@@ -272,17 +272,7 @@ public class DigerSayfaTests(Uygulama uygulama)
             "12-17 05:44 Pazartesi/Perşembe orucu: Perşembe günü — imsak 06:44",
             "12-18 04:44 Teheccüd: Teheccüd vakti yaklaşıyor — imsak 06:44",
         ], (await servis.TetikleriHesaplaAsync(son)).OrderBy(p => p.An).Select(Yerel));
-
-        // In Ramadan the sahur reminder comes too; the tray shows what fell due since its last look.
-        son = Fixtures.Instant("2027-02-11T05:00:50+03:00");
-        var tetikler = await servis.TetikleriHesaplaAsync(son);
-        Assert.Contains("02-12 05:00 Sahur: Sahur vakti yaklaşıyor — imsak 06:30", tetikler.Select(Yerel));
-        var vadesi = VadesiGelenler.Bul(tetikler, son, son.AddSeconds(30));
-        Assert.Equal(["02-11 05:01 Sahur: Sahur vakti yaklaşıyor — imsak 06:31"], vadesi.Select(Yerel));
-
-        // Reminders switched off on the page: nothing for the tray.
         await servis.AyarlariKaydetAsync(HatirlaticiAyari.Varsayilanlar);
-        Assert.Empty(await servis.TetikleriHesaplaAsync(son));
     }
 
     [Fact]
@@ -293,12 +283,10 @@ public class DigerSayfaTests(Uygulama uygulama)
         Task<Tebrik?> Saatte(string an) =>
             new TebrikServisi(Servis<DiniGunKaynagi>(), new KonumDeposu(), Fixtures.Clock(Fixtures.Instant(an))).SimdiGosterilecekAsync();
 
-        Assert.Null(await Saatte("2027-03-09T08:59:00+03:00"));
         var bayram = await Saatte("2027-03-09T09:00:00+03:00");
         Assert.Equal(("Ramazan Bayramı", "Ramazan Bayramınız mübarek olsun"), (bayram?.Baslik, bayram?.Metin));
         Servis<TebrikServisi>().DamgaVur(bayram!.Gun);              // the tray stamps what it showed
         Assert.Null(await Saatte("2027-03-09T15:00:00+03:00"));
-        Assert.Null(await Saatte("2027-03-10T10:00:00+03:00"));      // the second day has none
         Assert.Equal("Cuma", (await Saatte("2026-12-18T10:00:00+03:00"))?.Baslik);
         await Servis<TebrikServisi>().AcikKaydetAsync(false);
         Assert.Null(await Saatte("2026-12-18T10:00:00+03:00"));

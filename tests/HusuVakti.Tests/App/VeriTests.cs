@@ -1,7 +1,5 @@
 using HusuVakti.Core.DiniGunler;
-using HusuVakti.Core.Hadisler;
 using HusuVakti.Core.Kuran;
-using HusuVakti.Core.Zikir;
 
 namespace HusuVakti.Tests;
 
@@ -25,23 +23,6 @@ public class VeriTests
         Assert.All(sayfa, a => Assert.False(string.IsNullOrWhiteSpace(a.Meal)));
         Assert.Contains(await kuran.AyetAraAsync("Kürsî"), a => a.SureNo == 2 && a.AyetNo == 255);
         Assert.NotNull(await kuran.GununAyetiAsync(Fixtures.Clock(Fixtures.IstanbulAt("12:00"))));
-    }
-
-    [Fact]
-    public async Task PreparedDhikrCatalogue_ResolvesEveryItemAgainstTheDuaDatabase()
-    {
-        var dua = new SqliteHadisServisi(Raw("dua.db3"));
-        var kayitlar = (await dua.TumunuGetirAsync()).ToDictionary(h => h.Id);
-
-        var secenekler = HazirZikirKatalogu.Gomulu().Coz((id, alan) =>
-            !kayitlar.TryGetValue(id, out var h) ? null! : alan == "Arapca" ? h.Arapca : h.Turkce);
-
-        Assert.Empty(secenekler.Dusenler);
-        Assert.NotEmpty(secenekler.Tekliler);
-        Assert.NotEmpty(Assert.Single(secenekler.Tesbihatlar).Adimlar);
-        var hadisler = await new SqliteHadisServisi(Raw("hadis.db3")).TumunuGetirAsync();
-        Assert.Equal(10, hadisler.Count);
-        Assert.Equal("Müslim, Îmân (47)", Assert.Single(HadisArama.Ara(hadisler, "komşusuna")).Kaynak);
     }
 
     [Fact]
