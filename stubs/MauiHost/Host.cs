@@ -153,7 +153,16 @@ public sealed class Host : IDisposable
                 case "tap": not = Dokun(r => r.Dokun(arg)); break;
                 case "type":
                     var ta = arg.Split(' ', 2);
-                    not = Dokun(r => r.Yaz(ta[0], ta.Length > 1 ? ta[1] : ""));
+                    not = Dokun(r => r.Yaz(ta[0], ta.Length > 1 ? ta[1].Replace("\\n", "\n") : ""));
+                    break;
+                case "set":
+                    var sa = arg.Split(' ', 2);
+                    not = sa.Length == 2 ? Dokun(r => r.Ayarla(sa[0], sa[1])) : "(set <x:Name> <value>)";
+                    break;
+                case "hold": // a long press, as a platform sends it: Pressed, ~600 ms, Released, Clicked
+                    IButtonController? bd = null;
+                    not = Dokun(r => (bd = r.Dugme(arg)) is null ? $"(no button '{arg}' is shown)" : null);
+                    if (bd is not null) { _ui.Calistir(bd.SendPressed); Thread.Sleep(600); _ui.Calistir(() => { bd.SendReleased(); bd.SendClicked(); }); }
                     break;
                 case "toggle": not = Dokun(r => r.Degistir(arg)); break;
                 case "pick":
@@ -170,7 +179,7 @@ public sealed class Host : IDisposable
                     break;
                 case "quit": Dispose(); return false;
                 default:
-                    _yaz("commands: show | tap <name or text> | type <name> <text> | toggle <name> | pick <name> <index> | go <route> | back | wait <s> | heading <deg> | quit");
+                    _yaz("commands: show | tap <name or text>[#N] | hold <name or text> | type <name> <text, \\n: new line> | toggle <name> | pick <name> <index> | set <name> <value> | go <route> | back | wait <s> | heading <deg> | quit");
                     return true;
             }
         }

@@ -194,10 +194,13 @@ sealed class HostScreenReader : ISemanticScreenReader
     public void Announce(string text) => Platform.Yaz($"~ screen reader: {text}");
 }
 
+/// <summary>The network in HUSUVAKTI_AG=wifi|hucresel|yok, default wifi.</summary>
 sealed class HostConnectivity : IConnectivity
 {
-    public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.WiFi];
-    public NetworkAccess NetworkAccess => NetworkAccess.Internet;
+    readonly string _ag = Environment.GetEnvironmentVariable("HUSUVAKTI_AG")?.Trim().ToLowerInvariant() ?? "wifi";
+    public IEnumerable<ConnectionProfile> ConnectionProfiles =>
+        _ag switch { "hucresel" => [ConnectionProfile.Cellular], "yok" => [], _ => [ConnectionProfile.WiFi] };
+    public NetworkAccess NetworkAccess => _ag == "yok" ? NetworkAccess.None : NetworkAccess.Internet;
     public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
 }
 

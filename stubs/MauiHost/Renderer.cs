@@ -1,7 +1,8 @@
 // Stand-in for the platform's screen, which can't be drawn here: the shown page as text, in tree
-// order, and the user's touches (tap, type, toggle, pick) on what that text shows. Collection
-// views get their items built from their templates, as a platform would realise them.
+// order, and the user's touches (tap, hold, type, toggle, pick, set) on what that text shows.
+// Collection views get their items built from their templates, as a platform would realise them.
 using System.Collections;
+using System.Globalization;
 using System.Reflection;
 
 namespace HusuVakti.MauiHost;
@@ -27,7 +28,9 @@ sealed class Renderer
     }
 
     void Ekle(Element e, string metin) { _satirlar.Add((e, metin)); _cikti.Add(metin); }
-    string Ad(Element e) => _adlar.TryGetValue(e, out var a) ? a : e.AutomationId ?? e.GetType().Name;
+    string Ad(Element e) => _adlar.TryGetValue(e, out var a) ? a : e.AutomationId ?? Tarif(e) ?? e.GetType().Name;
+    static string? Tarif(Element e) => e is BindableObject b && SemanticProperties.GetDescription(b) is { Length: > 0 } t ? t : null;
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     void Yuru(Element e)
     {
@@ -50,10 +53,17 @@ sealed class Renderer
                 var secim = pk.SelectedIndex >= 0 && pk.SelectedIndex < pk.Items.Count ? pk.Items[pk.SelectedIndex] : $"({(string.IsNullOrEmpty(pk.Title) ? "none" : pk.Title)})";
                 Ekle(pk, $"{Ad(pk)}: {secim}"); return;
             case ProgressBar pb: Ekle(pb, $"{Ad(pb)}: {pb.Progress:P0}"); return;
+            case DatePicker dp: Ekle(dp, $"{Ad(dp)}: {dp.Date?.ToString("yyyy-MM-dd", Inv)}"); return;
+            case TimePicker tp: Ekle(tp, $"{Ad(tp)}: {tp.Time?.ToString(@"hh\:mm", Inv)}"); return;
+            case Slider sl: Ekle(sl, $"{Ad(sl)}: {sl.Value.ToString("0.##", Inv)}"); return;
+            case Stepper st: Ekle(st, $"{Ad(st)}: {st.Value.ToString("0.##", Inv)}"); return;
             case ItemsView iv: Liste(iv); return;
         }
+        int bas = _cikti.Count;
         foreach (var c in ((IVisualTreeElement)e).GetVisualChildren())
             if (c is Element ce) Yuru(ce);
+        // A tappable view that shows no text (an icon) is named by its description.
+        if (_cikti.Count == bas && e is View { GestureRecognizers.Count: > 0 } && Tarif(e) is { } t) Ekle(e, $"[{t}]");
     }
 
     static string Tek(string s) => s.Replace("\r", "").Replace("\n", " / ").Trim();
@@ -121,18 +131,22 @@ sealed class Renderer
         return adlar;
     }
 
-    /// <summary>The shown element a command names: by x:Name, else by its text.</summary>
+    /// <summary>The shown element a command names: by x:Name, else by its text, else by its
+    /// description; "name#N" takes the N-th match.</summary>
     Element? Bul(string anahtar)
     {
-        var e = _gorunur.FirstOrDefault(x => _adlar.TryGetValue(x, out var a) && a == anahtar.TrimStart('_'));
-        if (e is not null) return e;
+        int n = 1;
+        if (System.Text.RegularExpressions.Regex.Match(anahtar, @"^(.+)#(\d+)$") is { Success: true } m)
+            (anahtar, n) = (m.Groups[1].Value, int.Parse(m.Groups[2].Value));
         static string Duz(string s) => s.Trim().Trim('[', ']', '-', ' ');
-        foreach (var uy in new Func<string, bool>[] {
-            s => string.Equals(Duz(s), anahtar, StringComparison.CurrentCultureIgnoreCase),
-            s => Duz(s).StartsWith(anahtar, StringComparison.CurrentCultureIgnoreCase),
-            s => s.Contains(anahtar, StringComparison.CurrentCultureIgnoreCase) })
-            foreach (var (el, metin) in _satirlar)
-                if (uy(metin)) return el;
+        IEnumerable<Element> Metin(Func<string, bool> uy) => _satirlar.Where(x => uy(x.metin)).Select(x => x.eleman);
+        foreach (var bulunan in new[] {
+            _gorunur.Where(x => _adlar.TryGetValue(x, out var a) && a == anahtar.TrimStart('_')),
+            Metin(s => string.Equals(Duz(s), anahtar, StringComparison.CurrentCultureIgnoreCase)),
+            Metin(s => Duz(s).StartsWith(anahtar, StringComparison.CurrentCultureIgnoreCase)),
+            Metin(s => s.Contains(anahtar, StringComparison.CurrentCultureIgnoreCase)),
+            _gorunur.Where(x => string.Equals(Tarif(x), anahtar, StringComparison.CurrentCultureIgnoreCase)) })
+            if (bulunan.ToList() is { Count: > 0 } l) return l.ElementAtOrDefault(n - 1);
         return null;
     }
 
@@ -162,6 +176,13 @@ sealed class Renderer
         return $"('{anahtar}' does not respond to a tap)";
     }
 
+    /// <summary>The button a command names, or the button it sits in.</summary>
+    public IButtonController? Dugme(string anahtar)
+    {
+        for (var x = Bul(anahtar); x is not null and not Page; x = x.Parent) if (x is IButtonController b) return b;
+        return null;
+    }
+
     static string? Sec(SelectableItemsView sv, object oge)
     {
         if (sv.SelectionMode == SelectionMode.None) return "(the list does not select)";
@@ -174,6 +195,19 @@ sealed class Renderer
         if (Bul(ad) is not InputView g) return $"(no text field '{ad}' is shown)";
         g.Text = metin;
         return null;
+    }
+
+    public string? Ayarla(string ad, string deger)
+    {
+        var sayi = double.TryParse(deger, NumberStyles.Float, Inv, out var x);
+        switch (Bul(ad))
+        {
+            case DatePicker d when DateTime.TryParseExact(deger, "yyyy-MM-dd", Inv, DateTimeStyles.None, out var t): d.Date = t; return null;
+            case TimePicker z when TimeSpan.TryParseExact(deger, @"hh\:mm", Inv, out var s): z.Time = s; return null;
+            case Slider sl when sayi: sl.Value = x; return null;
+            case Stepper st when sayi: st.Value = x; return null;
+            default: return $"(can't set '{ad}' to '{deger}')";
+        }
     }
 
     public string? Degistir(string ad) => Bul(ad) is { } e ? Degistir(e) : $"(no '{ad}' is shown)";

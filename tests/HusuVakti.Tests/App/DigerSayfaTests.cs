@@ -125,11 +125,11 @@ public class DigerSayfaTests(Uygulama uygulama)
         Assert.Equal(["Mirac Kandili", "Berat Kandili", "Ramazan Başlangıcı", "Kadir Gecesi"],
             satirlar.Where(s => s.Opacity < 1).Select(s => s.Text));
 
-        // Both converters start at today; the date picker has no host command, so it is set here.
-        Assert.Contains("Miladi → Hicri\n29 Ramazan 1447", ekran);
+        // Both converters start at today.
+        Assert.Contains("MiladiSecici: 2026-03-18\n29 Ramazan 1447", ekran);
         Assert.Contains("HicriYilKutusu: 1447\n18 Mart 2026 Çarşamba", ekran);
-        Ui(() => Ad<DatePicker>("MiladiSecici").Date = new DateTime(2027, 3, 9));
-        Assert.Contains("Miladi → Hicri\n1 Şevval 1448", Ekran());
+        Komut("set MiladiSecici 2027-03-09");
+        Assert.Contains("MiladiSecici: 2027-03-09\n1 Şevval 1448", Ekran());
         Komut("pick HicriAySecici 0");
         Komut("pick HicriGunSecici 9");
         Komut("type HicriYilKutusu 1448");
