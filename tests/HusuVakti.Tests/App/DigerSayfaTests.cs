@@ -1,8 +1,6 @@
 // Hadith and dua, religious days, qibla, kaza, reminders and About, run in the started app as a
 // user runs them: routes, taps, typing, switches and the compass heading; the tray's reminder and
 // greeting sources through the app's own services.
-using System.Reflection;
-using HusuVakti.App.Controls;
 using HusuVakti.App.Models;
 using HusuVakti.App.Pages;
 using HusuVakti.App.Services;
@@ -323,15 +321,9 @@ public class DigerSayfaTests(Uygulama uygulama)
             Komut("tap Arapça yazı tipi: Amiri");
             Assert.Contains("~ open https://github.com/aliftype/amiri", Cikti()[once..]);
 
-            // The social icons print no text: their taps are raised as the host raises any tap.
-            var ikonlar = Ui(() => Host.GorunenSayfa!.GetVisualTreeDescendants().OfType<SosyalBar>().Single()
-                .GetVisualTreeDescendants().OfType<Border>().ToList());
-            Assert.Equal(["YouTube'da Huşû Vakti'yi izle", "Instagram'da Huşû Vakti'yi takip et", "Facebook'ta Huşû Vakti'yi takip et"],
-                Ui(() => ikonlar.Select(SemanticProperties.GetDescription).ToList()));
-            var dokun = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            // The social icons, named by what they say to a screen reader.
             once = Cikti().Length;
-            MainThread.BeginInvokeOnMainThread(() => dokun.Invoke(ikonlar[0].GestureRecognizers.OfType<TapGestureRecognizer>().Single(), [ikonlar[0], null]));
-            Komut("show");
+            Komut("tap YouTube'da Huşû Vakti'yi izle");
             Assert.Contains("~ open https://www.youtube.com/@husuVakti", Cikti()[once..]);
             Komut("back");
         }

@@ -39,10 +39,10 @@ public class KiraatTests(Uygulama uygulama)
         Assert.Contains("- 2 · [☆] · [⏸]", sayfa);
 
         Komut("tap GenisletButonu");
-        Dokun("10 saniye ileri");
+        Komut("tap 10 saniye ileri");
         Bekle(s => s.Contains("Asr · 3. âyet"));
-        Dokun("10 saniye geri");
-        Dokun("10 saniye geri");
+        Komut("tap 10 saniye geri");
+        Komut("tap 10 saniye geri");
         Bekle(s => s.Contains("Asr · 1. âyet"));
 
         Komut("tap OynatButonu");
@@ -273,20 +273,6 @@ public class KiraatTests(Uygulama uygulama)
     }
 
     void Komut(string satir, bool yazdir = false) => uygulama.Host.Komut(satir, yazdir);
-
-    /// <summary>Taps a player-bar button that has only an icon, by what it says to a screen reader.</summary>
-    void Dokun(string aciklama)
-    {
-        Ui(() =>
-        {
-            var cubuk = uygulama.Host.GorunenSayfa!.FindByName<OynaticiCubugu>("Cubuk");
-            Agac(cubuk).OfType<Button>().Single(b => SemanticProperties.GetDescription(b) == aciklama).SendClicked();
-        });
-        Komut("show");
-    }
-
-    static IEnumerable<Element> Agac(Element e) =>
-        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Agac));
 
     string Bekle(Func<string, bool> kosul, double saniye = 10)
     {

@@ -240,19 +240,17 @@ public class KuranOkuyucuTests(Uygulama uygulama) : IDisposable
     // ----- Hatim -----
 
     [Fact]
-    public async Task Hatim_MarksACuzRead_OpensACuzAtItsStart_AndTheSummaryAndHomeCardFollow()
+    public void Hatim_MarksACuzRead_OpensACuzAtItsStart_AndTheSummaryAndHomeCardFollow()
     {
         Preferences.Remove("kuran.hatim.okunan");
         var sayfa = Okuyucu();
         Komut("tap Kevser", "108. Kevser  ·  3 âyet");
         Komut("tap Hatim", "0/30 cüz okundu  ·  %0");
 
-        // A long press marks a cüz: held past half a second, then let go (the click that follows opens nothing).
-        var cuz5 = Ad<Grid>(sayfa, "CuzIzgara").Children.OfType<Button>().Single(b => b.Text == "5");
-        await UI(cuz5.SendPressed);
-        var ozet = await UI(() => { cuz5.SendReleased(); cuz5.SendClicked(); });
-        Assert.Contains("1/30 cüz okundu  ·  %3", ozet);
+        // A long press marks a cüz (the click that follows opens nothing).
+        var ozet = Komut("hold 5", "1/30 cüz okundu  ·  %3");
         Assert.Contains("108. Kevser", ozet);
+        var cuz5 = Ad<Grid>(sayfa, "CuzIzgara").Children.OfType<Button>().Single(b => b.Text == "5");
         Assert.Equal(Application.Current!.Resources["OkuyucuVurgu"], cuz5.BackgroundColor);
 
         // A tap opens a cüz at its first verse.
