@@ -117,8 +117,11 @@ function nearestLocation(params) {
   const lon = rad(numberParam(params, 'lon', -180, 180, false));
   const term = ({ c }) => Math.sin((rad(c.lat) - lat) / 2) ** 2
     + Math.cos(lat) * Math.cos(rad(c.lat)) * Math.sin((rad(c.lng) - lon) / 2) ** 2;
-  let best = null;
-  for (const city of cities) if (!best || term(city) < term(best)) best = city;
+  let best = null, least = Infinity;
+  for (const city of cities) {
+    const t = term(city);
+    if (t < least) [best, least] = [city, t];
+  }
   return best ? [place(best, tzLookup(best.c.lat, best.c.lng))] : [];
 }
 
