@@ -1509,11 +1509,10 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
                 SureIndirButonu.Text = $"İndiriliyor %{y}";
             }));
             var hazir = await BirlesikHazirlaAsync(_aktifSure.No, ilerleme);
-            // A null result also follows the no-data alert shown inside BirlesikHazirlaAsync. The
-            // button text is reset here, and finally re-enables the button on every path.
+            // A null result follows the no-data alert shown inside BirlesikHazirlaAsync, so none is
+            // shown twice. The button text is reset here, and finally re-enables the button on every path.
             if (hazir is null)
             {
-                await DisplayAlert("Uyarı", "Ses alınamadı. İnternet bağlantınızı kontrol edin.", "Tamam");
                 SureIndirButonu.Text = "⤓ İndir"; return;
             }
             SureIndirButonu.Text = "İndirildi ✓";

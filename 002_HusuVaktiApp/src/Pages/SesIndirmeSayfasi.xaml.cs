@@ -260,7 +260,7 @@ public partial class SesIndirmeSayfasi : ContentPage
             IndirmeDurumu.Tamam when sonuc.Hatali == 0 => "Tamamlandı. Sesler cihazda.",
             IndirmeDurumu.Tamam => $"Bitti; {sonuc.Hatali} âyet indirilemedi. Yeniden dene.",
             IndirmeDurumu.Iptal => "Duraklatıldı. Kaldığı yerden sürdürebilirsin.",
-            IndirmeDurumu.BaglantiEngeli => WifiAnahtari.IsToggled
+            IndirmeDurumu.BaglantiEngeli => yalnizWifi
                 ? "Wi-Fi bağlantısı koptu; durdu. Bağlanınca sürdür."
                 : "Bağlantı koptu; durdu. Bağlanınca sürdür.",
             _ => "Art arda hata: bağlantıyı kontrol edip yeniden dene."

@@ -43,7 +43,7 @@ public partial class ZikirListesiSayfasi : ContentPage
             MinimumHeightRequest = 44,
             MinimumWidthRequest = 64,
             Padding = new Thickness(10, 0),
-            CornerRadius = OnizlemeEnCok,
+            CornerRadius = 10,
             BackgroundColor = Colors.Transparent,
             TextColor = Renk("BrandGoldLight", Colors.Goldenrod),
         };
@@ -622,7 +622,7 @@ public partial class ZikirListesiSayfasi : ContentPage
                 Text = hadis.Ozet,
                 FontSize = 13,
                 MinimumHeightRequest = 48,
-                CornerRadius = OnizlemeEnCok,
+                CornerRadius = 10,
                 Padding = new Thickness(12, 8),
                 HorizontalOptions = LayoutOptions.Fill,
                 BackgroundColor = Renk("BrandNavy", Colors.Black),

@@ -25,28 +25,31 @@ public static class Gunluk
     {
         get
         {
-            // Setup runs once per process; after a failed setup _klasor stays null and every later
-            // write is silently skipped.
-            if (_kurulumDenendi)
+            // Setup runs once per process, under the lock so a second thread waits for it; after a
+            // failed setup _klasor stays null and every later write is silently skipped.
+            lock (Kilit)
             {
+                if (_kurulumDenendi)
+                {
+                    return _klasor;
+                }
+
+                _kurulumDenendi = true;
+                try
+                {
+                    string klasor = Path.Combine(FileSystem.AppDataDirectory, "gunluk");
+                    Directory.CreateDirectory(klasor);
+                    _klasor = klasor;
+                    EskileriTemizle(klasor);
+                }
+                catch
+                {
+                    // Günlük kurulamazsa uygulama çökmemeli; günlük yazılmaz.
+                    _klasor = null;
+                }
+
                 return _klasor;
             }
-
-            _kurulumDenendi = true;
-            try
-            {
-                string klasor = Path.Combine(FileSystem.AppDataDirectory, "gunluk");
-                Directory.CreateDirectory(klasor);
-                _klasor = klasor;
-                EskileriTemizle(klasor);
-            }
-            catch
-            {
-                // Günlük kurulamazsa uygulama çökmemeli; günlük yazılmaz.
-                _klasor = null;
-            }
-
-            return _klasor;
         }
     }
 

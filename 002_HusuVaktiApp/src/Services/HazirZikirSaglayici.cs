@@ -99,8 +99,11 @@ public sealed class HazirZikirSaglayici {
       var secenek = secenekler;
       var kaynak = kaynaklar;
       var adlar = await SureAdlariAsync(secenekler);
-      _durum = new HazirZikirDurumu(secenek, kaynak, adlar);
-      return _durum;
+      // A failed name lookup gives null: the catalogue is shown without names and not kept, so the
+      // next GetAsync call resolves it again.
+      var durum = new HazirZikirDurumu(secenek, kaynak, adlar ?? new Dictionary<int, string>());
+      if (adlar is not null) _durum = durum;
+      return durum;
     } catch (Exception ex) {
       // Hazır zikir yardımcı özelliktir; hata kaydedilip "yok" döner, AÇILIŞ etkilenmez.
       Gunluk.Hata("zikir", ex, "hazır zikir kataloğu çözülemedi");
@@ -115,7 +118,7 @@ public sealed class HazirZikirSaglayici {
 
   /// <summary>Katalogdaki her ayetin sûre numarası için RESMİ Türkçe sûre adı;
   /// okunamayan sûre atlanır ("uydurma sûre adı" yasağı).</summary>
-  private async Task<IReadOnlyDictionary<int, string>> SureAdlariAsync(
+  private async Task<IReadOnlyDictionary<int, string>?> SureAdlariAsync(
       HazirZikirSecenekleri secenekler) {
     var adlar = new Dictionary<int, string>();
     try {
@@ -133,6 +136,7 @@ public sealed class HazirZikirSaglayici {
       }
     } catch (Exception ex) {
       Gunluk.Hata("zikir", ex, "hazır zikir sûre adı okunamadı");
+      return null;
     }
     return adlar;
   }

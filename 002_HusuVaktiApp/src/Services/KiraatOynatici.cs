@@ -184,6 +184,7 @@ public sealed class KiraatOynatici
  // Seeks to zero explicitly, because the same file may already be loaded and positioned at a verse
  // from verse mode.
  await medya.SeekTo(TimeSpan.Zero);
+ if (nesil != _nesil) return false;
  medya.Speed = _hiz;
  // Looping depends on the repeat switch, the sleep mode and the playback kind together.
  medya.ShouldLoopPlayback = DonguAcik();
@@ -252,6 +253,7 @@ public sealed class KiraatOynatici
  // seconds. MediaEnded compares elapsed time against this.
  _segmentSuresi = (bitis - baslangic) / Math.Max(_hiz, 0.25);
  await medya.SeekTo(TimeSpan.FromSeconds(baslangic));
+ if (nesil != _nesil) return false;
  medya.Play();
  _calanAyet = ayetNo;
  BaslikGuncelle();
@@ -355,7 +357,7 @@ public sealed class KiraatOynatici
  await _medya.SeekTo(TimeSpan.FromSeconds(birlesik.AyetBaslangic[buAna]));
  }
 
- public void UykuBaslat(TimeSpan sure) { _uyku.Baslat(sure, _clock.UtcNow); UykuZamanlayiciGuncelle(); Bildir(); }
+ public void UykuBaslat(TimeSpan sure) { _uyku.Baslat(sure, _clock.UtcNow); DonguUygula(); UykuZamanlayiciGuncelle(); Bildir(); }
  /// <summary>
  /// Looping is reapplied because it depends on the sleep mode.
  /// </summary>

@@ -68,10 +68,11 @@ public sealed class SesOnbellek
             File.Move(gecici, tam, overwrite: false);
             return tam;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Cancellation is rethrown as SesIndirmeException with no inner exception, so callers
-            // catch one exception type and see no OperationCanceledException.
+            // catch one exception type and see no OperationCanceledException. The client's timeout,
+            // with the token not cancelled, is a download failure below.
             try { File.Delete(gecici); } catch { }
             throw new SesIndirmeException(
                 $"Sûre {sureNo} âyet {ayetNo} ses indirmesi iptal edildi.", null);
@@ -95,7 +96,8 @@ public sealed class SesOnbellek
         var indirildi = 0;
         for (var i = 0; i < sesler.Count; i++)
         {
-            ct.ThrowIfCancellationRequested();
+            if (ct.IsCancellationRequested)
+                throw new SesIndirmeException($"Sûre {sureNo} ses indirmesi iptal edildi (âyet {sesler[i].AyetNo}).", null);
             var ayet = sesler[i];
             var dosyaAdi = FormatlaDosyaAdi(sureNo, ayet.AyetNo);
             var tam = Path.Combine(_onbellekDizini, dosyaAdi);
@@ -115,7 +117,7 @@ public sealed class SesOnbellek
                     File.Move(gecici, tam, overwrite: false);
                     indirildi++;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     try { File.Delete(tam + ".tmp"); } catch { }
                     throw new SesIndirmeException(
@@ -171,7 +173,8 @@ public sealed class SesOnbellek
         double toplam = 0;
         foreach (var ayet in sesler)
         {
-            ct.ThrowIfCancellationRequested();
+            if (ct.IsCancellationRequested)
+                throw new SesIndirmeException($"Sûre {sureNo} birleştirme iptal edildi.", null);
             // The start is recorded before the verse's duration is added. With durations of 3.5 s
             // and 4.0 s, the starts are 0 and 3.5 and the total is 7.5.
             baslangic.Add(toplam);

@@ -109,6 +109,15 @@ public class KiraatTests(Uygulama uygulama)
         Bekle(_ => !Oynatici.Etkin);
         Assert.Equal(OynaticiDurumu.Bitti, Oynatici.Durum);
         Assert.Contains("[☾ Uyku]", uygulama.Host.Goster());
+        // From the surah's end to minutes while playing: the repeating surah loops again.
+        uygulama.Cevaplar.Enqueue("Sûre bitince dur");
+        Komut("tap UykuButonu");
+        Komut("tap OynatButonu");
+        uygulama.Cevaplar.Enqueue("15 dakika");
+        Komut("tap UykuButonu");
+        Komut("wait 3");
+        Assert.Equal(OynaticiDurumu.Caliyor, Oynatici.Durum);
+        Ui(() => { Oynatici.UykuIptal(); Oynatici.Durdur(); });
         Komut("tap Tekrar");
         Assert.False(Oynatici.Tekrar);
 
