@@ -57,7 +57,7 @@ public static class CiftYiginBaglanti
         var v4 = adresler.Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToArray();
         var v6 = adresler.Where(a => a.AddressFamily != AddressFamily.InterNetwork).ToArray();
 
-        if (v4.Length == 0) { var t = v6; v6 = v4; v4 = t; } // IPv4 yoksa ilk serit IPv6 adresleriyle çalışır
+        if (v4.Length == 0) (v4, v6) = (v6, v4); // IPv4 yoksa ilk serit IPv6 adresleriyle çalışır
 
         if (v6.Length == 0)
             return await SeritAsync(v4, port, TimeSpan.Zero, ct).ConfigureAwait(false);

@@ -90,7 +90,7 @@ public sealed class DiniGunListesi
                     Hicri: el.TryGetProperty("hicri", out var hj) ? hj.GetString() ?? "" : "",
                     HaftaGunu: el.TryGetProperty("haftaGunu", out var hg) ? hg.GetString() ?? "" : ""));
             }
-            return new(new DiniGunListesi(gunler, Nk(kok, "kaynak"), Nk(kok, "indirmeTarihi")), null);
+            return new(new DiniGunListesi(gunler, MetinVeyaNull(kok, "kaynak"), MetinVeyaNull(kok, "indirmeTarihi")), null);
         }
         catch (Exception ex) when (ex is JsonException or KeyNotFoundException
             or InvalidOperationException or FormatException)
@@ -103,7 +103,7 @@ public sealed class DiniGunListesi
     /// kaynak and indirmeTarihi are kept only when they are JSON strings; any other type, or a
     /// missing key, leaves them null.
     /// </summary>
-    private static string? Nk(JsonElement kok, string ad) =>
+    private static string? MetinVeyaNull(JsonElement kok, string ad) =>
         kok.TryGetProperty(ad, out var el) && el.ValueKind == JsonValueKind.String ? el.GetString() : null;
 }
 

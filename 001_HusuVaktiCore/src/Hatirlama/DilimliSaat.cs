@@ -7,7 +7,7 @@ namespace HusuVakti.Core.Hatirlama;
 using HusuVakti.Core.Abstractions;
 
 /// <summary>
-/// Kaynak saati verilen zaman dilimiyle birleştiren saat (§24.1): UTC anı kaynaktan,
+/// Kaynak saati verilen zaman dilimiyle birleştiren saat: UTC anı kaynaktan,
 /// yerel anı atanmış dilimden verir.
 /// </summary>
 public sealed class DilimliSaat : IClock

@@ -6,7 +6,7 @@
 namespace HusuVakti.Core.Hatirlama;
 
 /// <summary>
-/// Tek bir ibadet hatırlatıcısının ayarı (§16.2): tür, açık/kapalı, imsaktan kaç dakika
+/// Tek bir ibadet hatırlatıcısının ayarı: tür, açık/kapalı, imsaktan kaç dakika
 /// önce, yalnız Ramazan'da mı.
 /// </summary>
 public sealed record HatirlaticiAyari(
@@ -24,7 +24,7 @@ public sealed record HatirlaticiAyari(
 	/// </summary>
 	public const int DakikaAdimi = 5;
 
-	/// <summary>§16.2'nin varsayılanları: sahur −90 dk (yalnız Ramazan),
+	/// <summary>Varsayılanlar: sahur −90 dk (yalnız Ramazan),
 	/// teheccüd −120 dk (Ramazan dışı da açık olabilir), pazartesi/perşembe −60 dk.</summary>
 	public static HatirlaticiAyari Varsayilan(HatirlaticiTuru tur) => tur switch
 	{
@@ -37,7 +37,7 @@ public sealed record HatirlaticiAyari(
 	public static IReadOnlyList<HatirlaticiAyari> Varsayilanlar { get; } =
 		[.. Enum.GetValues<HatirlaticiTuru>().Select(Varsayilan)];
 
-	/// <summary>5 dk adımına yuvarlar ve [5, 240] aralığına sınırlar (§16.5).</summary>
+	/// <summary>5 dk adımına yuvarlar ve [5, 240] aralığına sınırlar.</summary>
 	public static int DakikaSinirla(int dakika)
 		=> Math.Clamp((int)Math.Round(dakika / (double)DakikaAdimi, MidpointRounding.AwayFromZero) * DakikaAdimi,
 			EnAzDakika, EnCokDakika);

@@ -6,7 +6,7 @@
 namespace HusuVakti.Core.Hatirlama;
 
 /// <summary>
-/// Hatırlatıcı bildirim kimliği eşlemesi (§16.5): 201'den başlayarak her türe
+/// Hatırlatıcı bildirim kimliği eşlemesi: 201'den başlayarak her türe
 /// 10'luk bir blok (sıra 0–9).
 /// </summary>
 public static class HatirlaticiKimlik

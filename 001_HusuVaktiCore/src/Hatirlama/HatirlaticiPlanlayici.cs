@@ -12,7 +12,7 @@ using HusuVakti.Core.Models;
 using HusuVakti.Core.Vakitler;
 
 /// <summary>
-/// §16 / ADR-0011: hatırlatıcı tetiklerini (imsak − "dakika önce") saf olarak planlar.
+/// Hatırlatıcı tetiklerini (imsak − "dakika önce") saf olarak planlar.
 /// Ramazan filtresi yalnız "yalnız Ramazan" ayarı açık olan hatırlatıcılara uygulanır;
 /// pazartesi/perşembe hatırlatıcısı yalnız o günlerde kurulur.
 /// </summary>
@@ -50,7 +50,7 @@ public static class HatirlaticiPlanlayici
 				DateTimeOffset zaman = YerelAn(gun.Tarih.ToDateTime(gun.Imsak).AddMinutes(-ayar.DakikaOnce), saat.TimeZone);
 				if (zaman <= simdi)
 				{
-					continue; // geçen an tetiği kurulmaz (§16.2)
+					continue; // geçen an tetiği kurulmaz
 				}
 
 				tetikler.Add(new HatirlaticiTetik(ayar.Tur, zaman, gun.Tarih, gun.Imsak, Baslik(ayar.Tur), Metin(ayar.Tur, gun.Tarih, gun.Imsak)));
@@ -98,7 +98,7 @@ public static class HatirlaticiPlanlayici
 		return !ayar.YalnizRamazan || HicriTakvim.Cevir(gun)?.AyNo == RamazanAyNo;
 	}
 
-	/// <summary>Yerel anı verilen dilimin ofsetiyle offset'li ana çevirir (§11.4).
+	/// <summary>Yerel anı verilen dilimin ofsetiyle offset'li ana çevirir.
 	/// Yerel an dilimde geçersizse (yaz saati geçişindeki boşluk) bir saat ileri kaydırılır.</summary>
 	public static DateTimeOffset YerelAn(DateTime yerel, TimeZoneInfo dilim)
 	{

@@ -1,11 +1,11 @@
 namespace HusuVakti.Core.Hatirlama;
 
 /// <summary>
-/// Planlı bildirimlerin platform köprüsüyle taşınan ortak şekli (§14/§16/§18):
+/// Planlı bildirimlerin platform köprüsüyle taşınan ortak şekli:
 /// sabit kimlik + tam an + başlık/metin.
 /// </summary>
 public sealed record PlanliBildirim(int Kimlik, DateTimeOffset An, string Baslik, string Metin)
 {
-	/// <summary>Dönüşte (foreground) çekilen planlı bildirimlerin tekilleştirme anahtarı (§18.4).</summary>
+	/// <summary>Dönüşte (foreground) çekilen planlı bildirimlerin tekilleştirme anahtarı.</summary>
 	public string Anahtar => $"{Kimlik}@{An.UtcTicks}";
 }

@@ -6,7 +6,7 @@
 namespace HusuVakti.Core.Hatirlama;
 
 /// <summary>
-/// Son kontrolden bu yana vadesi gelmiş planlı bildirimleri bulur (ADR-0011); zaten
+/// Son kontrolden bu yana vadesi gelmiş planlı bildirimleri bulur; zaten
 /// gösterilenleri (anahtarlarına göre) ve azami gecikmeden eski olanları atlar.
 /// </summary>
 public static class VadesiGelenler
@@ -27,12 +27,12 @@ public static class VadesiGelenler
 		}
 
 		DateTimeOffset alt = sonKontrol;
-		DateTimeOffset aradugiSinir = simdi - AzamiGecikme;
+		DateTimeOffset gecikmeSiniri = simdi - AzamiGecikme;
 		// Example: with the last check at 08:00 and now at 08:30, the lower bound becomes 08:20,
 		// so a trigger at 08:15 is dropped. The bound itself is excluded, while now is included.
-		if (aradugiSinir > alt)
+		if (gecikmeSiniri > alt)
 		{
-			alt = aradugiSinir;
+			alt = gecikmeSiniri;
 		}
 
 		// Only the latest instant for each id is kept, so no id fires twice in one batch. The

@@ -23,7 +23,7 @@ public sealed class EzberDefteri
     /// <summary>Tek bir ayetin ezberlendi durumunu tersine çevirir; ezberlendiyse <c>true</c>, kaldırıldıysa <c>false</c> döner.</summary>
     public bool Degistir(int sureNo, int ayetNo)
     {
-        if (sureNo is < 1 or > 114 || ayetNo < 1) return false;
+        if (sureNo is < 1 or > SureGezinme.SureSayisi || ayetNo < 1) return false;
         var anahtar = new AyetKonumu(sureNo, ayetNo);
         // Remove reports whether the verse was present, so one call both tests and clears it.
         if (_kayitlar.Remove(anahtar)) return false;
@@ -41,7 +41,7 @@ public sealed class EzberDefteri
     /// <summary>Verilen aralığın tamamını aynı yöne toplu ayarlar; değişen ayet sayısını döner.</summary>
     public int AralikAyarla(int sureNo, int bas, int bit, bool ezberlendi)
     {
-        if (sureNo is < 1 or > 114 || bas < 1 || bit < bas) return 0;
+        if (sureNo is < 1 or > SureGezinme.SureSayisi || bas < 1 || bit < bas) return 0;
         var degisen = 0;
         for (var a = bas; a <= bit; a++)
         {
@@ -89,7 +89,7 @@ public sealed class EzberDefteri
             {
                 // Skips entries that are null or do not hold exactly two numbers.
                 if (d is not [{ } sure, { } ayet]) continue;
-                if (sure is < 1 or > 114 || ayet < 1) continue;
+                if (sure is < 1 or > SureGezinme.SureSayisi || ayet < 1) continue;
                 defter._kayitlar.Add(new AyetKonumu(sure, ayet));
             }
         }

@@ -23,10 +23,10 @@ public static class HatimIlerleme
     {
         // Out-of-range input is clamped rather than rejected, so 0 behaves as section 1 and 31 as
         // section 30.
-        int cuz = Math.Clamp(cuzNo, 1, 30);
+        int cuz = Math.Clamp(cuzNo, 1, CuzHesaplayici.CuzSayisi);
         // The last section has no successor to look at, so its end is fixed at the final verse of
         // chapter 114.
-        if (cuz == 30) return new AyetKonumu(114, sureAyetSayisi(114));
+        if (cuz == CuzHesaplayici.CuzSayisi) return new AyetKonumu(SureGezinme.SureSayisi, sureAyetSayisi(SureGezinme.SureSayisi));
         var sonraki = CuzHesaplayici.Baslangici(cuz + 1);
         // When the next section starts at verse 1, the end lies in the previous chapter; a start
         // at (3,1) gives (2, sureAyetSayisi(2)).
@@ -56,11 +56,11 @@ public static class HatimIlerleme
     /// </summary>
     public static HatimOzeti Ozet(IReadOnlyCollection<int> okunanCuzler)
     {
-        var benzersiz = okunanCuzler.Where(c => c is >= 1 and <= 30).ToHashSet();
+        var benzersiz = okunanCuzler.Where(c => c is >= 1 and <= CuzHesaplayici.CuzSayisi).ToHashSet();
         int? sonraki = null;
-        for (int c = 1; c <= 30; c++)
+        for (int c = 1; c <= CuzHesaplayici.CuzSayisi; c++)
             if (!benzersiz.Contains(c)) { sonraki = c; break; }
-        return new HatimOzeti(benzersiz.Count, 30, sonraki);
+        return new HatimOzeti(benzersiz.Count, CuzHesaplayici.CuzSayisi, sonraki);
     }
 }
 
@@ -127,13 +127,13 @@ public static class IndirmePlani
         void SureEkle(int sure)
         {
             // Chapter numbers outside 1–114 are skipped without error.
-            if (sure is < 1 or > 114) return;
+            if (sure is < 1 or > SureGezinme.SureSayisi) return;
             for (int a = 1; a <= sureAyetSayisi(sure); a++) Ekle(sure, a);
         }
 
         if (kapsam.Tumu)
         {
-            for (int s = 1; s <= 114; s++) SureEkle(s);
+            for (int s = 1; s <= SureGezinme.SureSayisi; s++) SureEkle(s);
             // Walking chapters 1 to 114 already yields chapter/verse order, so this path needs no
             // sorting.
             return sonuc;
@@ -143,9 +143,9 @@ public static class IndirmePlani
         // böylece örtüşen ayetler yalnız bir kez eklenir.
         var ayetler = new SortedSet<(int Sure, int Ayet)>();
         // Invalid chapter and section numbers are filtered out instead of raising.
-        foreach (var s in kapsam.Sureler.Where(s => s is >= 1 and <= 114))
+        foreach (var s in kapsam.Sureler.Where(s => s is >= 1 and <= SureGezinme.SureSayisi))
             for (int a = 1; a <= sureAyetSayisi(s); a++) ayetler.Add((s, a));
-        foreach (var c in kapsam.Cuzler.Where(c => c is >= 1 and <= 30))
+        foreach (var c in kapsam.Cuzler.Where(c => c is >= 1 and <= CuzHesaplayici.CuzSayisi))
         {
             var ilk = CuzHesaplayici.Baslangici(c);
             var son = HatimIlerleme.CuzunSonAyeti(c, sureAyetSayisi);
@@ -153,9 +153,9 @@ public static class IndirmePlani
             // verse and the last ends at its end verse, while chapters in between are taken whole.
             for (int s = ilk.SureNo; s <= son.SureNo; s++)
             {
-                int afi = s == ilk.SureNo ? ilk.AyetNo : 1;
-                int sla = s == son.SureNo ? son.AyetNo : sureAyetSayisi(s);
-                for (int a = afi; a <= sla; a++) ayetler.Add((s, a));
+                int ilkAyet = s == ilk.SureNo ? ilk.AyetNo : 1;
+                int sonAyet = s == son.SureNo ? son.AyetNo : sureAyetSayisi(s);
+                for (int a = ilkAyet; a <= sonAyet; a++) ayetler.Add((s, a));
             }
         }
 
@@ -182,21 +182,21 @@ public static class IndirmePlani
             .Where(k => !onbellekteVar(k))
             .ToList();
 
-        long birlesik = 0;
+        long bilinenToplam = 0;
         int bilinmeyen = 0;
         foreach (var anahtar in indirilecekAnahtarlar)
         {
             var b = boyut(anahtar);
             // Null and negative sizes both count as unknown; only non-negative values add to the
             // total.
-            if (b is >= 0) birlesik += b.Value;
+            if (b is >= 0) bilinenToplam += b.Value;
             else bilinmeyen++;
         }
 
         // Hiçbir dosyanın boyutu bilinmiyorsa toplam da bilinmiyor sayılır.
         long? toplam = indirilecekAnahtarlar.Count > 0 && bilinmeyen == indirilecekAnahtarlar.Count
             ? null
-            : birlesik;
+            : bilinenToplam;
 
         // An empty plan yields a total of 0, not null, because the null case needs at least one
         // key. Three keys sized 100, null and 200 give a total of 300 with one unknown.

@@ -63,16 +63,16 @@ public static class Mp3XingYamasi
         // rejected.
         if (surumKod == 1 || katman != 1) return null; // rezerve sürüm; Layer III dışı
         bool mpeg1 = surumKod == 3;
-        int biz = (h[2] >> 4) & 15, ornekKod = (h[2] >> 2) & 3;
+        int bitHiziKod = (h[2] >> 4) & 15, ornekKod = (h[2] >> 2) & 3;
         // Bitrate index 0 (free format) and 15 are rejected because a frame length can't be
         // derived from them. Sample rate code 3 is reserved.
-        if (biz == 0 || biz == 15 || ornekKod == 3) return null;
+        if (bitHiziKod == 0 || bitHiziKod == 15 || ornekKod == 3) return null;
 
-        int[] orneketler = surumKod == 3 ? new[] { 44100, 48000, 32000 }
+        int[] ornekHizlari = surumKod == 3 ? new[] { 44100, 48000, 32000 }
                          : surumKod == 2 ? new[] { 22050, 24000, 16000 }
                          :                  new[] { 11025, 12000, 8000 };
-        int ornekHizi = orneketler[ornekKod];
-        int kbps = (mpeg1 ? Mpeg1L3 : Mpeg2L3)[biz];
+        int ornekHizi = ornekHizlari[ornekKod];
+        int kbps = (mpeg1 ? Mpeg1L3 : Mpeg2L3)[bitHiziKod];
         int pad = (h[2] >> 1) & 1;
         // Example: MPEG-1 at 128 kbps and 44100 Hz gives 144*128000/44100 = 417 after integer
         // division, plus 1 if the padding bit is set.
@@ -80,8 +80,8 @@ public static class Mp3XingYamasi
 
         bool tekKanal = ((h[3] >> 6) & 3) == 3;
         // Side-info size depends on version and on whether the channel mode is mono (mode 3).
-        int eksen = mpeg1 ? (tekKanal ? 17 : 32) : (tekKanal ? 9 : 17);
-        return new Baslik(mpeg1, ornekHizi, uzunluk, 4 + eksen, mpeg1 ? 1152 : 576);
+        int yanBilgiBoyu = mpeg1 ? (tekKanal ? 17 : 32) : (tekKanal ? 9 : 17);
+        return new Baslik(mpeg1, ornekHizi, uzunluk, 4 + yanBilgiBoyu, mpeg1 ? 1152 : 576);
     }
 
     /// <summary>
@@ -110,7 +110,7 @@ public static class Mp3XingYamasi
         if (okunan < e + 16) return true;
         if (ilkBayt[e] != 'X' || ilkBayt[e + 1] != 'i' || ilkBayt[e + 2] != 'n' || ilkBayt[e + 3] != 'g')
             return true;
-        if ((OkuBE(ilkBayt, e + 4) & 7) != 7) return true; // kare/bayt/tablo eksik
+        if ((OkuBE(ilkBayt, e + 4) & (BayrakCerceve | BayrakBayt | BayrakTablo)) != (BayrakCerceve | BayrakBayt | BayrakTablo)) return true;
 
         // Xing bayt sayısı dosyanın kalanıyla tutmalı.
         long kuyruk = s.Length - c.Konum - OkuBE(ilkBayt, e + 12);
@@ -242,18 +242,18 @@ public static class Mp3XingYamasi
         // for each flagged field.
         int etiket = e + 8 + (((bayrak & BayrakCerceve) != 0) ? 4 : 0) + (((bayrak & BayrakBayt) != 0) ? 4 : 0)
                  + (((bayrak & BayrakTablo) != 0) ? TabloBoyu : 0) + (((bayrak & BayrakKalite) != 0) ? 4 : 0);
-        int lame = etiket + 34; // LAME etiketinde CRC-16 konumu
-        if (eski.Length < lame + 2) return;
-        int eskiKrc = (eski[lame] << 8) | eski[lame + 1];
+        int krcKonumu = etiket + 34; // LAME etiketinde CRC-16 konumu
+        if (eski.Length < krcKonumu + 2) return;
+        int eskiKrc = (eski[krcKonumu] << 8) | eski[krcKonumu + 1];
         // A CRC mismatch means the bytes aren't treated as a LAME block, so they are left as they
         // are.
-        if (Crc16(eski.AsSpan(0, lame)) != eskiKrc) return;
+        if (Crc16(eski.AsSpan(0, krcKonumu)) != eskiKrc) return;
         YazBE(yeni, etiket + 28, (uint)veriBayti);
         // The CRC covers every frame byte before it, so it is computed only after the length field
         // has been written.
-        int krc = Crc16(yeni.AsSpan(0, lame));
-        yeni[lame] = (byte)(krc >> 8);
-        yeni[lame + 1] = (byte)krc;
+        int krc = Crc16(yeni.AsSpan(0, krcKonumu));
+        yeni[krcKonumu] = (byte)(krc >> 8);
+        yeni[krcKonumu + 1] = (byte)krc;
     }
 
     /// <summary>LAME CRC-16: 0x8005 polinomunun yansıtılmış hâli (0xA001), başlangıç değeri 0.</summary>
@@ -275,7 +275,7 @@ public static class Mp3XingYamasi
     {
         // Any rate other than 44100 or 48000 uses sample-rate index 2, so the header and frame
         // length assume the remaining MPEG-1 rate.
-        int keIndeks =
+        int ornekKod =
               ornekHizi == 44100 ? 0
             : ornekHizi == 48000 ? 1
             :                      2;
@@ -283,9 +283,9 @@ public static class Mp3XingYamasi
         int boy = 144 * 128 * 1000 / ornekHizi;
         var kare = new byte[boy];
         // MPEG-1 Layer III, 128 kbps, joint stereo çerçeve başlığı
-        kare[0] = 0xFF; kare[1] = 0xFB; kare[2] = (byte)(0x90 | (keIndeks << 2)); kare[3] = 0x40;
+        kare[0] = 0xFF; kare[1] = 0xFB; kare[2] = (byte)(0x90 | (ornekKod << 2)); kare[3] = 0x40;
         "Xing"u8.CopyTo(kare.AsSpan(36));
-        YazBE(kare, 40, 0xF);                 // KARE | BAYT | TABLO | KALITE
+        YazBE(kare, 40, BayrakCerceve | BayrakBayt | BayrakTablo | BayrakKalite);
         YazBE(kare, 44, (uint)cerceveler.Count); // çerçeve sayısı
         // The byte count includes the new frame, because the table below offsets every position by
         // boy.

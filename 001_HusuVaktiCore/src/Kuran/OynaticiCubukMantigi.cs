@@ -24,7 +24,7 @@ public static class OynaticiCubukMantigi
     public static int? SureHedefi(int mevcutSure, int yon)
         => yon < 0 ? SureGezinme.Onceki(mevcutSure)
          : yon > 0 ? SureGezinme.Sonraki(mevcutSure)
-         :           (int?)null;
+         :           null;
 
     /// <summary>Çubuk ilerleme oranı, aralık dışı değerler kenara çekilerek; geçersiz → 0.</summary>
     public static double IlerlemeOrani(double konumSn, double altSn, double ustSn)

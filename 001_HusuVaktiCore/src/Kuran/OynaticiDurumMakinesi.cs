@@ -145,7 +145,7 @@ public sealed class OynaticiDurumMakinesi
 
     /// <summary>Önceki → yeni ayet geçişinde biten ayet aralığı: en fazla iki ileri adımda
     /// (önceki, yeni−1); son ayetten geriye dönüşte (önceki, önceki); aksi halde null.</summary>
-    public static System.Nullable<(int, int)> BitenAyetler(int onceki, int yeni, int ayetSayisi)
+    public static (int, int)? BitenAyetler(int onceki, int yeni, int ayetSayisi)
     {
         if (onceki < 0 || yeni < 0 || onceki >= ayetSayisi || yeni >= ayetSayisi)
         {

@@ -19,7 +19,7 @@ public static class SayfaCifti
     /// <summary>Çift montajının sayfaları (önce, sonra); sayfa 1–604 dışıysa null.</summary>
     public static (int Onceki, int Sonraki)? Cift(int sayfa)
     {
-        if (sayfa < 1 || sayfa > 604)
+        if (sayfa < 1 || sayfa > SayfaGezinme.SayfaSayisi)
         {
             return null;
         }
@@ -40,7 +40,7 @@ public static class SayfaCifti
 
         // Cift(6) is (5, 6), so Ileri(6) is 7. From page 603 or 604 the target 605 is rejected.
         var y = c.Value.Onceki + 2;
-        return y > 604 ? null : y;
+        return y > SayfaGezinme.SayfaSayisi ? null : y;
     }
 
     /// <summary>Çift adımıyla önceki montaj; sınır dışıysa null.</summary>

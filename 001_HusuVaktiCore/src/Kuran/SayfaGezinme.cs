@@ -47,7 +47,7 @@ public static class SayfaGezinme
 public static class SayfaKonumu
 {
     /// <summary>Profil numarasından görünüm modu (1 = Sayfa; diğerleri Ayet).</summary>
-    public static OkuyucuGorunumu GorunumdenSayiya(int sayi) =>
+    public static OkuyucuGorunumu SayidanGorunume(int sayi) =>
         sayi == 1
             ? OkuyucuGorunumu.Sayfa
             : OkuyucuGorunumu.Ayet;

@@ -176,11 +176,11 @@ public sealed class SqliteKuranSaglayici : IKuranSaglayici
         var indeks = await AramaIndeksiAsync();
         // The query is folded the same way as the index, and matching is an ordinal substring test
         // on the folded forms.
-        var folgletilmis = TurkishFold.Fold(q);
+        var katlanmis = TurkishFold.Fold(q);
         var sonuclar = new List<AyetGorunumu>();
         foreach (var (ayet, folded) in indeks)
         {
-            if (!folded.Contains(folgletilmis, StringComparison.Ordinal))
+            if (!folded.Contains(katlanmis, StringComparison.Ordinal))
             {
                 continue;
             }
@@ -226,10 +226,10 @@ public sealed class SqliteKuranSaglayici : IKuranSaglayici
         foreach (var s in satirlar)
         {
             var ayet = new AyetGorunumu(s.SureNo, s.AyetNo, s.Arapca, s.Okunus, s.Meal);
-            var sureAdSurucu = sureAd.TryGetValue(s.SureNo, out var ad) ? ad : "";
+            var sureAdi = sureAd.TryGetValue(s.SureNo, out var ad) ? ad : "";
             // A null Meal or Okunus is interpolated as empty, and Arapca is not part of the
             // searchable text.
-            var folded = TurkishFold.Fold($"{s.Meal} {s.Okunus} {sureAdSurucu}");
+            var folded = TurkishFold.Fold($"{s.Meal} {s.Okunus} {sureAdi}");
             liste.Add((ayet, folded));
         }
 
@@ -291,7 +291,7 @@ public sealed class SqliteKuranSaglayici : IKuranSaglayici
     public async Task<SayfaAraligi?> CuzSayfaAraligiAsync(int cuzNo)
     {
         // Only juz 1–30 are accepted.
-        if (cuzNo is < 1 or > 30)
+        if (cuzNo is < 1 or > CuzHesaplayici.CuzSayisi)
         {
             return null;
         }
@@ -306,7 +306,7 @@ public sealed class SqliteKuranSaglayici : IKuranSaglayici
         }
 
         // The last juz runs to page 604, so no following start is needed.
-        if (cuzNo == 30)
+        if (cuzNo == CuzHesaplayici.CuzSayisi)
         {
             return new SayfaAraligi(ilk.Value, SayfaGezinme.SayfaSayisi);
         }

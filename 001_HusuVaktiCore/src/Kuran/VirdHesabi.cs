@@ -41,13 +41,13 @@ public static class VirdHesabi
         // value leaves its list as it was, so one call can record any mix of page, verse and juz.
         return baz with
         {
-            OkunanSayfalar = sayfa is >= 1 and <= 604
+            OkunanSayfalar = sayfa is >= 1 and <= SayfaGezinme.SayfaSayisi
                 ? Ekle(baz.OkunanSayfalar, sayfa.Value)
                 : baz.OkunanSayfalar,
-            OkunanAyetler = ayet is { SureNo: >= 1 and <= 114 } con && con.AyetNo >= 1
-                ? Ekle(baz.OkunanAyetler, AyetKodu(con))
+            OkunanAyetler = ayet is { SureNo: >= 1 and <= SureGezinme.SureSayisi } konum && konum.AyetNo >= 1
+                ? Ekle(baz.OkunanAyetler, AyetKodu(konum))
                 : baz.OkunanAyetler,
-            TamamlananCuzler = cuz is >= 1 and <= 30
+            TamamlananCuzler = cuz is >= 1 and <= CuzHesaplayici.CuzSayisi
                 ? Ekle(baz.TamamlananCuzler, cuz.Value)
                 : baz.TamamlananCuzler
         };
@@ -91,9 +91,9 @@ public static class VirdHesabi
         // Date and time are taken from the wall-clock part of the offset. The offset itself is
         // ignored, so the caller must pass local time.
         var bugun = DateOnly.FromDateTime(yerelSimdi.DateTime);
-        var su = TimeOnly.FromDateTime(yerelSimdi.DateTime);
+        var simdikiSaat = TimeOnly.FromDateTime(yerelSimdi.DateTime);
         return !Ilerleme(durum, hedef, bugun).Tamam
-               && su >= hatirlatmaSaati
+               && simdikiSaat >= hatirlatmaSaati
                && durum.SonHatirlatmaGunu != bugun;
     }
 

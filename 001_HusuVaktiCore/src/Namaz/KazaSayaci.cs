@@ -64,11 +64,11 @@ public sealed class KazaSayaci
     /// </summary>
     private void Yaz(FarzVakti vakit, int deger)
     {
-        var ek = vakit.ToString();
+        var anahtar = vakit.ToString();
         // Zero is never stored, so the dictionary holds only positive counts.
         if (deger == 0)
-            _veri.Borc.Remove(ek);
+            _veri.Borc.Remove(anahtar);
         else
-            _veri.Borc[ek] = deger;
+            _veri.Borc[anahtar] = deger;
     }
 }

@@ -99,7 +99,7 @@ public sealed class KilinanDefteri
         DateOnly takvimGunu = DateOnly.FromDateTime(yerelAn);
         // The comparison is strict: with imsak at 05:30, a moment at 01:00 on day D gives D-1,
         // while exactly 05:30 or 06:00 gives D.
-        return imsak is { } e && TimeOnly.FromDateTime(yerelAn) < e
+        return imsak is { } imsakSaati && TimeOnly.FromDateTime(yerelAn) < imsakSaati
             ? takvimGunu.AddDays(-1)
             : takvimGunu;
     }
@@ -140,7 +140,7 @@ public sealed class KilinanDefteri
     public bool Kilindi(DateOnly gun, FarzVakti vakit)
     {
         // Vakit names are compared by their enum names, which is how Isaretle stores them.
-        return _veri.Kilinan.TryGetValue(Anahtar(gun), out List<string>? set) && set.Contains(vakit.ToString());
+        return _veri.Kilinan.TryGetValue(Anahtar(gun), out List<string>? kilinanlar) && kilinanlar.Contains(vakit.ToString());
     }
 
     /// <summary>
@@ -163,17 +163,17 @@ public sealed class KilinanDefteri
         }
 
         string anahtar = Anahtar(gun);
-        if (!_veri.Kilinan.TryGetValue(anahtar, out List<string>? set))
+        if (!_veri.Kilinan.TryGetValue(anahtar, out List<string>? kilinanlar))
         {
-            set = [];
-            _veri.Kilinan[anahtar] = set;
+            kilinanlar = [];
+            _veri.Kilinan[anahtar] = kilinanlar;
         }
 
         // The Contains guard keeps each vakit at most once per day, so marking it again returns
         // true and changes nothing.
-        if (!set.Contains(vakit.ToString()))
+        if (!kilinanlar.Contains(vakit.ToString()))
         {
-            set.Add(vakit.ToString());
+            kilinanlar.Add(vakit.ToString());
         }
 
         return true;
@@ -186,16 +186,16 @@ public sealed class KilinanDefteri
     public bool GeriAl(DateOnly gun, FarzVakti vakit)
     {
         string anahtar = Anahtar(gun);
-        if (!_veri.Kilinan.TryGetValue(anahtar, out List<string>? set) || !set.Remove(vakit.ToString()))
+        if (!_veri.Kilinan.TryGetValue(anahtar, out List<string>? kilinanlar) || !kilinanlar.Remove(vakit.ToString()))
         {
             return false;
         }
 
         // Dropping an emptied day keeps empty lists out of Kilinan, so a key exists only while at
         // least one mark remains.
-        if (set.Count == 0)
+        if (kilinanlar.Count == 0)
         {
-            _ = _veri.Kilinan.Remove(anahtar);
+            _veri.Kilinan.Remove(anahtar);
         }
 
         return true;

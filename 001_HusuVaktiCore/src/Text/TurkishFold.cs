@@ -24,7 +24,7 @@ public static class TurkishFold
         {
             // Both cases of each Turkish letter and the dotless ı are mapped by hand, so "Işık"
             // folds to "isik" whatever the culture.
-            var koruma = c switch
+            var sade = c switch
             {
                 'I' or 'İ' or 'ı' => 'i',
                 'Ö' or 'ö' => 'o',
@@ -34,7 +34,7 @@ public static class TurkishFold
                 'Ç' or 'ç' => 'c',
                 _ => c,
             };
-            kucuk.Append(char.ToLowerInvariant(koruma));
+            kucuk.Append(char.ToLowerInvariant(sade));
         }
 
         var ayrismis = kucuk.ToString().Normalize(NormalizationForm.FormD);

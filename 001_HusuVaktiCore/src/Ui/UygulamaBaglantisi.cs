@@ -8,6 +8,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using HusuVakti.Core.Kuran;
 
 namespace HusuVakti.Core.Ui;
 
@@ -20,8 +21,8 @@ public static class UygulamaBaglantisi
 {
     public const string Sema = "husuvakti";
     public const int EnAzSure = 1;
-    public const int EnCokSure = 114;
-    public const int EnCokSayfa = 604;
+    public const int EnCokSure = SureGezinme.SureSayisi;
+    public const int EnCokSayfa = SayfaGezinme.SayfaSayisi;
     public const string RotaGununAyeti = "gunun-ayeti";
     public const string RotaVakitler = "vakitler";
     public const string RotaZikirmatik = "zikirmatik";
@@ -51,7 +52,7 @@ public static class UygulamaBaglantisi
             : new KisayolHedefi(KisayolTuru.Kuran, hedef);
     }
 
-    private static bool YolYok(System.Uri uri) =>
+    private static bool YolYok(Uri uri) =>
         string.IsNullOrEmpty(uri.Host) || uri.AbsolutePath is "" or "/";
 
     /// <summary>Geçerli şema + rota; sorgu çağıranın ayrıştırmasıdır.</summary>
@@ -81,16 +82,16 @@ public static class UygulamaBaglantisi
 
         int? sure = null, ayet = null, sayfa = null;
         var sorgu = uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries);
-        foreach (var baglanti_parca in sorgu)
+        foreach (var parca in sorgu)
         {
-            var ayrac = baglanti_parca.IndexOf('=');
+            var ayrac = parca.IndexOf('=');
             // Items without '=' or with an empty key are skipped, and a later valid value for the
             // same key overwrites an earlier one.
             if (ayrac <= 0) continue;
-            var anahtar = baglanti_parca[..ayrac].ToLowerInvariant();
+            var anahtar = parca[..ayrac].ToLowerInvariant();
             // NumberStyles.None accepts digits only, so signs, spaces and values past int range
             // fail and the item is ignored.
-            if (!TamSayi(baglanti_parca[(ayrac + 1)..], out var deger)) continue;
+            if (!TamSayi(parca[(ayrac + 1)..], out var deger)) continue;
             switch (anahtar)
             {
                 case "sure": if (deger >= EnAzSure && deger <= EnCokSure) sure = deger; break;
@@ -108,5 +109,5 @@ public static class UygulamaBaglantisi
     }
 
     private static bool TamSayi(string metin, out int deger) =>
-        int.TryParse(metin, NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out deger);
+        int.TryParse(metin, NumberStyles.None, CultureInfo.InvariantCulture, out deger);
 }

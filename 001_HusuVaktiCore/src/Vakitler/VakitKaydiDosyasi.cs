@@ -13,7 +13,7 @@ namespace HusuVakti.Core.Vakitler;
 public static class VakitKaydiDosyasi
 {
     /// <summary>Shell'in yazdığı, widget'ın okuduğu dosyanın göreli yolu.</summary>
-    public const string WindowsGorelYol = @"Lorlenex\Lorlenex.HusuVakti.Mihrab\Data\widget\vakit-kaydi.json";
+    public const string WindowsGoreliYol = @"Lorlenex\Lorlenex.HusuVakti.Mihrab\Data\widget\vakit-kaydi.json";
 
     // Saat alanları "HH:mm" dizgesi olarak yazılır; dosya girintisiz — widget için.
     private static readonly JsonSerializerOptions Secenekler = new()

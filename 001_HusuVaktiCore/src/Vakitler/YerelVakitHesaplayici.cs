@@ -42,8 +42,8 @@ public static class YerelVakitHesaplayici
         double gunDogusu = 6.0;
         double ogleSaati = 12.0;
         double ikindiSaati = 13.0;
-        double aksamSaati = ImsakAcisi;
-        double yatsiSaati = ImsakAcisi;
+        double aksamSaati = 18.0;
+        double yatsiSaati = 18.0;
 
         for (int dongu = 0; dongu < YinelemeSayisi; dongu++)
         {
@@ -51,8 +51,8 @@ public static class YerelVakitHesaplayici
             gunDogusu = Ac(t0, enlem, DogusBatisAcisi, Kesir(gunDogusu, 6), false);
             ogleSaati = OgleSaati(t0, Kesir(ogleSaati, 12));
             ikindiSaati = IkindiSaati(t0, enlem, Kesir(ikindiSaati, 13));
-            aksamSaati = Ac(t0, enlem, DogusBatisAcisi, Kesir(aksamSaati, ImsakAcisi), true);
-            yatsiSaati = Ac(t0, enlem, YatsiAcisi, Kesir(yatsiSaati, ImsakAcisi), true);
+            aksamSaati = Ac(t0, enlem, DogusBatisAcisi, Kesir(aksamSaati, 18), true);
+            yatsiSaati = Ac(t0, enlem, YatsiAcisi, Kesir(yatsiSaati, 18), true);
         }
 
         // NaN koruması — aşırı enlemde Ac/IkindiSaati NaN döndürebilir; sessizce geçersiz vakit
@@ -116,7 +116,7 @@ public static class YerelVakitHesaplayici
     }
 
     /// <summary>Güneş konumu: sapma açısı (derece) ve zaman denklemi (saat).</summary>
-    private static (double boyla, double rektasiyon) GunesKonumu(double jd)
+    private static (double Sapma, double ZamanDenklemi) GunesKonumu(double jd)
     {
         double yD = jd - 2451545.0;
         double g = AciDuzelt(357.529 + (0.98560028 * yD));
@@ -124,25 +124,23 @@ public static class YerelVakitHesaplayici
         double l = AciDuzelt(q + (1.915 * Sin(g)) + (0.02 * Sin(2 * g)));
         double e = 23.439 - (0.00000036 * yD);
 
-        // The second returned value, named rektasiyon in the tuple, is q/15 minus the right
-        // ascension in hours, the equation of time; the first is the declination.
         double rektasiyon = ArcTan2(Cos(e) * Sin(l), Cos(l)) / 15.0;
-        double temelAci = (q / 15.0) - SaatDuzelt(rektasiyon);
-        return (ArcSin(Sin(e) * Sin(l)), temelAci);
+        double zamanDenklemi = (q / 15.0) - SaatDuzelt(rektasiyon);
+        return (ArcSin(Sin(e) * Sin(l)), zamanDenklemi);
     }
 
     private static double OgleSaati(double jd, double gunKesri)
     {
         var konum = GunesKonumu(jd + gunKesri);
-        return SaatDuzelt(12.0 - konum.rektasiyon);
+        return SaatDuzelt(12.0 - konum.ZamanDenklemi);
     }
 
     private static double Ac(double jd, double enlem, double aci, double gunKesri, bool saatYonunde)
     {
         var konum = GunesKonumu(jd + gunKesri);
         double ogle = OgleSaati(jd, gunKesri);
-        double h = -Sin(aci) - (Sin(konum.boyla) * Sin(enlem));
-        double cosGun = Cos(konum.boyla) * Cos(enlem);
+        double h = -Sin(aci) - (Sin(konum.Sapma) * Sin(enlem));
+        double cosGun = Cos(konum.Sapma) * Cos(enlem);
         double c = h / cosGun;
         // |c| above 1 means the sun never reaches that angle on this date, and at the poles cos φ
         // is 0, so the division yields infinity or NaN; each of these cases returns NaN.
@@ -158,7 +156,7 @@ public static class YerelVakitHesaplayici
         // Altitude at which a shadow equals the object's length plus its noon shadow, arccot(1 +
         // tan|φ − δ|); it is negated because Ac reads a negative angle as an altitude above the
         // horizon.
-        double a = -ArcCot(IkindiGolgeKatsayisi + Tan(Math.Abs(enlem - konum.boyla)));
+        double a = -ArcCot(IkindiGolgeKatsayisi + Tan(Math.Abs(enlem - konum.Sapma)));
         return Ac(jd, enlem, a, gunKesri, saatYonunde: true);
     }
 

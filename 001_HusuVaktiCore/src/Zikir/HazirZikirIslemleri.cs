@@ -64,14 +64,14 @@ public static class HazirZikirIslemleri
         if (mevcut is not null) return mevcut;
 
         string temiz = (ad ?? string.Empty).Trim();
-        if (temiz.Length is 0 or > 150)
+        if (temiz.Length is 0 or > Tesbihat.AdEnCok)
         {
             throw new ArgumentException("Tesbihat adı geçersiz.", nameof(ad));
         }
         int adimSayisi = hazir.Adimlar.Count;
         // All validation happens before any recitation is added, so a thrown exception leaves veri
         // unchanged.
-        if (adimSayisi is > 20 or <= 0 || hazir.Adimlar.Any(a => a.Hedef is < 1 or > 99999))
+        if (adimSayisi is > Tesbihat.AdimEnCok or <= 0 || hazir.Adimlar.Any(a => a.Hedef is < ZikirHedefleri.EnAz or > ZikirHedefleri.EnCok))
         {
             throw new ArgumentException("Hazır tesbihatın adımları geçersiz.", nameof(hazir));
         }

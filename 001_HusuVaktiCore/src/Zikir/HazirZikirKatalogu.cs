@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using HusuVakti.Core.Kuran;
 
 namespace HusuVakti.Core.Zikir;
 
@@ -130,7 +131,7 @@ public sealed class HazirZikirKatalogu
             // 1; a definition without it skips this check.
             if (ad is null || !ZikirHedefleri.Gecerli(t.Hedef)
                 || zikirlerim.ContainsKey(t.Anahtar)
-                || t.Ayet is { } ay && (ay.Sure is < 1 or > 114 || ay.Ayet < 1))
+                || t.Ayet is { } ay && (ay.Sure is < 1 or > SureGezinme.SureSayisi || ay.Ayet < 1))
             {
                 // Dusenler is a plain list, so a key whose definitions are all rejected appears
                 // once per rejection.

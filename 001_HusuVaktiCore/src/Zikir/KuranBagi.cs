@@ -7,6 +7,7 @@
 using System.Globalization;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using HusuVakti.Core.Kuran;
 
 namespace HusuVakti.Core.Zikir;
 
@@ -21,7 +22,7 @@ public sealed record KuranBagi
     public KuranBagi(int sure, int ilkAyet, int sonAyet)
     {
         // There are 114 surahs, so any other surah number is rejected.
-        if (sure is < 1 or > 114)
+        if (sure is < 1 or > SureGezinme.SureSayisi)
         {
             throw new ArgumentOutOfRangeException(nameof(sure));
         }
@@ -95,11 +96,11 @@ public sealed record KuranBagi
         {
             // Three digits cannot overflow int, so only range errors from the constructor need
             // catching; "2:300" and "3:257-255" match the pattern but return false.
-            var il = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+            var ilkAyet = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
             bag = new KuranBagi(
                 int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture),
-                il,
-                m.Groups[3].Success ? int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture) : il);
+                ilkAyet,
+                m.Groups[3].Success ? int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture) : ilkAyet);
             return true;
         }
         catch (ArgumentOutOfRangeException)

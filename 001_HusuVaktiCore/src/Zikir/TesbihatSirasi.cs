@@ -18,7 +18,7 @@ public sealed class TesbihatAdimi
         {
             throw new ArgumentException("Adımın zikir kimliği boş olamaz.", nameof(zikirId));
         }
-        if (hedef is < 1 or > 99999)
+        if (hedef is < ZikirHedefleri.EnAz or > ZikirHedefleri.EnCok)
         {
             throw new ArgumentOutOfRangeException(nameof(hedef), "Tesbihat adımının hedefi 1..99999 olmalı.");
         }
@@ -183,7 +183,7 @@ public sealed class TesbihatSirasi
     public bool GeriAlinabilir => _gecmis.Count > 0;
 
     /// <summary>En eski giriş FIFO düşer.</summary>
-    private readonly LinkedList<(int, int)> _gecmis = new();
+    private readonly LinkedList<(int AdimIndex, int Sayim)> _gecmis = new();
 
     /// <summary>Bir sayım (zaten tamamlandıysa değiştirmeden, artmamış sonuç).</summary>
     public TesbihatSonucu Arttir()
@@ -234,8 +234,8 @@ public sealed class TesbihatSirasi
         _gecmis.RemoveLast();
         // Restoring the saved position goes back to the previous step when the undone count had
         // moved on; for example, B at 0 becomes A at 2.
-        AdimIndex = son.Item1;
-        Sayim = son.Item2;
+        AdimIndex = son.AdimIndex;
+        Sayim = son.Sayim;
         // Every saved position was taken before completion, so undoing always leaves the tesbihat
         // incomplete.
         Tamamlandi = false;

@@ -7,6 +7,9 @@
  * validates its fields in the constructor, and Degistir builds changed copies through that same
  * constructor, so every copy passes the same checks.
  */
+using System.Globalization;
+using System.Text.RegularExpressions;
+
 namespace HusuVakti.Core.Zikir;
 
 /// <summary>Zikir listesinden eklenecek satır: ad, isteğe bağlı hedef ve Kur'an bağı.</summary>
@@ -62,7 +65,7 @@ public static class ZikirListesiAyristirici
     public static ZikirListesiSonucu Ayristir(
         string metin,
         IEnumerable<string> mevcutAdlar,
-        int adEnCok = 150,
+        int adEnCok = Zikir.AdEnCok,
         IEnumerable<string>? bagliMevcutAdlar = null,
         Func<int, int>? sureAyetSayisi = null)
     {
@@ -96,9 +99,9 @@ public static class ZikirListesiAyristirici
             KuranBagi? kuranBagi = null;
             // Matches a trailing tag such as "[Kuran 2:255]" or "[kur'an 1:1-7]". Only the
             // reference inside, for example "2:255", is passed to KuranBagi.TryAyristir.
-            var bag = System.Text.RegularExpressions.Regex.Match(satir,
+            var bag = Regex.Match(satir,
                 @"\s*\[\s*kur['’]?an\s+(?<ref>[0-9]{1,3}\s*:\s*[0-9]{1,3}(?:\s*[-–]\s*[0-9]{1,3})?)\s*\]\s*$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (bag.Success)
             {
                 // An unparsable reference, or one rejected by the optional verse-count check,
@@ -138,13 +141,13 @@ public static class ZikirListesiAyristirici
     /// or adet and then a parenthesised remark. For example, "Estağfirullah 100 kez (sabah)" yields
     /// 100.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex SonSayi = new(
+    private static readonly Regex SonSayi = new(
         @"\s(?<n>[0-9]{1,9})(?:\s*(?:defa|kez|adet))?(?:\s*\([^()]*\))?$",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.Compiled);
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
-    private static readonly System.Text.RegularExpressions.Regex Rakamlar = new(
+    private static readonly Regex Rakamlar = new(
         @"^[0-9]{1,9}$",
-        System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.Compiled);
+        RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     private static (string Ad, int? Hedef) AdVeHedef(string satir)
     {
@@ -159,7 +162,7 @@ public static class ZikirListesiAyristirici
             var hedef = satir[(ayrac + 1)..].Trim();
             // For example, "Subhanallah | 33" becomes the name "Subhanallah" with target 33.
             if (ad.Length > 0 && Rakamlar.IsMatch(hedef))
-                return (ad, HedefParcasıAyristir(hedef));
+                return (ad, HedefParcasiAyristir(hedef));
         }
 
         var eslesme = SonSayi.Match(satir);
@@ -167,7 +170,7 @@ public static class ZikirListesiAyristirici
         // keeps that full text as its name with target 33. A bare "33" has no whitespace or name
         // before its digits, so it gets no target.
         return eslesme.Success && satir[..eslesme.Index].Trim().Length > 0
-            ? (satir, HedefParcasıAyristir(eslesme.Groups["n"].Value))
+            ? (satir, HedefParcasiAyristir(eslesme.Groups["n"].Value))
             : (satir, null);
     }
 
@@ -175,8 +178,8 @@ public static class ZikirListesiAyristirici
     /// Nine digits or fewer always fit in an int. A value that ZikirHedefleri.Gecerli rejects gives
     /// no target instead of skipping the line.
     /// </summary>
-    private static int? HedefParcasıAyristir(string parca)
-        => ZikirHedefleri.Gecerli(int.Parse(parca, System.Globalization.CultureInfo.InvariantCulture)) ? int.Parse(parca, System.Globalization.CultureInfo.InvariantCulture) : null;
+    private static int? HedefParcasiAyristir(string parca)
+        => ZikirHedefleri.Gecerli(int.Parse(parca, CultureInfo.InvariantCulture)) ? int.Parse(parca, CultureInfo.InvariantCulture) : null;
 }
 
 /// <summary>Kullanıcının zikir kaydı.</summary>

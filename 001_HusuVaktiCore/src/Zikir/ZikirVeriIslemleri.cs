@@ -19,16 +19,15 @@ public static class ZikirVeriIslemleri
         IReadOnlyList<ZikirBagGuncellemesi> guncellemeler)
     {
         var sayi = 0;
-        foreach (var update in guncellemeler)
+        foreach (var guncelleme in guncellemeler)
         {
             // Names are trimmed and compared case-insensitively, and only remembrances without a
             // link qualify; an update with no match is skipped and is not counted.
             var index = veri.Zikirler.FindIndex(z => z.KuranBagi is null
-                && string.Equals(z.Ad.Trim(), update.Ad.Trim(), StringComparison.OrdinalIgnoreCase));
+                && string.Equals(z.Ad.Trim(), guncelleme.Ad.Trim(), StringComparison.OrdinalIgnoreCase));
             if (index < 0)
                 continue;
-            veri.Zikirler[index] = veri.Zikirler[index].Degistir(
-                null, null, false, null, update.KuranBagi, true, null, false);
+            veri.Zikirler[index] = veri.Zikirler[index].Degistir(kuranBagi: guncelleme.KuranBagi, bagiDegistir: true);
             sayi++;
         }
         return sayi;

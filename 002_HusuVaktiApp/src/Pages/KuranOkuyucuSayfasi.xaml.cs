@@ -184,7 +184,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         EkranAcikAnahtari.IsToggled = Microsoft.Maui.Storage.Preferences.Get(AnahtarEkranAcik, true);
         _ekranAcikProgramatik = false;
         // The view mode is stored as an int, default 0, and converted back by SayfaKonumu.
-        _gorunum = SayfaKonumu.GorunumdenSayiya(
+        _gorunum = SayfaKonumu.SayidanGorunume(
             Microsoft.Maui.Storage.Preferences.Get(AnahtarGorunum, 0));
         _kaydirmaTers = Microsoft.Maui.Storage.Preferences.Get(AnahtarKaydirmaTers, false);
         // The same guard pattern as the screen-on switch, for the reverse scrolling switch.

@@ -7,7 +7,7 @@
 namespace HusuVakti.Core.Kuran.Takip;
 
 /// <summary>
-/// Ezber ilerlemesi (bkz. documentation/08 §8). Ayet ezberi
+/// Ezber ilerlemesi. Ayet ezberi
 /// <see cref="EzberDefteri"/>'nden okunur (tek doğruluk kaynağı); burada
 /// başlangıç/tekrar/göç damgaları tutulur, defterle <see cref="Esitle"/> edilir.
 /// </summary>
@@ -29,7 +29,7 @@ public sealed class EzberTakibi
     /// <summary>
     /// Defterde ayeti olan sureler için eksik satırları oluşturur. Mevcut
     /// satırların bilinen başlangıcına dokunmaz — yaşayan bir ezberin
-    /// başlangıcı geçmişe değişmez (08 §9). Göç yalnız satır YENİ
+    /// başlangıcı geçmişe değişmez. Göç yalnız satır YENİ
     /// oluşturulurken uygulanır (ilk açılış defteri eskiden sayılır).
     /// </summary>
     public bool Esitle(EzberDefteri defter, DateOnly bugun, bool goc = false)
@@ -37,7 +37,7 @@ public sealed class EzberTakibi
         var degisti = false;
         // Visits chapters 1 to 114 and acts only on those with at least one memorized verse in the
         // notebook. Rows for chapters with none are left untouched.
-        for (var s = 1; s <= 114; s++)
+        for (var s = 1; s <= SureGezinme.SureSayisi; s++)
         {
             if (defter.Sureden(s).Count == 0)
                 continue;
@@ -69,7 +69,7 @@ public sealed class EzberTakibi
     public bool TekrarKaydet(int sureNo, DateOnly bugun)
     {
         // Chapter numbers outside 1 to 114 are rejected and nothing changes.
-        if (sureNo is < 1 or > 114) return false;
+        if (sureNo is < 1 or > SureGezinme.SureSayisi) return false;
         var kayit = Bul(sureNo);
         if (kayit is null)
         {

@@ -7,7 +7,7 @@
 namespace HusuVakti.Core.Kuran.Takip;
 
 /// <summary>
-/// Hatim tamamlama sayacı + devam eden hatim kaydı (bkz. documentation/08 §7).
+/// Hatim tamamlama sayacı + devam eden hatim kaydı.
 /// <para>
 /// Hatim durumu okunan cüzlerden <see cref="Esitle"/> ile türetilir:
 /// <list type="bullet">
@@ -44,8 +44,8 @@ public sealed class HatimTakibi
     public bool Esitle(IReadOnlyCollection<int> okunanCuzler, DateOnly bugun, bool goc = false)
     {
         // Ignores invalid and repeated juz, e.g. [1, 1, 2, 31] counts as 2.
-        var sayi = okunanCuzler.Where(c => c is >= 1 and <= 30).Distinct().Count();
-        var bitti = sayi == 30;
+        var sayi = okunanCuzler.Where(c => c is >= 1 and <= CuzHesaplayici.CuzSayisi).Distinct().Count();
+        var bitti = sayi == CuzHesaplayici.CuzSayisi;
         // Esitle looks only at the very last record, whether or not it is finished.
         var acik = _veri.Hatimler.LastOrDefault();
         var ilerliyor = acik is { Tamam: false };

@@ -13,7 +13,7 @@ using HusuVakti.Core.Depolama;
 namespace HusuVakti.Core.Kuran.Takip;
 
 /// <summary>
-/// Okuma/ezber/hatim kaydının dosyası (bkz. documentation/08 §6). Sure okumaları
+/// Okuma/ezber/hatim kaydının dosyası. Sure okumaları
 /// dosya uzunluğunu artırdığı için takip ayrı tutulur; ayarlar dosyasına
 /// dokunmaz. Atomik yazma; bozuk dosya silinmez, yedeklenir.
 /// </summary>
@@ -137,7 +137,7 @@ public sealed class JsonTakipDeposu
 }
 
 /// <summary>
-/// Sure okuma sayaçları (bkz. documentation/08 §1).
+/// Sure okuma sayaçları.
 /// <para>
 /// Eş zamanlı sayım: aynı sure farklı kaynaktan kısa aralıkla ikinci kez
 /// bildirilirse yalnız ilki sayılır.
@@ -172,7 +172,7 @@ public sealed class OkumaTakibi
     public bool Kaydet(int sureNo, OkumaKaynagi kaynak, DateTimeOffset yerelAn)
     {
         // Invalid chapter numbers are rejected before anything is recorded.
-        if (sureNo is < 1 or > 114) return false;
+        if (sureNo is < 1 or > SureGezinme.SureSayisi) return false;
         // Filtering applies only when the previous report came from a different source. The same
         // source reporting again always counts.
         if (_bekleyen.TryGetValue(sureNo, out var onceki) && onceki.Kaynak != kaynak)
@@ -213,7 +213,7 @@ public sealed class OkumaTakibi
     {
         // Numara sırasıyla — kayıt sırası sabit kalır.
         return sayfadakiler
-            .Where(a => a.SureNo is >= 1 and <= 114 && a.AyetNo >= 1 && a.AyetNo == sureAyetSayisi(a.SureNo))
+            .Where(a => a.SureNo is >= 1 and <= SureGezinme.SureSayisi && a.AyetNo >= 1 && a.AyetNo == sureAyetSayisi(a.SureNo))
             .Select(a => a.SureNo)
             .Distinct()
             .OrderBy(s => s)
@@ -264,8 +264,8 @@ public sealed class SureEzber
     public DateOnly? SonTekrar { get; set; }
 
     /// <summary>
-    /// Satır, başlangıcı bilinmeyen eski ezberden göçle oluşturulduysa true
-    /// (documentation/08 §9); başlangıç bu durumda boş kalır.
+    /// Satır, başlangıcı bilinmeyen eski ezberden göçle oluşturulduysa true;
+    /// başlangıç bu durumda boş kalır.
     /// </summary>
     public bool Goc { get; set; }
 }

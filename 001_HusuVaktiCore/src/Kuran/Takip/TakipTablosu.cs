@@ -7,7 +7,7 @@
 namespace HusuVakti.Core.Kuran.Takip;
 
 /// <summary>
-/// Ana ekranda gösterilen değişmez tablo (bkz. documentation/08 §3):
+/// Ana ekranda gösterilen değişmez tablo:
 /// her sure için okuma ve ezber bilgisi, rozet ve erişilebilir ad metinleri.
 /// </summary>
 public static class TakipTablosu
@@ -21,8 +21,8 @@ public static class TakipTablosu
         Func<int, int> ezberAyetSayisi)
     {
         // Always produces exactly 114 rows, numbered 1 to 114, including chapters with no data.
-        var satirlar = new List<TakipSatiri>(114);
-        for (var s = 1; s <= 114; s++)
+        var satirlar = new List<TakipSatiri>(SureGezinme.SureSayisi);
+        for (var s = 1; s <= SureGezinme.SureSayisi; s++)
         {
             // A missing record gives a count of 0 and null dates. Only the first record for a
             // chapter is used.
