@@ -1,8 +1,8 @@
 /*
  * Declares the per-verse download contract and the small state enums used by Quran reading, audio
- * playback, downloads and memorisation. These include scroll direction, MP3 repair outcome,
- * connection type, memorisation decision and mode, view parts, player state and mode, sleep-timer
- * mode, daily reading unit and swipe direction.
+ * playback and downloads. These include scroll direction, MP3 repair outcome, connection type,
+ * view parts, download state, reader view, player state and mode, sleep-timer mode, daily reading
+ * unit and swipe direction.
  */
 using System.Threading;
 using System.Threading.Tasks;
