@@ -88,7 +88,7 @@ public partial class MainPage : ContentPage
     private SeciliKonum? _bekleyenKonum;
     private object? _planlananImza;
     private bool _gunlukYuklendi;
-    private (int Cuz, int Ayet)? _gununAyeti;
+    private (int Sure, int Ayet)? _gununAyeti;
     private int? _gununHadisiId;
     private int? _gununDuasiId;
     private VakitTuru? _arkaplanPeriyot;
@@ -221,9 +221,9 @@ public partial class MainPage : ContentPage
             var gun = vakit == FarzVakti.Yatsi && namazGunu < bugun
                 ? namazGunu
                 : bugun;
-            var yaniksi = vakit == FarzVakti.Yatsi && namazGunu < bugun;
-            var durum = yaniksi ? null : NamazDurumu(tur);
-            var gosterilebilir = yaniksi ||
+            var dunkuYatsi = vakit == FarzVakti.Yatsi && namazGunu < bugun;
+            var durum = dunkuYatsi ? null : NamazDurumu(tur);
+            var gosterilebilir = dunkuYatsi ||
                 durum is VakitDurumu.Aktif or VakitDurumu.Gecti;
             var kilindi = gosterilebilir && _namaz.Defter.Kilindi(gun, vakit);
             // The mark is empty when the card is not shown, a check when the prayer is performed,
@@ -269,9 +269,9 @@ public partial class MainPage : ContentPage
     private void NamazDegistir(VakitTuru tur, FarzVakti vakit)
     {
         var (bugun, namazGunu) = NamazGunleri();
-        var yaniksi = vakit == FarzVakti.Yatsi && namazGunu < bugun;
-        if (!yaniksi && NamazDurumu(tur) is not (VakitDurumu.Aktif or VakitDurumu.Gecti)) return;
-        _namaz.Defter.Degistir(yaniksi ? namazGunu : bugun, vakit);
+        var dunkuYatsi = vakit == FarzVakti.Yatsi && namazGunu < bugun;
+        if (!dunkuYatsi && NamazDurumu(tur) is not (VakitDurumu.Aktif or VakitDurumu.Gecti)) return;
+        _namaz.Defter.Degistir(dunkuYatsi ? namazGunu : bugun, vakit);
         try
         {
             _namaz.Kaydet();
@@ -472,9 +472,9 @@ public partial class MainPage : ContentPage
     void SloganiUyarla()
     {
         // 520 pt altında slogan iki satır olarak gösterilir
-        var xaml = Width > 0 && Width < 520 ? SloganIkiSatir : SloganTekSatir;
+        var sloganMetni = Width > 0 && Width < 520 ? SloganIkiSatir : SloganTekSatir;
         // Text is assigned only when it differs, so repeated size events do not reset the label.
-        if (Slogan.Text != xaml) Slogan.Text = xaml;
+        if (Slogan.Text != sloganMetni) Slogan.Text = sloganMetni;
     }
 
     void DuzeniUyarla()

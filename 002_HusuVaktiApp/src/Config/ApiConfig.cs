@@ -14,8 +14,8 @@ public static class ApiConfig
     {
         get
         {
-            var ad = Environment.GetEnvironmentVariable("HUSUVAKTI_API_URL");
-            return string.IsNullOrWhiteSpace(ad) ? CanliUrl : ad.TrimEnd('/');
+            var url = Environment.GetEnvironmentVariable("HUSUVAKTI_API_URL");
+            return string.IsNullOrWhiteSpace(url) ? CanliUrl : url.TrimEnd('/');
         }
     }
 }

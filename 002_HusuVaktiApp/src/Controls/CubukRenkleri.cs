@@ -8,10 +8,10 @@ using Microsoft.Maui.Graphics;
 
 namespace HusuVakti.App.Controls;
 
-// Ortak üst/alt gezinme çubukları (ÜstCubuk, AltCubuk) her sayfada aynı; görünüm modu (lacivert / okuyucu) burada seçilir.
+// Oynatıcı çubuklarının (OynaticiCubugu, MiniOynatici) görünüm modu (lacivert / okuyucu) burada seçilir.
 internal static class CubukRenkleri
 {
-    // Okuyucu Modu sayfaları (Hutbeler/Okunuyor/Hutbe Detay/Ezan vb.): gece→siyah tema, gündüz→beyaz tema.
+    // Temalı çubuk (Kur'an okuyucu): gece→siyah tema, gündüz→beyaz tema.
     internal static Set Okuyucu()
     {
         // The accent is read once and shared by both theme branches.
@@ -23,7 +23,7 @@ internal static class CubukRenkleri
             : new Set(Renk("OkuyucuMetin", Colors.Black), Renk("OkuyucuZemin", Colors.White), aksan, Renk("OkuyucuZemin", Colors.White).WithAlpha(0.16f));
     }
 
-    // Lacivert sayfalar (Giriş/Hoşgeldin/Keşfet/Profil/Sınır/İmsakiye/Tecvid Sonucu...): gündüz görünüm modu değişmez.
+    // Lacivert çubuk (temasız OynaticiCubugu, MiniOynatici): görünüm modu temayla değişmez.
     internal static Set Marka()
         => new(Renk("BrandNavyCard", Colors.Black), Renk("BrandCream", Colors.White), Renk("BrandGoldLight", Colors.Goldenrod), Renk("BrandBorder", Colors.Gray));
 

@@ -23,7 +23,7 @@ public partial class EzberPaneli : ContentView
         InitializeComponent();
         // A stored count outside 1–99 is pulled back into range, and 3 is the default when nothing
         // is saved.
-        _tekrar = Math.Clamp(Preferences.Get(AnahtarTekrar, 3), 1, 99);
+        _tekrar = Math.Clamp(Preferences.Get(AnahtarTekrar, 3), 1, EzberSirasi.EnCokTekrar);
         // The mode is stored as 1 for Aralik and 0 for HerAyet; any other stored number falls back
         // to HerAyet.
         _kip = Preferences.Get(AnahtarKip, 0) == 1 ? EzberKipi.Aralik : EzberKipi.HerAyet;
@@ -51,7 +51,7 @@ public partial class EzberPaneli : ContentView
     /// <summary>Arapçayı gizle anahtarı için denetçi. <c>false</c> dönerse anahtar geri alınır.</summary>
     public Func<bool, bool>? ArapcaGizleUygula { get; set; }
 
-    HusuVakti.App.Services.KiraatOynatici? _oynatici;
+    KiraatOynatici? _oynatici;
     EzberDefteri _defter = new();
     int _sureNo, _ayetSayisi;
     int _tekrar;
@@ -63,7 +63,7 @@ public partial class EzberPaneli : ContentView
     /// </summary>
     bool _programatik, _baslatiliyor;
 
-    public void Baglan(HusuVakti.App.Services.KiraatOynatici oynatici)
+    public void Baglan(KiraatOynatici oynatici)
     {
         // Detaching first means rebinding never leaves handlers on the previous player and never
         // subscribes twice to the same one.
@@ -159,7 +159,7 @@ public partial class EzberPaneli : ContentView
 
     void TekrarAyarla(int deger)
     {
-        _tekrar = Math.Clamp(deger, 1, 99);
+        _tekrar = Math.Clamp(deger, 1, EzberSirasi.EnCokTekrar);
         Preferences.Set(AnahtarTekrar, _tekrar);
         GorselleriYenile();
     }
@@ -178,10 +178,10 @@ public partial class EzberPaneli : ContentView
     {
         // Reads the pause from the button's CommandParameter text; a sender that is not a button,
         // or a value that does not parse, is ignored.
-        if (sender is not Button { CommandParameter: { } parametre } || !int.TryParse(parametre.ToString(), out int s))
+        if (sender is not Button { CommandParameter: { } parametre } || !int.TryParse(parametre.ToString(), out int saniye))
             return;
-        _beklemeSn = s;
-        Preferences.Set(AnahtarBekleme, s);
+        _beklemeSn = saniye;
+        Preferences.Set(AnahtarBekleme, saniye);
         GorselleriYenile();
     }
 

@@ -35,13 +35,13 @@ public partial class MiniOynatici : ContentView
         // Null when no player is registered; every handler then does nothing and the bar stays
         // hidden.
         _oynatici = IPlatformApplication.Current?.Services.GetService<Services.KiraatOynatici>();
-        var z = CubukRenkleri.Marka();
+        var renkler = CubukRenkleri.Marka();
         // Replaces the XAML default colours, and the DynamicResource bindings pick up the new
         // values.
-        Resources["CubukZemin"] = z.Zemin;
-        Resources["CubukYazi"] = z.Yazi;
-        Resources["CubukDolgu"] = z.Dolgu;
-        Resources["CubukCizgi"] = z.Cizgi;
+        Resources["CubukZemin"] = renkler.Zemin;
+        Resources["CubukYazi"] = renkler.Yazi;
+        Resources["CubukDolgu"] = renkler.Dolgu;
+        Resources["CubukCizgi"] = renkler.Cizgi;
         Loaded += (_, _) => Baglan();
         Unloaded += (_, _) => Birak();
         Guncelle();

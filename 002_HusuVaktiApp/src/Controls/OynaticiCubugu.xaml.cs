@@ -32,10 +32,10 @@ public partial class OynaticiCubugu : ContentView
     /// Geometry instances.
     /// </summary>
     private static readonly Microsoft.Maui.Controls.Shapes.PathGeometryConverter YolDonusturucu = new();
-    private static readonly Microsoft.Maui.Controls.Shapes.Geometry OynatGeo = Yol("M8,5 L19,12 L8,19 Z");
-    private static readonly Microsoft.Maui.Controls.Shapes.Geometry DuraklatGeo = Yol("M7,5 H10.5 V19 H7 Z M13.5,5 H17 V19 H13.5 Z");
-    private static readonly Microsoft.Maui.Controls.Shapes.Geometry YukariGeo = Yol("M6,15 L12,9 L18,15");
-    private static readonly Microsoft.Maui.Controls.Shapes.Geometry AsagiGeo = Yol("M6,9 L12,15 L18,9");
+    private static readonly Microsoft.Maui.Controls.Shapes.Geometry OynatGeo = Yol(OynatYolu);
+    private static readonly Microsoft.Maui.Controls.Shapes.Geometry DuraklatGeo = Yol(DuraklatYolu);
+    private static readonly Microsoft.Maui.Controls.Shapes.Geometry YukariGeo = Yol(YukariYolu);
+    private static readonly Microsoft.Maui.Controls.Shapes.Geometry AsagiGeo = Yol(AsagiYolu);
 
     private readonly KiraatOynatici? _oynatici;
     private IDispatcherTimer? _zamanlayici;
@@ -204,9 +204,9 @@ public partial class OynaticiCubugu : ContentView
             _ => "Sûreyi oynat",
         };
         // The compact and expanded play buttons share one state and always show the same geometry.
-        OynatSimgesi.Data = OynatSimgesi2.Data = oynar ? DuraklatGeo : OynatGeo;
+        OynatSimgesi.Data = DetayOynatSimgesi.Data = oynar ? DuraklatGeo : OynatGeo;
         SemanticProperties.SetDescription(OynatButonu, oynatAciklamasi);
-        SemanticProperties.SetDescription(OynatButonu2, oynatAciklamasi);
+        SemanticProperties.SetDescription(DetayOynatButonu, oynatAciklamasi);
         SureDugmeleriGuncelle(sureNo);
 
         var uyku = OynaticiCubukMantigi.UykuMetni(_oynatici.UykuKipi, _oynatici.UykuKalan);

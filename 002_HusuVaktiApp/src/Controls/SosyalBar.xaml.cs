@@ -83,7 +83,7 @@ public partial class SosyalBar : ContentView
 
             // The 44-unit border is a larger tap target around the 26-unit icon, and nothing of it
             // is drawn.
-            var halkaTab = new Border
+            var dokunmaAlani = new Border
             {
                 WidthRequest = 44,
                 HeightRequest = 44,
@@ -94,8 +94,8 @@ public partial class SosyalBar : ContentView
             };
             // The labels go on the border because the border receives the tap, so screen readers
             // announce the element that acts.
-            SemanticProperties.SetDescription(halkaTab, baglanti.ErisilebilirlikEtiketi);
-            AutomationProperties.SetName(halkaTab, baglanti.ErisilebilirlikEtiketi);
+            SemanticProperties.SetDescription(dokunmaAlani, baglanti.ErisilebilirlikEtiketi);
+            AutomationProperties.SetName(dokunmaAlani, baglanti.ErisilebilirlikEtiketi);
 
             var url = baglanti.Url;
             var dokun = new TapGestureRecognizer();
@@ -112,9 +112,9 @@ public partial class SosyalBar : ContentView
                     // Tarayıcı açılamazsa sessizce geç — kullanıcı dener ve geri döner
                 }
             };
-            halkaTab.GestureRecognizers.Add(dokun);
+            dokunmaAlani.GestureRecognizers.Add(dokun);
 
-            IkonAlani.Children.Add(halkaTab);
+            IkonAlani.Children.Add(dokunmaAlani);
         }
     }
 }

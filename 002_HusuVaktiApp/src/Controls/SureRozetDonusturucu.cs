@@ -25,26 +25,26 @@ public sealed class SureRozetDonusturucu : IValueConverter
         // A missing parameter, or any string other than "gorunur" or "ad", falls through to the
         // text mode.
         var mode = parameter as string ?? "metin";
-        var ist = Services.TakipServisi.Ornek;
+        var takip = Services.TakipServisi.Ornek;
         // If the value is not an int or there is no service instance, the result is a hidden
         // badge, no name and empty text.
-        if (value is not int sureNo || ist is null)
+        if (value is not int sureNo || takip is null)
         {
             return mode switch
             {
                 "gorunur" => false,
-                "ad" => (object?)null,
+                "ad" => null,
                 _ => "",
             };
         }
-        var okunan = ist.OkumaSayisi(sureNo);
-        var ezber = ist.EzberAyetSayisi(sureNo);
-        var toplam = ist.AyetSayisi(sureNo);
+        var okunan = takip.OkumaSayisi(sureNo);
+        var ezber = takip.EzberAyetSayisi(sureNo);
+        var toplam = takip.AyetSayisi(sureNo);
 
         return mode switch
         {
             "gorunur" => okunan > 0 || ezber > 0,
-            "ad" => ist.SureAdi(sureNo) is { } ad ? TakipTablosu.ErisilebilirAd(ad, okunan, ezber, toplam) : null,
+            "ad" => takip.SureAdi(sureNo) is { } ad ? TakipTablosu.ErisilebilirAd(ad, okunan, ezber, toplam) : null,
             _ => TakipTablosu.RozetMetni(okunan, ezber, toplam),
         };
     }

@@ -35,8 +35,8 @@ public sealed class ZikirHalkasi : IDrawable
     /// is not a Color.
     /// </summary>
     private static Color Renk(string anahtar, Color yedek) =>
-        Microsoft.Maui.Controls.Application.Current?.Resources.TryGetValue(anahtar, out var o) == true && o is Color c
-            ? c
+        Microsoft.Maui.Controls.Application.Current?.Resources.TryGetValue(anahtar, out var deger) == true && deger is Color renk
+            ? renk
             : yedek;
 
     public void Draw(ICanvas canvas, RectF alan)
@@ -73,12 +73,12 @@ public sealed class ZikirHalkasi : IDrawable
 
         // With no target, a non-positive target or a zero count, only the background circle is
         // drawn.
-        if (Hedef is int h2 && h2 > 0 && Sayim > 0)
+        if (Hedef is int hedef && hedef > 0 && Sayim > 0)
         {
             // The ratio is capped at 0.999 so that a completed count still keeps the start and end
             // angles apart. For example, 150 of 100 becomes 0.999, and 50 of 100 gives a sweep of
             // −180 degrees from the 90-degree start.
-            var oran = Math.Clamp((float)Sayim / h2, 0f, 0.999f);
+            var oran = Math.Clamp((float)Sayim / hedef, 0f, 0.999f);
             // A Vurgu from 0 to 1 makes the arc 0.9 to 1.15 times the ring thickness.
             canvas.StrokeSize = kalinlik * (0.9f + 0.25f * Vurgu);
             canvas.StrokeColor = altin;
@@ -91,9 +91,9 @@ public sealed class ZikirHalkasi : IDrawable
         Color altin, Color altinKoyu, Color cizgi)
     {
         // Çember üzerinde adet boncuk eşit aralıklı; her birinin yarıçapı (σ) yaklaşık çevre/adet * 0.36 ile sınırlanır
-        var sigma = Math.Clamp(MathF.PI * 2f * yaricap / adet * 0.36f, 3f, kalinlik * 1.35f);
+        var boncukYaricapi = Math.Clamp(MathF.PI * 2f * yaricap / adet * 0.36f, 3f, kalinlik * 1.35f);
         // Vurgulu boncuğun dış kenarı halka şeridinin dışına taşmasın diye yarıçap gerekirse içeri çekilir.
-        var boncukYari = sigma * 1.6f + Math.Max(2f, sigma * 0.35f) / 2f;
+        var boncukYari = boncukYaricapi * 1.6f + Math.Max(2f, boncukYaricapi * 0.35f) / 2f;
         // In the same example the outer reach is 6.24·1.6 + 2.18/2 ≈ 11.07, so the radius becomes
         // min(91, 91 + 9 − 11.07) ≈ 88.93. The 1.6 equals the 1.35 + 0.25 ring scale at full
         // Vurgu.
@@ -111,24 +111,24 @@ public sealed class ZikirHalkasi : IDrawable
             // Sayim leaves every bead empty.
             if (i < Sayim)
             {
-                // Dolu — çekilmiş/okunmuş bolca
+                // Dolu — çekilmiş/okunmuş boncuk
                 canvas.FillColor = altin;
-                canvas.FillCircle(x, y, sigma);
+                canvas.FillCircle(x, y, boncukYaricapi);
             }
             else if (i == Sayim)
             {
-                // Şu an dokunulan/okunan boncuk — hülle + asil çerçeve
-                canvas.StrokeSize = Math.Max(2f, sigma * 0.35f);
+                // Şu an dokunulan/okunan boncuk — halka + koyu dolgu
+                canvas.StrokeSize = Math.Max(2f, boncukYaricapi * 0.35f);
                 canvas.StrokeColor = altin;
-                canvas.DrawCircle(x, y, sigma * (1.35f + 0.25f * Vurgu));
+                canvas.DrawCircle(x, y, boncukYaricapi * (1.35f + 0.25f * Vurgu));
                 canvas.FillColor = altinKoyu;
-                canvas.FillCircle(x, y, sigma * 0.8f);
+                canvas.FillCircle(x, y, boncukYaricapi * 0.8f);
             }
             else
             {
-                // Boş — kumru/boş bolca (çizgi rengi ile zeminden görülür kalır)
+                // Boş boncuk (çizgi rengi ile zeminden görülür kalır)
                 canvas.FillColor = cizgi;
-                canvas.FillCircle(x, y, sigma * 0.8f);
+                canvas.FillCircle(x, y, boncukYaricapi * 0.8f);
             }
         }
     }

@@ -168,21 +168,21 @@ public partial class DiniGunlerSayfasi : ContentPage
             // 0.72 opacity and a row for 10 March is not.
             var gecti = gun.Miladi < bugun;
             // The row matching the next day, compared with ==, gets the dark gold border.
-            var simdilik = siradaki is not null && gun == siradaki.Gun;
+            var siradakiMi = siradaki is not null && gun == siradaki.Gun;
 
             var satir = new Border
             {
                 BackgroundColor = kart,
-                Stroke = simdilik ? altinKoyu : cerceve,
+                Stroke = siradakiMi ? altinKoyu : cerceve,
                 StrokeThickness = 1,
                 StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 12 },
                 Padding = new Thickness(14, 10),
                 MinimumHeightRequest = 48,
                 Opacity = gecti ? 0.72 : 1.0
             };
-            var gidis = new VerticalStackLayout { Spacing = 2 };
+            var icerik = new VerticalStackLayout { Spacing = 2 };
 
-            gidis.Children.Add(new Label
+            icerik.Children.Add(new Label
             {
                 Text = gun.GosterimAdi,
                 TextColor = altin,
@@ -190,14 +190,14 @@ public partial class DiniGunlerSayfasi : ContentPage
                 FontAttributes = FontAttributes.Bold
             });
 
-            gidis.Children.Add(new Label
+            icerik.Children.Add(new Label
             {
                 Text = $"{gun.Miladi.ToString("d MMMM yyyy", Tr)} {gun.GosterimHaftaGunu} · {gun.GosterimHicri}",
                 TextColor = krem,
                 FontSize = 14
             });
 
-            satir.Content = gidis;
+            satir.Content = icerik;
             SemanticProperties.SetDescription(
                 satir,
                 $"{gun.GosterimAdi}, {gun.Miladi.ToString("d MMMM yyyy", Tr)} {gun.GosterimHaftaGunu}" +

@@ -41,8 +41,8 @@ public partial class HadisSayfasi : ContentPage, IQueryAttributable
 	private int? _acilistaAcilacakId;
 	private bool _dua;   // navigasyonla "kaynak=dua" geldiyse: Dua/Zikir moduna geçer
 
-	public HadisSayfasi(HusuVakti.App.Services.HadisServisiFabrikasi hadisFabrika,
-	                    HusuVakti.App.Services.DuaServisiFabrikasi duaFabrika)
+	public HadisSayfasi(HadisServisiFabrikasi hadisFabrika,
+	                    DuaServisiFabrikasi duaFabrika)
 	{
 		InitializeComponent();
 		_hadisFabrika = hadisFabrika;
@@ -111,8 +111,7 @@ public partial class HadisSayfasi : ContentPage, IQueryAttributable
 				YukleniyorGoster(true);
 				// Mod, navigasyon parametreleri atandıktan sonra belirlenir (ctor'da değil).
 				if (_dua) { Title = "Dua ve Zikirler"; ListeBaslikMetni.Text = "Dua ve Zikirler"; AramaKutusu.Placeholder = "Dua/zikir ara…"; }
-				IHadisServisi s = _dua ? await _duaFabrika.GetAsync() : await _hadisFabrika.GetAsync();
-				_servis = s;
+				_servis = _dua ? await _duaFabrika.GetAsync() : await _hadisFabrika.GetAsync();
 				_hadisler = await _servis.TumunuGetirAsync();
 				HadisListesi.ItemsSource = _hadisler;
 				ListeAltBaslik.Text = _dua ? $"Dua/zikir havuzu — {_hadisler.Count} kayıt" : $"Hadis havuzu — {_hadisler.Count} hadis";

@@ -87,11 +87,10 @@ public partial class HakkindaSayfasi : ContentPage
             };
             SemanticProperties.SetDescription(label, $"{ad} kaynağını tarayıcıda aç");
             var dokunma = new TapGestureRecognizer();
-            var hedefUrl = url;
             dokunma.Tapped += async (_, _) =>
             {
                 // Any failure to open the link is swallowed, so a tap never crashes the page.
-                try { await Launcher.OpenAsync(hedefUrl); }
+                try { await Launcher.OpenAsync(url); }
                 catch { /* bağlantı açılamadı — metindeki bilgi yerinde kalıyor */ }
             };
             label.GestureRecognizers.Add(dokunma);
@@ -118,10 +117,9 @@ public partial class HakkindaSayfasi : ContentPage
             };
             SemanticProperties.SetDescription(label, $"{ad} görsel kaynağını tarayıcıda aç");
             var dokunma = new TapGestureRecognizer();
-            var hedefUrl = url;
             dokunma.Tapped += async (_, _) =>
             {
-                try { await Launcher.OpenAsync(hedefUrl); }
+                try { await Launcher.OpenAsync(url); }
                 catch { /* bağlantı açılamadı — metindeki bilgi yerinde kalıyor */ }
             };
             label.GestureRecognizers.Add(dokunma);

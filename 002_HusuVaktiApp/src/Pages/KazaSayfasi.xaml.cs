@@ -7,6 +7,7 @@
  * button states. The _guncelleniyor flag is set while code itself changes a control, so the events
  * this fires do not save again.
  */
+using HusuVakti.App.Services;
 using HusuVakti.Core.Namaz;
 
 namespace HusuVakti.App.Pages;
@@ -224,7 +225,7 @@ public partial class KazaSayfasi : ContentPage
         try { _namaz.Kaydet(); HataMetni.Text = ""; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            global::HusuVakti.App.Services.Gunluk.Hata("namaz", ex, "kayıt hatası");
+            Gunluk.Hata("namaz", ex, "kayıt hatası");
             HataMetni.Text = "Kaydedilemedi; değişiklik bu açılışta geçerli.";
         }
 
@@ -250,10 +251,10 @@ public partial class KazaSayfasi : ContentPage
         {
             // The made-up button is enabled only while the count is above zero, for example at 1
             // but not at 0.
-            var var = _namaz.Kaza.Borc(vakit) > 0;
-            kildim.IsEnabled = var;
-            kildim.BackgroundColor = var ? (Color)k["BrandGold"] : (Color)k["BrandNavyCard"];
-            kildim.TextColor = var ? (Color)k["BrandNavy"] : (Color)k["BrandMuted"];
+            var borcVar = _namaz.Kaza.Borc(vakit) > 0;
+            kildim.IsEnabled = borcVar;
+            kildim.BackgroundColor = borcVar ? (Color)k["BrandGold"] : (Color)k["BrandNavyCard"];
+            kildim.TextColor = borcVar ? (Color)k["BrandNavy"] : (Color)k["BrandMuted"];
         }
     }
 
@@ -298,7 +299,7 @@ public partial class KazaSayfasi : ContentPage
         try { _namaz.Kaydet(); HataMetni.Text = ""; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            global::HusuVakti.App.Services.Gunluk.Hata("namaz", ex, "kayıt hatası");
+            Gunluk.Hata("namaz", ex, "kayıt hatası");
             HataMetni.Text = "Kaydedilemedi; değişiklik bu açılışta geçerli.";
         }
         // The page is rebuilt rather than updated, because the list of active prayers, and so the

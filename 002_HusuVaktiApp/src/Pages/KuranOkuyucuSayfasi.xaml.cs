@@ -36,7 +36,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
     /// <summary>
     /// One slot for each of the 30 juz buttons; the array is sized here but filled elsewhere.
     /// </summary>
-    private readonly Button[] _cuzButonlari = new Button[30];
+    private readonly Button[] _cuzButonlari = new Button[CuzHesaplayici.CuzSayisi];
     private readonly KuranSaglayiciFabrikasi _fabrika;
     private readonly KuranIlerlemeDeposu _depo;
     private readonly ISesKiraatSaglayici _sesKiraat;
@@ -174,19 +174,19 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
 
         // Stored sizes are clamped, so a stored Arabic size of 20 becomes 24 and a stored
         // translation size of 30 becomes 28.
-        _arapcaBoyut = Kistir(Microsoft.Maui.Storage.Preferences.Get(AnahtarArapcaBoyut, ArapcaVarsayilan), ArapcaMin, ArapcaMax);
-        _mealBoyut = Kistir(Microsoft.Maui.Storage.Preferences.Get(AnahtarMealBoyut, MealVarsayilan), MealMin, MealMax);
+        _arapcaBoyut = Kistir(Preferences.Get(AnahtarArapcaBoyut, ArapcaVarsayilan), ArapcaMin, ArapcaMax);
+        _mealBoyut = Kistir(Preferences.Get(AnahtarMealBoyut, MealVarsayilan), MealMin, MealMax);
         // Line spacing is a level from 0 to 2, default 1; a stored 5 becomes 2.
-        _satirSeviye = System.Math.Clamp(Microsoft.Maui.Storage.Preferences.Get(AnahtarSatir, 1), 0, 2);
+        _satirSeviye = Math.Clamp(Preferences.Get(AnahtarSatir, 1), 0, 2);
         // The flag is raised around the switch assignment because setting IsToggled can raise the
         // switch's toggled event.
         _ekranAcikProgramatik = true;
-        EkranAcikAnahtari.IsToggled = Microsoft.Maui.Storage.Preferences.Get(AnahtarEkranAcik, true);
+        EkranAcikAnahtari.IsToggled = Preferences.Get(AnahtarEkranAcik, true);
         _ekranAcikProgramatik = false;
         // The view mode is stored as an int, default 0, and converted back by SayfaKonumu.
         _gorunum = SayfaKonumu.SayidanGorunume(
-            Microsoft.Maui.Storage.Preferences.Get(AnahtarGorunum, 0));
-        _kaydirmaTers = Microsoft.Maui.Storage.Preferences.Get(AnahtarKaydirmaTers, false);
+            Preferences.Get(AnahtarGorunum, 0));
+        _kaydirmaTers = Preferences.Get(AnahtarKaydirmaTers, false);
         // The same guard pattern as the screen-on switch, for the reverse scrolling switch.
         _kaydirmaProgramatik = true;
         KaydirmaTersAnahtari.IsToggled = _kaydirmaTers;
@@ -199,7 +199,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
     }
 
     private static double Kistir(double deger, double alt, double ust)
-        => System.Math.Clamp(deger, alt, ust);
+        => Math.Clamp(deger, alt, ust);
 
     /// <summary>
     /// Geniş ekranda sure, ayet ve arama tek satırda; daralınca arama kutusu kendi satırına geçer.
@@ -257,11 +257,11 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         // unchanged. Convert.ToString accepts the value whether it arrives as a string or a boxed
         // number.
         if (query.TryGetValue("sure", out var s)
-            && int.TryParse(Convert.ToString(s), out var surene)
+            && int.TryParse(Convert.ToString(s), out var sureNo)
             && query.TryGetValue("ayet", out var a)
             && int.TryParse(Convert.ToString(a), out var ayetNo))
         {
-            _hedefAyet = (surene, ayetNo);
+            _hedefAyet = (sureNo, ayetNo);
             _disaridanAcildi = true;
         }
     }
@@ -400,7 +400,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         int sonSure = Preferences.Get(AnahtarSonSure, 1);
         int sonAyet = Preferences.Get(AnahtarSonAyet, 1);
 
-        if (_oynatici.Etkin && _oynatici.SureNo >= 1 && _oynatici.SureNo <= 114)
+        if (_oynatici.Etkin && _oynatici.SureNo >= 1 && _oynatici.SureNo <= SureGezinme.SureSayisi)
         {
             kayitVar = true;
             sonSure = _oynatici.SureNo;
@@ -900,7 +900,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         for (int i = 0; i < 6; i++)
             CuzIzgara.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
 
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < CuzHesaplayici.CuzSayisi; i++)
         {
             int cuzNo = i + 1;
             var buton = new Button
@@ -974,9 +974,9 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         int okunan = okunanlar.Count;
         // Rounded to the nearest percent: 7 parts read gives 23.33, shown as %23, and the bar is
         // the same ratio in 0..1.
-        int yuzde = (int)Math.Round(okunan * 100d / 30d);
-        HatimOzet.Text = $"{okunan}/30 cüz okundu  ·  %{yuzde}";
-        HatimBar.Progress = okunan / 30d;
+        int yuzde = (int)Math.Round(okunan * 100d / CuzHesaplayici.CuzSayisi);
+        HatimOzet.Text = $"{okunan}/{CuzHesaplayici.CuzSayisi} cüz okundu  ·  %{yuzde}";
+        HatimBar.Progress = okunan / (double)CuzHesaplayici.CuzSayisi;
 
         // The current part comes from the saved keys, not from `_oynatici`.
         int sonSure = Preferences.Get(AnahtarSonSure, 1);
@@ -1050,10 +1050,10 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
             // first verse listed for the target page gives the chapter and verse to open. An empty
             // list leaves the reader in place.
             var kok = SayfaKonumu.AyettenSayfaya(await _saglayici.AyetinSayfasiAsync(_aktifSure.No, _sonGorunenAyetNo));
-            if (kok is not { } anchor) return;
-            var hedefSayfaM = SayfaKonumu.Hedef(anchor, delta);
-            if (hedefSayfaM is not { } h) return;
-            var liste = await _saglayici.SayfaAyetleriAsync(h);
+            if (kok is not { } kokSayfa) return;
+            var komsuSayfa = SayfaKonumu.Hedef(kokSayfa, delta);
+            if (komsuSayfa is not { } komsu) return;
+            var liste = await _saglayici.SayfaAyetleriAsync(komsu);
             if (liste.Count > 0)
                 await SureAcAsync(liste[0].SureNo, liste[0].AyetNo);
         }
@@ -1079,16 +1079,16 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         {
             if (_gorunum != OkuyucuGorunumu.Sayfa || _saglayici is null || _sayfaNo < 1) return;
 
-            int hedefKare;
+            int calanSayfa;
             // If the recited verse is already among the rows on screen, the current page is the
             // target and no turn follows.
             if (TumSatirlar().Any(a => a.SureNo == sureNo && a.AyetNo == ayetNo))
-                hedefKare = _sayfaNo;
+                calanSayfa = _sayfaNo;
             else if (SayfaKonumu.AyettenSayfaya(await _saglayici.AyetinSayfasiAsync(sureNo, ayetNo)) is { } ham)
             {
                 // İkişer basımda ayet gösterilen çiftin içindeyse çift yerinde kalır.
-                if (_ikiSayfa && SayfaCifti.Cift(ham) is { } c && c.Onceki == _sayfaNo) hedefKare = c.Onceki;
-                else hedefKare = ham;
+                if (_ikiSayfa && SayfaCifti.Cift(ham) is { } c && c.Onceki == _sayfaNo) calanSayfa = c.Onceki;
+                else calanSayfa = ham;
             }
             else return;
 
@@ -1096,8 +1096,8 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
             // compared with this one's page. TakipHedefi weighs the shown page, the previous page
             // and the new one, and a null result means stay.
             var onceki = _oncekiCalanSayfa;
-            _oncekiCalanSayfa = hedefKare;
-            if (SayfaKonumu.TakipHedefi(_sayfaNo, onceki, hedefKare) is not { } hedef) return;
+            _oncekiCalanSayfa = calanSayfa;
+            if (SayfaKonumu.TakipHedefi(_sayfaNo, onceki, calanSayfa) is not { } hedef) return;
             // Kaydırma yönü hedef sayfanın gösterilen sayfaya göre konumundan.
             var hareket = SayfaKonumu.Hareket(KaydirmaYonuSec(), ileri: hedef > _sayfaNo);
             await SayfaAcAsync(hedef, (sureNo, ayetNo), hareket, true);
@@ -1110,7 +1110,7 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
         var sayfa = Preferences.Get(AnahtarSonSayfa, 0);
         // The saved page is used only when asked, in page view, and when it lies in 1..604. The
         // default 0 falls back to opening the chapter in text at the verse.
-        if (sayfayiKullan && _gorunum == OkuyucuGorunumu.Sayfa && sayfa is >= 1 and <= 604)
+        if (sayfayiKullan && _gorunum == OkuyucuGorunumu.Sayfa && sayfa is >= 1 and <= SayfaGezinme.SayfaSayisi)
         {
             // An idle player, or one playing another chapter, is stopped and the follow memory
             // cleared, so follow mode can't pull away from the restored page.
@@ -1135,8 +1135,8 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
             Preferences.Set(AnahtarSonSayfa, s);
             // Falls back to "Sûre N" when the chapter list lacks the number; for example, chapter
             // 2 not loaded gives "Sûre 2".
-            var surAd = _sureler.FirstOrDefault(x => x.No == sure)?.TurkceAd ?? $"Sûre {sure}";
-            DevamKartiniGuncelle(sure, surAd, ayet);
+            var sureAd = _sureler.FirstOrDefault(x => x.No == sure)?.TurkceAd ?? $"Sûre {sure}";
+            DevamKartiniGuncelle(sure, sureAd, ayet);
         }
         catch (Exception) { /* sayfa bilgisi yoksa eski anahtarla gidilir */ }
     }
@@ -1505,8 +1505,8 @@ public partial class KuranOkuyucuSayfasi : ContentPage, IQueryAttributable
             {
                 // The percent is Done*100/Total rounded, with Total floored at 1 to avoid dividing
                 // by zero. Example: 7 of 20 gives 35, and 0 of 0 gives 0.
-                int y = (int)Math.Round((double)t.Done * 100 / Math.Max(1, t.Total));
-                SureIndirButonu.Text = $"İndiriliyor %{y}";
+                int yuzde = (int)Math.Round((double)t.Done * 100 / Math.Max(1, t.Total));
+                SureIndirButonu.Text = $"İndiriliyor %{yuzde}";
             }));
             var hazir = await BirlesikHazirlaAsync(_aktifSure.No, ilerleme);
             // A null result follows the no-data alert shown inside BirlesikHazirlaAsync, so none is
@@ -1657,9 +1657,9 @@ public partial class KuranOkuyucuSayfasi
         if (_sayfaSeciciKuruldu || _saglayici is null) return;
         _sayfaSeciciKuruldu = true;
         var araliklar = new List<SayfaAraligi>();
-        for (int cuz = 1; cuz <= 30; cuz++)
+        for (int cuz = 1; cuz <= CuzHesaplayici.CuzSayisi; cuz++)
             if (await _saglayici.CuzSayfaAraligiAsync(cuz) is { } aralik) araliklar.Add(aralik);
-        if (araliklar.Count == 30) _cuzAraliklari = araliklar;
+        if (araliklar.Count == CuzHesaplayici.CuzSayisi) _cuzAraliklari = araliklar;
         SayfaSecici.ItemsSource = Enumerable.Range(1, SayfaGezinme.SayfaSayisi)
             .Select(s => SayfaKonumu.CuzBul(s, _cuzAraliklari) is { } c ? $"{s}. sayfa · {c}. cüz" : $"{s}. sayfa")
             .ToList();

@@ -60,7 +60,7 @@ public partial class SesIndirmeSayfasi : ContentPage
         {
             var liste = new List<string> { "Tüm Kur'an" };
             // Index 0 is the whole Quran and index n is the nth cüz, which Kapsam relies on.
-            liste.AddRange(Enumerable.Range(1, 30).Select(c => $"{c}. cüz"));
+            liste.AddRange(Enumerable.Range(1, CuzHesaplayici.CuzSayisi).Select(c => $"{c}. cüz"));
             KapsamSecici.ItemsSource = liste;
             KapsamSecici.SelectedIndex = 0;
         }

@@ -251,7 +251,7 @@ public partial class ZikirListesiSayfasi : ContentPage
             // 250 " passes, while "+5", "1,000" and "0" fail the parse or the 1–99999 range.
             if (!int.TryParse(OzelHedefGirdisi.Text?.Trim(), System.Globalization.NumberStyles.None,
                     System.Globalization.CultureInfo.InvariantCulture, out int ozel)
-                || ozel < 1 || ozel > 99999)
+                || ozel < ZikirHedefleri.EnAz || ozel > ZikirHedefleri.EnCok)
             {
                 ZikirHatasi("Özel hedef 1 ile 99999 arasında bir sayı olmalı.");
                 return;
@@ -273,9 +273,9 @@ public partial class ZikirListesiSayfasi : ContentPage
             return;
         }
 
-        if (ad.Length > 150)
+        if (ad.Length > Zikir.AdEnCok)
         {
-            ZikirHatasi($"Ad en çok {150} karakter olabilir.");
+            ZikirHatasi($"Ad en çok {Zikir.AdEnCok} karakter olabilir.");
             return;
         }
 
@@ -353,7 +353,7 @@ public partial class ZikirListesiSayfasi : ContentPage
             // mapping aligned; any other count goes to the failure path.
             IReadOnlyList<Sure> tum = await (await _kuranFabrika.GetAsync()).SureleriGetirAsync();
             _sureler = tum.OrderBy(s => s.No).ToList();
-            if (_sureler.Count != 114)
+            if (_sureler.Count != SureGezinme.SureSayisi)
             {
                 throw new System.IO.InvalidDataException("Sûre listesi eksik.");
             }
@@ -412,7 +412,7 @@ public partial class ZikirListesiSayfasi : ContentPage
         // counter only displays the length against 2000 and does not cut the text.
         if (NotSayaci is not null)
         {
-            NotSayaci.Text = $"{e.NewTextValue?.Length ?? 0} / {2000}";
+            NotSayaci.Text = $"{e.NewTextValue?.Length ?? 0} / {Zikir.NotEnCok}";
         }
     }
 
@@ -447,7 +447,7 @@ public partial class ZikirListesiSayfasi : ContentPage
         => ZikirListesiAyristirici.Ayristir(
             IceAktarMetin.Text,
             _servis.Zikirler().Select(z => z.Ad),
-            150,
+            Zikir.AdEnCok,
             _servis.Zikirler().Where(z => z.KuranBagi is not null).Select(z => z.Ad),
             _sureler is null
                 ? null
@@ -704,8 +704,8 @@ public partial class ZikirListesiSayfasi : ContentPage
         // (1000-560)/2 = 220 per side; a 500-wide window gives -30, which is raised to 20.
         SizeChanged += (_, _) =>
         {
-            var fit = Math.Max(20, (Width - 560) / 2.0);
-            Icerik.Padding = new Thickness(fit, 12, fit, 28);
+            var yan = Math.Max(20, (Width - 560) / 2.0);
+            Icerik.Padding = new Thickness(yan, 12, yan, 28);
         };
     }
 
@@ -808,10 +808,9 @@ public partial class ZikirListesiSayfasi : ContentPage
                 // Takes the source of the first step whose prayer has one, or null when none do,
                 // in which case the card shows no source line.
                 var kaynak = t.Adimlar.Select(a => hazir.Kaynak(a.Zikir.DuaId)).FirstOrDefault(k => k is not null);
-                var hazirTesbihat = t;
                 HazirSatirlari.Children.Add(HazirSatir(baslik, ozet, kaynak,
                     "Namaz tesbihatı tesbihatlarıma ekle",
-                    () => HazirTesbihatEkle(hazirTesbihat)));
+                    () => HazirTesbihatEkle(t)));
             }
 
             foreach (var z in hazir.Secenekler.Tekliler.Where(
@@ -822,9 +821,8 @@ public partial class ZikirListesiSayfasi : ContentPage
                 {
                     ekBilgi += " · " + hazir.AyetEtiketi(ay);
                 }
-                var zikir = z;
                 HazirSatirlari.Children.Add(HazirSatir(z.Ad, ekBilgi, hazir.Kaynak(z.DuaId),
-                    $"{z.Ad} zikirlerime ekle", () => HazirZikirEkle(zikir)));
+                    $"{z.Ad} zikirlerime ekle", () => HazirZikirEkle(z)));
             }
 
             // The section stays hidden when every ready-made entry has already been added.
@@ -913,7 +911,7 @@ public partial class ZikirListesiSayfasi : ContentPage
             });
         }
 
-        var ekle2 = new Button
+        var ekleDugmesi = new Button
         {
             Text = "Ekle", FontSize = 13,
             MinimumHeightRequest = 44, MinimumWidthRequest = 72, Padding = new Thickness(14, 0),
@@ -924,8 +922,8 @@ public partial class ZikirListesiSayfasi : ContentPage
         };
         // The button text alone is the same on every card, so the screen-reader description names
         // what will be added.
-        SemanticProperties.SetDescription(ekle2, ekleAciklama);
-        ekle2.Clicked += (_, _) => ekle();
+        SemanticProperties.SetDescription(ekleDugmesi, ekleAciklama);
+        ekleDugmesi.Clicked += (_, _) => ekle();
 
         var grid = new Grid
         {
@@ -933,7 +931,7 @@ public partial class ZikirListesiSayfasi : ContentPage
             ColumnSpacing = 10, MinimumHeightRequest = 56,
         };
         grid.Add(metin, 0, 0);
-        grid.Add(ekle2, 1, 0);
+        grid.Add(ekleDugmesi, 1, 0);
         return new Border
         {
             BackgroundColor = Renk("BrandNavyCard", Colors.Black),
@@ -1068,7 +1066,7 @@ public partial class ZikirListesiSayfasi
 	private void AdimEkle_Clicked(object sender, EventArgs e)
 	{
 		// The limit of 20 is checked here as well as by the button's enabled state.
-		if (_adimSatirlari.Count >= 20)
+		if (_adimSatirlari.Count >= Tesbihat.AdimEnCok)
 		{
 			return;
 		}
@@ -1076,7 +1074,7 @@ public partial class ZikirListesiSayfasi
 		AdimEkleDugmeGuncelle();
 	}
 
-	private void AdimEkleDugmeGuncelle() => AdimEkleDugme.IsEnabled = _adimSatirlari.Count < 20;
+	private void AdimEkleDugmeGuncelle() => AdimEkleDugme.IsEnabled = _adimSatirlari.Count < Tesbihat.AdimEnCok;
 
 	// Bir adım satırı kurar ve düzenleyiciye ekler; tüm satırlar
 	// _adimSatirlari'nda toplanır, «Kaydet» tek seferde bakar.

@@ -138,7 +138,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
         _sesTusu = Preferences.Default.Get(AnahtarSesTusu, false);
         // A stored value outside the slider's range is pulled in, so 200 becomes 300 and 9000
         // becomes 5000.
-        var tempo = Math.Clamp(Preferences.Default.Get(AnahtarTempo, 1000), 300, 5000);
+        var tempo = Math.Clamp(Preferences.Default.Get(AnahtarTempo, 1000), OtomatikSayac.AralikEnAzMs, OtomatikSayac.AralikEnCokMs);
         TempoKaydirici.Value = tempo;
         _otomatik.AralikMs = tempo;
         TempoEtiketi.Text = TempoMetni(tempo);
@@ -188,7 +188,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
             if (_tesbihat is not null)
             {
                 _sira = _servis.TesbihatSirasiAl(_tesbihat);
-                Preferences.Default.Set("zikir.sonTesbihat", _tesbihat.Id);
+                Preferences.Default.Set(ZikirGiris.AnahtarSonTesbihat, _tesbihat.Id);
             }
         }
         else if (ZikirYolu.KimlikGecerli(_istekZikirId))
@@ -198,7 +198,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
             {
                 _sayac = _servis.SayacAl(_zikir);
                 _servis.AktifZikirId = _zikir.Id;
-                Preferences.Default.Remove("zikir.sonTesbihat");
+                Preferences.Default.Remove(ZikirGiris.AnahtarSonTesbihat);
             }
         }
         // An invalid id or a failed lookup leaves an empty counter. OnAppearing then shows an
@@ -217,7 +217,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
         // KeepScreenOn can throw where it is unsupported. The failure is ignored so counting still
         // works.
         try { DeviceDisplay.Current.KeepScreenOn = true; } catch { }
-        SesTusuKopru.Tusa += SesTusunaBasildi;
+        SesTusuKopru.TusaBasildi += SesTusunaBasildi;
         // The volume-key bridge is enabled only now, because it requires _gorunur to be true.
         SesTusuGuncelle();
         WinTusBagla();
@@ -230,7 +230,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
         // Stops auto-counting so timer ticks do not keep counting while the page is hidden.
         _otomatik.Durdur();
         try { DeviceDisplay.Current.KeepScreenOn = false; } catch { }
-        SesTusuKopru.Tusa -= SesTusunaBasildi;
+        SesTusuKopru.TusaBasildi -= SesTusunaBasildi;
         SesTusuKopru.Etkin = false;
         WinTusCoz();
         // Flushes pending counter saves before the page goes away.
@@ -449,7 +449,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
         // the interval.
         if (int.TryParse(OneriKutu.ClassId, System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture, out var tempo))
-            TempoKaydirici.Value = Math.Clamp(tempo, 300, 5000);
+            TempoKaydirici.Value = Math.Clamp(tempo, OtomatikSayac.AralikEnAzMs, OtomatikSayac.AralikEnCokMs);
         OneriKutu.IsVisible = false;
         OtomatikPanel.IsVisible = true;
         _ogrenici.Sifirla();
@@ -488,7 +488,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
         // Rounds to 100 ms steps with Math.Round's default to-even rule: 1234 gives 1200, 1250
         // gives 1200 and 1350 gives 1400.
         var ms = (int)(Math.Round(e.NewValue / 100.0) * 100.0);
-        ms = Math.Clamp(ms, 300, 5000);
+        ms = Math.Clamp(ms, OtomatikSayac.AralikEnAzMs, OtomatikSayac.AralikEnCokMs);
         _otomatik.AralikMs = ms;
         TempoEtiketi.Text = TempoMetni(ms);
         Preferences.Default.Set(AnahtarTempo, ms);
@@ -751,9 +751,9 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
     {
         // With the note open, the text card is held to at most 140. Linked verses then go from 220
         // to 140, and their scroll view gets 140 − 22 = 118.
-        var metinDonemi = NotKart.IsVisible ? Math.Min(_metinKartEnCok, NotAcikKartEnCok) : _metinKartEnCok;
-        MetinKart.MaximumHeightRequest = metinDonemi;
-        IcerigeSigdir(MetinKaydirma, MetinIcerik, metinDonemi - KartDikeyPay);
+        var metinKartSiniri = NotKart.IsVisible ? Math.Min(_metinKartEnCok, NotAcikKartEnCok) : _metinKartEnCok;
+        MetinKart.MaximumHeightRequest = metinKartSiniri;
+        IcerigeSigdir(MetinKaydirma, MetinIcerik, metinKartSiniri - KartDikeyPay);
         IcerigeSigdir(NotKaydirma, NotIcerik, NotKartEnCok - KartDikeyPay);
     }
 
@@ -983,8 +983,7 @@ public partial class ZikirSayacSayfasi : ContentPage, IQueryAttributable
     {
         // Volume keys count only when enabled, the page is visible and settings are closed. It is
         // called whenever any of these three changes.
-        var etkin = _sesTusu && _gorunur && !_ayarAcik;
-        SesTusuKopru.Etkin = etkin;
+        SesTusuKopru.Etkin = _sesTusu && _gorunur && !_ayarAcik;
     }
 
     private void SesTusunaBasildi(bool artir) => MainThread.BeginInvokeOnMainThread(() =>

@@ -267,10 +267,10 @@ namespace HusuVakti.App.Services
         /// </summary>
         private async Task SonrakiAyiHazirlaAsync(SeciliKonum konum, DateOnly bugun)
         {
-            DateOnly bir = new DateOnly(bugun.Year, bugun.Month, 1);
+            DateOnly ayinBiri = new DateOnly(bugun.Year, bugun.Month, 1);
             // Starting from the 1st avoids day overflow; a date in December yields January of the
             // following year.
-            DateOnly sonraki = bir.AddMonths(1);
+            DateOnly sonraki = ayinBiri.AddMonths(1);
 
             // The first caller to add this key wins, and concurrent preloads for the same month
             // return immediately.

@@ -66,22 +66,22 @@ public static class Gunluk
         }
 
         // En fazla 5 seviye iç istisna yazılır.
-        Exception? aktar = ex;
+        Exception? istisna = ex;
         // Writes the outer exception plus up to four inner ones, each as "Type: message". A null
         // ex leaves only ekBilgi, followed by the separator.
-        for (int i = 0; aktar is not null && i < 5; aktar = aktar.InnerException, i++)
+        for (int i = 0; istisna is not null && i < 5; istisna = istisna.InnerException, i++)
         {
             if (i > 0)
             {
                 ayrinti.AppendLine().Append("  ↳ iç istisna: ");
             }
 
-            ayrinti.Append(aktar.GetType().FullName).Append(": ").Append(aktar.Message);
-            if (aktar.HResult != 0)
+            ayrinti.Append(istisna.GetType().FullName).Append(": ").Append(istisna.Message);
+            if (istisna.HResult != 0)
             {
                 // HResult is printed as eight hex digits, with negative values in two's
                 // complement.
-                ayrinti.Append(" [HRESULT 0x").Append(aktar.HResult.ToString("X8")).Append(']');
+                ayrinti.Append(" [HRESULT 0x").Append(istisna.HResult.ToString("X8")).Append(']');
             }
         }
 

@@ -51,23 +51,23 @@ public sealed class HatirlaticiServisi {
           // Each setting falls back to the matching default from Varsayilanlar when nothing is
           // stored. The minute value is clamped again on load, so an out-of-range stored value
           // never reaches callers.
-          var on = Onek(v.Tur);
+          var onek = Onek(v.Tur);
           return new HatirlaticiAyari(
               v.Tur,
-              Preferences.Default.Get(on + "acik", v.Acik),
+              Preferences.Default.Get(onek + "acik", v.Acik),
               HatirlaticiAyari.DakikaSinirla(
-                  Preferences.Default.Get(on + "dakika", v.DakikaOnce)),
-              Preferences.Default.Get(on + "ramazan", v.YalnizRamazan));
+                  Preferences.Default.Get(onek + "dakika", v.DakikaOnce)),
+              Preferences.Default.Get(onek + "ramazan", v.YalnizRamazan));
       }).ToArray();
 
   public async Task AyarlariKaydetAsync(IReadOnlyList<HatirlaticiAyari> ayarlar) {
     foreach (var a in ayarlar) {
-      var on = Onek(a.Tur);
-      Preferences.Default.Set(on + "acik", a.Acik);
+      var onek = Onek(a.Tur);
+      Preferences.Default.Set(onek + "acik", a.Acik);
       // Clamping before storing keeps the saved minute value inside the same range that
       // AyarlariYukle enforces.
-      Preferences.Default.Set(on + "dakika", HatirlaticiAyari.DakikaSinirla(a.DakikaOnce));
-      Preferences.Default.Set(on + "ramazan", a.YalnizRamazan);
+      Preferences.Default.Set(onek + "dakika", HatirlaticiAyari.DakikaSinirla(a.DakikaOnce));
+      Preferences.Default.Set(onek + "ramazan", a.YalnizRamazan);
     }
     await PlanlaAsync(zorla: true);
   }
@@ -128,7 +128,7 @@ public sealed class HatirlaticiServisi {
       // Triggers are ordered by time within each type, so the ten kept are the earliest. For
       // example, 12 triggers of one type keep the first 10, with ids built from indexes 0 to 9.
       foreach (var t in tetikler.Where(x => x.Tur == tur).OrderBy(x => x.Zaman)) {
-        if (i >= 10) break;
+        if (i >= HatirlaticiKimlik.TurBasinaKimlik) break;
         sonuc.Add(new PlanliBildirim(HatirlaticiKimlik.Kimlik(tur, i++), t.Zaman,
             t.Baslik, t.Metin));
       }

@@ -96,12 +96,10 @@ public sealed class HazirZikirSaglayici {
           .Where(k => !string.IsNullOrWhiteSpace(k.Value.Kaynak))
           .ToDictionary(k => k.Key, k => k.Value.Kaynak!.Trim());
 
-      var secenek = secenekler;
-      var kaynak = kaynaklar;
       var adlar = await SureAdlariAsync(secenekler);
       // A failed name lookup gives null: the catalogue is shown without names and not kept, so the
       // next GetAsync call resolves it again.
-      var durum = new HazirZikirDurumu(secenek, kaynak, adlar ?? new Dictionary<int, string>());
+      var durum = new HazirZikirDurumu(secenekler, kaynaklar, adlar ?? new Dictionary<int, string>());
       if (adlar is not null) _durum = durum;
       return durum;
     } catch (Exception ex) {

@@ -40,7 +40,7 @@ public static class KaliciBildirimVerisi
     private const string LonKey = "kb.lon";
 
     // Vakit kaydı dosyasının yolunu yalnız ilk yazımda günlüğe düşeriz.
-    private static bool _widgetYoluGunluge;
+    private static bool _widgetYoluGunlugeYazildi;
 
     /// <summary>Verilen vakitleri, bölgeyi, konum adını ve widget için
     /// koordinatları yazar; ardından vakit kaydı dosyasını (vakit-kaydi.json)
@@ -108,9 +108,9 @@ public static class KaliciBildirimVerisi
             }
 
             var yol = Path.Combine(FileSystem.AppDataDirectory, "widget", "vakit-kaydi.json");
-            if (!_widgetYoluGunluge)
+            if (!_widgetYoluGunlugeYazildi)
             {
-                _widgetYoluGunluge = true;
+                _widgetYoluGunlugeYazildi = true;
                 Gunluk.Bilgi("widget", "vakit kaydı yolu: " + yol);
             }
 

@@ -169,9 +169,9 @@ public sealed class KiraatOynatici
  // SureBilgisiniYukleAsync reports its own failures through Basarisiz, so a false result needs no
  // message here.
  if (!await SureBilgisiniYukleAsync(sureNo, nesil) || nesil != _nesil) return false;
- BirlesikSure? b = await BirlesikHazirlaAsync(sureNo, nesil);
+ BirlesikSure? birlesik = await BirlesikHazirlaAsync(sureNo, nesil);
  if (nesil != _nesil) return false;
- if (b == null) { Basarisiz("Ses alınamadı. İnternet bağlantınızı kontrol edin."); return false; }
+ if (birlesik == null) { Basarisiz("Ses alınamadı. İnternet bağlantınızı kontrol edin."); return false; }
 
  MediaElement medya = MedyaGetir();
  // Tracking sets the verse from the position on its first tick; until then no verse is marked.
@@ -179,7 +179,7 @@ public sealed class KiraatOynatici
  _takipIndex = -1;
  _tekAyetBitis = -1;
  BaslikHazirla(medya, 1);
- await KaynakYukleVeBekleAsync(medya, b.Yol);
+ await KaynakYukleVeBekleAsync(medya, birlesik.Yol);
  if (nesil != _nesil) return false;
  // Seeks to zero explicitly, because the same file may already be loaded and positioned at a verse
  // from verse mode.
@@ -225,21 +225,21 @@ public sealed class KiraatOynatici
  try
  {
  if (!await SureBilgisiniYukleAsync(sureNo, nesil) || nesil != _nesil) return false;
- BirlesikSure? b = await BirlesikHazirlaAsync(sureNo, nesil);
+ BirlesikSure? birlesik = await BirlesikHazirlaAsync(sureNo, nesil);
  if (nesil != _nesil) return false;
- if (b == null) { Basarisiz("Ses alınamadı. İnternet bağlantınızı kontrol edin."); return false; }
+ if (birlesik == null) { Basarisiz("Ses alınamadı. İnternet bağlantınızı kontrol edin."); return false; }
 
  // For verse 3 the index is 2, and the window runs from AyetBaslangic[2] to AyetBaslangic[3]; the
  // last verse ends at ToplamSure.
  int indeks = ayetNo - 1;
- if (indeks < 0 || indeks >= b.AyetBaslangic.Count)
+ if (indeks < 0 || indeks >= birlesik.AyetBaslangic.Count)
  { Basarisiz("Âyet indeksi geçersiz."); return false; }
- double baslangic = b.AyetBaslangic[indeks];
- double bitis = indeks + 1 < b.AyetBaslangic.Count ? b.AyetBaslangic[indeks + 1] : b.ToplamSure;
+ double baslangic = birlesik.AyetBaslangic[indeks];
+ double bitis = indeks + 1 < birlesik.AyetBaslangic.Count ? birlesik.AyetBaslangic[indeks + 1] : birlesik.ToplamSure;
 
  MediaElement medya = MedyaGetir();
  BaslikHazirla(medya, ayetNo);
- await KaynakYukleVeBekleAsync(medya, b.Yol);
+ await KaynakYukleVeBekleAsync(medya, birlesik.Yol);
  if (nesil != _nesil) return false;
 
  // Looping is off because the window end is detected by the tracking timer, not by the file
@@ -353,8 +353,8 @@ public sealed class KiraatOynatici
  if (_medya == null) return;
  // Chapter mode seeks to the start of the neighbouring verse, counting from index 0 if tracking
  // has not yet seen one; the next tick updates the marked verse.
- int buAna = Math.Clamp((_takipIndex >= 0 ? _takipIndex : 0) + yon, 0, birlesik.AyetBaslangic.Count - 1);
- await _medya.SeekTo(TimeSpan.FromSeconds(birlesik.AyetBaslangic[buAna]));
+ int hedefIndeks = Math.Clamp((_takipIndex >= 0 ? _takipIndex : 0) + yon, 0, birlesik.AyetBaslangic.Count - 1);
+ await _medya.SeekTo(TimeSpan.FromSeconds(birlesik.AyetBaslangic[hedefIndeks]));
  }
 
  public void UykuBaslat(TimeSpan sure) { _uyku.Baslat(sure, _clock.UtcNow); DonguUygula(); UykuZamanlayiciGuncelle(); Bildir(); }
@@ -437,11 +437,11 @@ public sealed class KiraatOynatici
  {
  // When the session stops because the sleep mode ends it, the chapter of the first step is
  // reported to the tracking service as a completed round.
- int uykuSure = sonuc.Karar == EzberKarari.UykuDurdu ? oturum.Sira.Adim(0)?.SureNo ?? 0 : 0;
+ int tamamlananSure = sonuc.Karar == EzberKarari.UykuDurdu ? oturum.Sira.Adim(0)?.SureNo ?? 0 : 0;
  UykuZamanlayiciGuncelle();
  Durdur();
- if (uykuSure > 0)
-    _takip.EzberTurTamamlandi(uykuSure);
+ if (tamamlananSure > 0)
+    _takip.EzberTurTamamlandi(tamamlananSure);
  return true;
  }
  if (adim.OncesindeBekleme > TimeSpan.Zero)
@@ -487,11 +487,11 @@ public sealed class KiraatOynatici
  {
  // Records the position, waits 3 seconds, and treats the segment as ended only if the same segment
  // is still playing and has advanced less than 0.2 s.
- double sesBasladi = _medya?.Position.TotalSeconds ?? 0;
+ double ilkKonum = _medya?.Position.TotalSeconds ?? 0;
  await Task.Delay(TimeSpan.FromSeconds(3));
  if (segmentDamgasi != _segmentBasladi || _ezber == null || _tekAyetBitis < 0
  || _durum.Kip != OynaticiKipi.TekAyet || _durum.Durum != OynaticiDurumu.Caliyor || _medya == null) return;
- if (_medya.Position.TotalSeconds - sesBasladi < 0.2) EzberSegmentBitti();
+ if (_medya.Position.TotalSeconds - ilkKonum < 0.2) EzberSegmentBitti();
  }
  catch { /* yedek denetim sessizce biter */ }
  }
@@ -551,14 +551,14 @@ public sealed class KiraatOynatici
 
  // Chapter mode takes the index of the verse that contains the position; an unchanged or
  // out-of-range index is ignored.
- int sonAyet = HusuVakti.Core.Kuran.OynaticiDurumMakinesi.AyetIndeksi(birlesik.AyetBaslangic, konum);
- if (sonAyet < 0 || sonAyet == _takipIndex || sonAyet >= _ayetSayisi) return;
+ int calanIndeks = OynaticiDurumMakinesi.AyetIndeksi(birlesik.AyetBaslangic, konum);
+ if (calanIndeks < 0 || calanIndeks == _takipIndex || calanIndeks >= _ayetSayisi) return;
 
- (int BaslangicIndeks, int BitisIndeks)? biten = HusuVakti.Core.Kuran.OynaticiDurumMakinesi.BitenAyetler(_takipIndex, sonAyet, _ayetSayisi);
+ (int BaslangicIndeks, int BitisIndeks)? biten = OynaticiDurumMakinesi.BitenAyetler(_takipIndex, calanIndeks, _ayetSayisi);
  if (biten is { } aralik) AyetleriBildir(aralik.BaslangicIndeks, aralik.BitisIndeks);
 
- _takipIndex = sonAyet;
- _calanAyet = sonAyet + 1;
+ _takipIndex = calanIndeks;
+ _calanAyet = calanIndeks + 1;
  CalanAyetBildir();
  BaslikGuncelle();
  Bildir();
@@ -816,7 +816,7 @@ public sealed class KiraatOynatici
  medya.MediaFailed -= Medya_MediaFailed;
  medya.StateChanged -= Medya_StateChanged;
  medya.Stop();
- ((IElementHandler?)medya.Handler)?.DisconnectHandler();
+ medya.Handler?.DisconnectHandler();
  }
  catch { /* bırakırken oluşan hatalar yok sayılır */ }
  }

@@ -3,6 +3,8 @@
  * "sure:ayet" pairs joined by ';' and parts as a comma list. Every operation parses the whole
  * string, changes the list and writes it all back, so nothing is held in memory between calls.
  */
+using HusuVakti.Core.Kuran;
+
 namespace HusuVakti.App.Services;
 
 /// <summary>
@@ -79,7 +81,7 @@ public sealed class KuranIlerlemeDeposu
         {
             // Part numbers outside 1..30 are dropped on read, so they disappear at the next write.
             if (int.TryParse(parca, System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out int no) && no is >= 1 and <= 30)
+                    System.Globalization.CultureInfo.InvariantCulture, out int no) && no is >= 1 and <= CuzHesaplayici.CuzSayisi)
             {
                 cikti.Add(no);
             }

@@ -82,8 +82,8 @@ public sealed class KuranIlerlemeServisi
     public static int EnCokMiktar(VirdTuru tur) => tur switch
     {
         VirdTuru.Ayet => 6236,
-        VirdTuru.Cuz => 30,
-        _ => 604,
+        VirdTuru.Cuz => CuzHesaplayici.CuzSayisi,
+        _ => SayfaGezinme.SayfaSayisi,
     };
 
     /// <summary>
@@ -107,15 +107,14 @@ public sealed class KuranIlerlemeServisi
     {
         // Only the surah number and a positive verse are checked here; a verse beyond the surah's
         // length is left to the calculations below.
-        if (sureNo is < 1 or > 114 || ayetNo < 1)
+        if (sureNo is < 1 or > SureGezinme.SureSayisi || ayetNo < 1)
         {
             return;
         }
 
-        int[] ayetSayilari = await AyetSayilariAsync();
-        int[] sayilar = ayetSayilari;
+        int[] sayilar = await AyetSayilariAsync();
         // Surah numbers outside 1..114 map to a count of 0 instead of indexing past the array.
-        int? cuz = HatimIlerleme.TamamlananCuz(sureNo, ayetNo, s => s is >= 1 and <= 114 ? sayilar[s] : 0);
+        int? cuz = HatimIlerleme.TamamlananCuz(sureNo, ayetNo, s => s is >= 1 and <= SureGezinme.SureSayisi ? sayilar[s] : 0);
         // CuzDegistir toggles, so calling it on a part already marked as read would unmark it;
         // hence the check first.
         if (cuz is int cuzNo && !_depo.OkunanCuzler().Contains(cuzNo))
@@ -131,7 +130,7 @@ public sealed class KuranIlerlemeServisi
     public void SayfaOkundu(int sayfaNo)
     {
         // Pages outside 1..604 are ignored without raising any event.
-        if (sayfaNo is < 1 or > 604)
+        if (sayfaNo is < 1 or > SayfaGezinme.SayfaSayisi)
         {
             return;
         }
@@ -167,15 +166,15 @@ public sealed class KuranIlerlemeServisi
             if (_ayetSayilari is null)
             {
                 IKuranSaglayici saglayici = await _kuran.GetAsync();
-                var diz = new int[115];
+                var sayilar = new int[SureGezinme.SureSayisi + 1];
                 foreach (Sure sure in await saglayici.SureleriGetirAsync())
                 {
-                    if (sure.No is >= 1 and <= 114)
+                    if (sure.No is >= 1 and <= SureGezinme.SureSayisi)
                     {
-                        diz[sure.No] = sure.AyetSayisi;
+                        sayilar[sure.No] = sure.AyetSayisi;
                     }
                 }
-                _ayetSayilari = diz;
+                _ayetSayilari = sayilar;
             }
             return _ayetSayilari;
         }

@@ -290,11 +290,10 @@ public sealed class SesOnbellek
     public bool OnbellekteVarMi(int sureNo, int ayetNo)
     {
         // Karar Core.Kuran.IndirmePlani.OnbellekteVarMi'de: âyet dosyası ya da birleşik sûre
-        var dosyaVar = IndirmePlani.OnbellekteVarMi(
+        return IndirmePlani.OnbellekteVarMi(
             FormatlaDosyaAdi(sureNo, ayetNo),
             ad => File.Exists(Path.Combine(_onbellekDizini, ad)),
             BirlesikVarMi);
-        return dosyaVar;
     }
 
     // Önbellek dizininin bulunduğu sürücüdeki boş yer (bayt); okunamazsa null
@@ -356,7 +355,7 @@ public sealed class SesOnbellek
         try
         {
             var satirlar = await File.ReadAllLinesAsync(ZamanYol(sureNo), ct);
-            var bl = new List<double>();
+            var baslangiclar = new List<double>();
             double toplam = 0;
             foreach (var s in satirlar)
             {
@@ -364,9 +363,9 @@ public sealed class SesOnbellek
                 // in file order. Without a "#" line the total stays 0, and any parse failure makes
                 // the whole read return null.
                 if (s.StartsWith("#")) toplam = double.Parse(s[1..], System.Globalization.CultureInfo.InvariantCulture);
-                else if (!string.IsNullOrWhiteSpace(s)) bl.Add(double.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
+                else if (!string.IsNullOrWhiteSpace(s)) baslangiclar.Add(double.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
             }
-            return new BirlesikSure(BirlesikYol(sureNo), bl, toplam);
+            return new BirlesikSure(BirlesikYol(sureNo), baslangiclar, toplam);
         }
         catch
         {
@@ -383,7 +382,7 @@ public sealed class SesOnbellek
     /// A static map keyed by file path, shared by every SesOnbellek instance and safe for
     /// concurrent calls from thread-pool work.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (long Bayt, DateTime YAZMA)> _xingDenetlenen = new();
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (long Bayt, DateTime Yazma)> _xingDenetlenen = new();
 
     /// <summary>
     /// Any read error or unrecognised header returns 0, which gives that verse no length in the
@@ -409,22 +408,22 @@ public sealed class SesOnbellek
                 atla = 10 + boyut;
             }
             fs.Seek(atla, SeekOrigin.Begin);
-            Span<byte> baslik2 = stackalloc byte[4];
-            if (fs.Read(baslik2) < 4) return 0;
+            Span<byte> cerceveBasligi = stackalloc byte[4];
+            if (fs.Read(cerceveBasligi) < 4) return 0;
             // The first frame must begin with 11 set sync bits; otherwise the duration is 0.
-            if (baslik2[0] != 0xFF || (baslik2[1] & 0xE0) != 0xE0) return 0;
+            if (cerceveBasligi[0] != 0xFF || (cerceveBasligi[1] & 0xE0) != 0xE0) return 0;
             // The bitrate index is the upper 4 bits of the third header byte. Indexes whose table
             // entry is 0 make the duration 0.
-            int idx = (baslik2[2] >> 4) & 0x0F;
+            int idx = (cerceveBasligi[2] >> 4) & 0x0F;
             int kbps = Mpeg1L3BitHizi[idx];
             if (kbps <= 0) return 0;
             // süre = (ID3v2 sonrası boyut - varsa 128 bayt ID3v1) * 8 / bit hızı; birleştirme de
             // etiketi yalnız "TAG" varsa kırpar.
-            long sonUye = toplamBoyut - atla;
+            long sesBaytSayisi = toplamBoyut - atla;
             Span<byte> etiket = stackalloc byte[3];
-            if (sonUye > 128 && fs.Seek(-128, SeekOrigin.End) > 0 && fs.Read(etiket) == 3 && etiket.SequenceEqual("TAG"u8))
-                sonUye -= 128;
-            return (sonUye * 8.0) / (kbps * 1000.0);
+            if (sesBaytSayisi > 128 && fs.Seek(-128, SeekOrigin.End) > 0 && fs.Read(etiket) == 3 && etiket.SequenceEqual("TAG"u8))
+                sesBaytSayisi -= 128;
+            return (sesBaytSayisi * 8.0) / (kbps * 1000.0);
         }
         catch
         {

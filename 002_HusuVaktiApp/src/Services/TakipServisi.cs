@@ -99,7 +99,7 @@ public sealed class TakipServisi
         var sayilar = _ayetSayilari;
         // Yields 0 before the table is loaded or for a number outside 1–114, e.g. AyetSayisi(115)
         // returns 0 without indexing the array.
-        return sayilar != null && sureNo is >= 1 and <= 114 ? sayilar[sureNo] : 0;
+        return sayilar != null && sureNo is >= 1 and <= SureGezinme.SureSayisi ? sayilar[sureNo] : 0;
     }
 
     public string? SureAdi(int sureNo) => _adlar.TryGetValue(sureNo, out var ad) ? ad : null;
@@ -109,11 +109,11 @@ public sealed class TakipServisi
     {
         // Fresh collections are built and then swapped in with single reference assignments, so a
         // reader sees either the old table or the complete new one.
-        var sayilar = new int[115];
+        var sayilar = new int[SureGezinme.SureSayisi + 1];
         var adlar = new Dictionary<int, string>();
         foreach (var sure in sureler)
         {
-            if (sure.No is >= 1 and <= 114)
+            if (sure.No is >= 1 and <= SureGezinme.SureSayisi)
             {
                 sayilar[sure.No] = sure.AyetSayisi;
                 adlar[sure.No] = sure.TurkceAd;
@@ -151,7 +151,7 @@ public sealed class TakipServisi
 
     /// <summary>30 cüzün hepsi okunmuşsa yeni hatim başlatılabilir.</summary>
     public bool YeniHatimYapilabilir()
-        => _cuzDeposu.OkunanCuzler().Count == 30;
+        => _cuzDeposu.OkunanCuzler().Count == CuzHesaplayici.CuzSayisi;
 
     public IReadOnlyList<TakipSatiri> Tablo()
     {
@@ -214,7 +214,7 @@ public sealed class TakipServisi
         {
             var sayilar = await AyetSayilariAsync();
             // Bir suredeki son ayet = okundu kabul edilir.
-            if (sureNo is < 1 or > 114 || ayetNo != sayilar[sureNo])
+            if (sureNo is < 1 or > SureGezinme.SureSayisi || ayetNo != sayilar[sureNo])
                 return;
             OkumaKaydet(sureNo, OkumaKaynagi.Ayet);
         }
@@ -229,13 +229,13 @@ public sealed class TakipServisi
         try
         {
             var sayilar = await AyetSayilariAsync();
-            var sayfa = await _kuran.GetAsync();
-            var ayetler = await sayfa.SayfaAyetleriAsync(sayfaNo);
+            var saglayici = await _kuran.GetAsync();
+            var ayetler = await saglayici.SayfaAyetleriAsync(sayfaNo);
             var konumlar = ayetler.Select(a => new AyetKonumu(a.SureNo, a.AyetNo)).ToList();
             // The lookup guards the array index and returns 0 outside 1–114; each sura the helper
             // reports as finished on this page is recorded as read from the mushaf.
             foreach (var sureNo in OkumaTakibi.SayfadaBitenSureler(
-                         konumlar, s => s is >= 1 and <= 114 ? sayilar[s] : 0))
+                         konumlar, s => s is >= 1 and <= SureGezinme.SureSayisi ? sayilar[s] : 0))
                 OkumaKaydet(sureNo, OkumaKaynagi.Sayfa);
         }
         catch (Exception ex)
@@ -265,11 +265,11 @@ public sealed class TakipServisi
 
         var saglayici = await _kuran.GetAsync();
         var sureler = await saglayici.SureleriGetirAsync();
-        var sayilar = new int[115];
+        var sayilar = new int[SureGezinme.SureSayisi + 1];
         var adlar = new Dictionary<int, string>();
         foreach (var sure in sureler)
         {
-            if (sure.No is >= 1 and <= 114)
+            if (sure.No is >= 1 and <= SureGezinme.SureSayisi)
             {
                 sayilar[sure.No] = sure.AyetSayisi;
                 adlar[sure.No] = sure.TurkceAd;

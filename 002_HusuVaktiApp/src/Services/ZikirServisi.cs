@@ -186,11 +186,11 @@ public sealed class ZikirServisi
     /// <summary>
     /// Dönüş: bağlanan satır sayısı.
     /// </summary>
-    public int BaglariEkle(IReadOnlyList<ZikirBagGuncellemesi> g)
+    public int BaglariEkle(IReadOnlyList<ZikirBagGuncellemesi> guncellemeler)
     {
         lock (_kilit)
         {
-            int bagli = ZikirVeriIslemleri.BaglariEkle(Veri, g);
+            int bagli = ZikirVeriIslemleri.BaglariEkle(Veri, guncellemeler);
             // A write is scheduled only when at least one row was linked.
             if (bagli > 0)
             {

@@ -55,9 +55,9 @@ public sealed class KonumAramaViewModel : INotifyPropertyChanged
     {
         _arama?.Cancel();
         var arama = _arama = new CancellationTokenSource();
-        var q = metin.Trim();
+        var sorgu = metin.Trim();
         Sonuclar.Clear();
-        if (q.Length == 0)
+        if (sorgu.Length == 0)
         {
             DurumMesaji = "Aramak için şehir veya ilçe adı yaz.";
             return;
@@ -67,10 +67,10 @@ public sealed class KonumAramaViewModel : INotifyPropertyChanged
         try
         {
             var sonuclar = await _http.GetFromJsonAsync<List<KonumSonucu>>(
-                "/api/locations/search?q=" + Uri.EscapeDataString(q), arama.Token) ?? [];
+                "/api/locations/search?q=" + Uri.EscapeDataString(sorgu), arama.Token) ?? [];
             if (arama.IsCancellationRequested) return;
             foreach (var s in sonuclar) Sonuclar.Add(s);
-            DurumMesaji = sonuclar.Count == 0 ? $"\"{q}\" için sonuç bulunamadı." : $"{sonuclar.Count} sonuç";
+            DurumMesaji = sonuclar.Count == 0 ? $"\"{sorgu}\" için sonuç bulunamadı." : $"{sonuclar.Count} sonuç";
         }
         catch (OperationCanceledException) when (arama.IsCancellationRequested)
         {

@@ -207,7 +207,7 @@ public static class MiniPencereYonetici
 
         _appWindow = AppWindow.GetFromWindowId(
             Microsoft.UI.Win32Interop.GetWindowIdFromWindow(
-                WinRT.Interop.WindowNative.GetWindowHandle(_platformPencere)));
+                WindowNative.GetWindowHandle(_platformPencere)));
 
         // Her zaman üstte tercihi uygulanır; büyütme ve yeniden boyutlandırma kapalı.
         _sunucu = _appWindow.Presenter as OverlappedPresenter;
@@ -291,13 +291,13 @@ public static class MiniPencereYonetici
             return;
         }
 
-        var alan0 = CalismaAlani();
+        var alan = CalismaAlani();
         var olcek = Olcek();
 
         // The default is the top-right corner with a 16 dip margin. For example, in a work area at
         // X 0 and 1920 wide, a 320-pixel window at scale 1 lands at X 1584, Y 16.
-        var varsayilanX = alan0.X + alan0.Width - _appWindow.Size.Width - (int)(16 * olcek);
-        var varsayilanY = alan0.Y + (int)(16 * olcek);
+        var varsayilanX = alan.X + alan.Width - _appWindow.Size.Width - (int)(16 * olcek);
+        var varsayilanY = alan.Y + (int)(16 * olcek);
         var kayitliX = Microsoft.Maui.Storage.Preferences.Get(AnahtarX, varsayilanX);
         var kayitliY = Microsoft.Maui.Storage.Preferences.Get(AnahtarY, varsayilanY);
         // Saved or default coordinates are passed through PencereKonum.Kistir against the current
@@ -307,10 +307,10 @@ public static class MiniPencereYonetici
             kayitliY,
             _appWindow.Size.Width,
             _appWindow.Size.Height,
-            alan0.X,
-            alan0.Y,
-            alan0.Width,
-            alan0.Height);
+            alan.X,
+            alan.Y,
+            alan.Width,
+            alan.Height);
 
         _konumAyarliyorum = true;
         _appWindow.Move(new Windows.Graphics.PointInt32(x, y));
@@ -325,19 +325,19 @@ public static class MiniPencereYonetici
             return;
         }
 
-        var alan0 = CalismaAlani();
+        var alan = CalismaAlani();
         // The 20 dip threshold is scaled like the size, giving 30 pixels at 1.5 scale.
-        var eşik = (int)(SnapEsigiDip * Olcek());
+        var esik = (int)(SnapEsigiDip * Olcek());
         var (x, y) = PencereKonum.SnapVeKistir(
             _appWindow.Position.X,
             _appWindow.Position.Y,
             _appWindow.Size.Width,
             _appWindow.Size.Height,
-            alan0.X,
-            alan0.Y,
-            alan0.Width,
-            alan0.Height,
-            eşik);
+            alan.X,
+            alan.Y,
+            alan.Width,
+            alan.Height,
+            esik);
 
         // Moves only when snapping or clamping changed the position, with the flag set so this
         // move does not schedule another snap.

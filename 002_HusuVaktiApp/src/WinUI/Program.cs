@@ -53,7 +53,7 @@ public static class Program
         }
 
         // İkinci örnek etkinleştirmeyi yönlendirdiğinde pencereyi ön plana getir.
-        AppInstance.GetCurrent().Activated += (_, _) => WinUI.TrayYonetici.PencereyiGoster();
+        AppInstance.GetCurrent().Activated += (_, _) => TrayYonetici.PencereyiGoster();
 
         Microsoft.UI.Xaml.Application.Start(param =>
         {

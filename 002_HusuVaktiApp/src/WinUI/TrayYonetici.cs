@@ -163,7 +163,7 @@ public static class TrayYonetici
                 PencereyiGizle();
             });
         }
-        else if (Program.TepsideBasla)   // --minimized: ana pencere gözükmesin (mini de yok)
+        else if (Program.TepsideBasla)   // --tepsi: ana pencere gözükmesin (mini de yok)
         {
             PencereyiGizle();
         }
@@ -352,8 +352,8 @@ public static class TrayYonetici
                 .GetBugunVeErtesiImsakAsync(konum, bugun, CancellationToken.None);
 
             var gunlukVakitler = ApiVakitSaglayici.DtoToGunlukVakitler(dto, bugun);
-            var imsakArg = ApiVakitSaglayici.SaatCoz(ertesiImsak);
-            var durum = VakitDurumHesaplayici.Hesapla(gunlukVakitler, imsakArg, dilim, utcAn);
+            var ertesiImsakSaati = ApiVakitSaglayici.SaatCoz(ertesiImsak);
+            var durum = VakitDurumHesaplayici.Hesapla(gunlukVakitler, ertesiImsakSaati, dilim, utcAn);
 
             var metin = VakitMetinleri.TrayTooltip(durum);
             MetinleriUygula(metin);
@@ -446,12 +446,12 @@ public static class TrayYonetici
             // 2) Vird bitti balonu.
             try
             {
-                var virdAlici = _servisler.GetService<VirdHatirlatmaServisi>();
-                if (virdAlici is not null)
+                var virdServisi = _servisler.GetService<VirdHatirlatmaServisi>();
+                if (virdServisi is not null)
                 {
                     // Like the reminder source, it receives only the window start. The vird source
                     // is synchronous, unlike the other two.
-                    tetikler.AddRange(virdAlici.TetikleriHesapla(son));
+                    tetikler.AddRange(virdServisi.TetikleriHesapla(son));
                 }
             }
             catch (Exception hata)
@@ -463,10 +463,10 @@ public static class TrayYonetici
             // 3) Hatırlatıcı balonları.
             try
             {
-                var hatirlaticiService = _servisler.GetService<HatirlaticiServisi>();
-                if (hatirlaticiService is not null)
+                var hatirlaticiServisi = _servisler.GetService<HatirlaticiServisi>();
+                if (hatirlaticiServisi is not null)
                 {
-                    tetikler.AddRange(await hatirlaticiService.TetikleriHesaplaAsync(son));
+                    tetikler.AddRange(await hatirlaticiServisi.TetikleriHesaplaAsync(son));
                 }
             }
             catch (OperationCanceledException)

@@ -412,7 +412,7 @@ public partial class MiniSayfa : ContentPage
 
         // An urgent level gives a red stroke and red text with the warning icon, a near level
         // gives amber, and any other level gives a gold stroke with light-gold text.
-        var (kart, ikincil, pulse) = durum.Seviye switch
+        var (kart, ikincil, uyariGorunur) = durum.Seviye switch
         {
             GeriSayimSeviyesi.Acil => (_kizilMat, _kizilMat, true),
             GeriSayimSeviyesi.Yaklasiyor => (_amber, _amber, false),
@@ -427,10 +427,10 @@ public partial class MiniSayfa : ContentPage
             UltraUyariIkonu.Opacity = 1;
         }
         MiniGeriSayim.TextColor = ikincil;
-        MiniUyariIkonu.IsVisible = pulse;
+        MiniUyariIkonu.IsVisible = uyariGorunur;
         UltraAd.TextColor = kart;
         UltraSayac.TextColor = ikincil;
-        UltraUyariIkonu.IsVisible = pulse;
+        UltraUyariIkonu.IsVisible = uyariGorunur;
 
         foreach (var vakitSatiri in durum.Vakitler)
         {
