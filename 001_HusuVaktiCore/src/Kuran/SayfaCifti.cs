@@ -39,8 +39,8 @@ public static class SayfaCifti
         }
 
         // Cift(6) is (5, 6), so Ileri(6) is 7. From page 603 or 604 the target 605 is rejected.
-        var y = c.Value.Onceki + 2;
-        return y > SayfaGezinme.SayfaSayisi ? null : y;
+        var hedef = c.Value.Onceki + 2;
+        return hedef > SayfaGezinme.SayfaSayisi ? null : hedef;
     }
 
     /// <summary>Çift adımıyla önceki montaj; sınır dışıysa null.</summary>
@@ -53,8 +53,8 @@ public static class SayfaCifti
         }
 
         // Geri(2) would give −1 and returns null, while Geri(3) gives 1.
-        var y = c.Value.Onceki - 2;
-        return y < 1 ? null : y;
+        var hedef = c.Value.Onceki - 2;
+        return hedef < 1 ? null : hedef;
     }
 
     /// <summary>Çift modunda ileri/geri adım.</summary>

@@ -104,7 +104,7 @@ public static class SayfaKonumu
         calanSayfa is < 1 or > SayfaGezinme.SayfaSayisi
         || gorunenSayfa is < 1 or > SayfaGezinme.SayfaSayisi
         || calanSayfa == gorunenSayfa
-        || (oncekiCalanSayfa is { } prev && prev != gorunenSayfa)
+        || (oncekiCalanSayfa is { } onceki && onceki != gorunenSayfa)
             ? null
             : calanSayfa;
 
@@ -124,17 +124,17 @@ public static class SayfaKonumu
     {
         // Out-of-range input is clamped first. So 0 keeps pages 1 and 2, 700 keeps 603 and 604,
         // and interior pages keep three.
-        var a = SayfaGezinme.Kistir(sayfa);
+        var aktif = SayfaGezinme.Kistir(sayfa);
         var liste = new List<int>(3);
-        if (a > 1)
+        if (aktif > 1)
         {
-            liste.Add(a - 1);
+            liste.Add(aktif - 1);
         }
 
-        liste.Add(a);
-        if (a < SayfaGezinme.SayfaSayisi)
+        liste.Add(aktif);
+        if (aktif < SayfaGezinme.SayfaSayisi)
         {
-            liste.Add(a + 1);
+            liste.Add(aktif + 1);
         }
 
         return liste;

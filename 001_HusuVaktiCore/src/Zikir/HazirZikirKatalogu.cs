@@ -120,7 +120,7 @@ public sealed class HazirZikirKatalogu
         List<string> dusenler = new();
 
         // Zikirleri çöz; geçersiz ya da yinelenen anahtarlar düşer.
-        Dictionary<string, HazirZikir> zikirlerim = new(StringComparer.Ordinal);
+        Dictionary<string, HazirZikir> anahtaraGoreZikirler = new(StringComparer.Ordinal);
         List<HazirZikir> cozulmusZikirler = new();
         // Definitions are processed in catalog order, so when two share a key the first valid one
         // is kept and later ones are dropped.
@@ -130,7 +130,7 @@ public sealed class HazirZikirKatalogu
             // Ayet is optional, but when present it needs Sure from 1 to 114 and Ayet of at least
             // 1; a definition without it skips this check.
             if (ad is null || !ZikirHedefleri.Gecerli(t.Hedef)
-                || zikirlerim.ContainsKey(t.Anahtar)
+                || anahtaraGoreZikirler.ContainsKey(t.Anahtar)
                 || t.Ayet is { } ay && (ay.Sure is < 1 or > SureGezinme.SureSayisi || ay.Ayet < 1))
             {
                 // Dusenler is a plain list, so a key whose definitions are all rejected appears
@@ -139,7 +139,7 @@ public sealed class HazirZikirKatalogu
                 continue;
             }
             HazirZikir zikir = new(t.Anahtar, ad, t.DuaId, t.Hedef, t.Ayet);
-            zikirlerim[t.Anahtar] = zikir;
+            anahtaraGoreZikirler[t.Anahtar] = zikir;
             cozulmusZikirler.Add(zikir);
         }
 
@@ -158,7 +158,7 @@ public sealed class HazirZikirKatalogu
             {
                 // Steps may refer only to recitations that survived above, so a dropped recitation
                 // also drops every sequence using it.
-                if (!zikirlerim.TryGetValue(a.Zikir, out HazirZikir? referans)
+                if (!anahtaraGoreZikirler.TryGetValue(a.Zikir, out HazirZikir? referans)
                     || a.Hedef is < 1 or > 99999)
                 {
                     gecerli = false;

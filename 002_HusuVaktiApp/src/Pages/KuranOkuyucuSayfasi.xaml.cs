@@ -1894,7 +1894,7 @@ public partial class KuranOkuyucuSayfasi
     }
 }
 
-/// <summary>Kur'an sekmesindeki sure/cüz arama satırı.</summary>
+/// <summary>Kur'an sekmesindeki ayet arama sonucu satırı.</summary>
 public sealed record AyetAramaSatiri(string Baslik, string Snippet, int SureNo, int AyetNo);
 
 /// <summary>Okuyucu listesindeki tek ayet satırı — görünürlük/boyut tercihlerini taşır.</summary>

@@ -2,7 +2,6 @@
  * Builds the next-prayer summary from the locally stored notification data and the current UTC
  * time, with no network call. It returns null when no stored data exists.
  */
-using HusuVakti.App.Services;
 using HusuVakti.Core.Vakitler;
 
 namespace HusuVakti.App.Services;
