@@ -26,6 +26,7 @@ public static class Mp3XingYamasi
     /// quality fields are present.
     /// </summary>
     const int BayrakCerceve = 1, BayrakBayt = 2, BayrakTablo = 4, BayrakKalite = 8;
+    const int TamXingBayraklari = BayrakCerceve | BayrakBayt | BayrakTablo;
     const int TabloBoyu = 100;
     /// <summary>
     /// 64 KiB; this is both the stream buffer size and how far ahead the scan searches for the next
@@ -110,7 +111,7 @@ public static class Mp3XingYamasi
         if (okunan < e + 16) return true;
         if (ilkBayt[e] != 'X' || ilkBayt[e + 1] != 'i' || ilkBayt[e + 2] != 'n' || ilkBayt[e + 3] != 'g')
             return true;
-        if ((OkuBE(ilkBayt, e + 4) & (BayrakCerceve | BayrakBayt | BayrakTablo)) != (BayrakCerceve | BayrakBayt | BayrakTablo)) return true;
+        if ((OkuBE(ilkBayt, e + 4) & TamXingBayraklari) != TamXingBayraklari) return true;
 
         // Xing bayt sayısı dosyanın kalanıyla tutmalı.
         long kuyruk = s.Length - c.Konum - OkuBE(ilkBayt, e + 12);
@@ -158,7 +159,7 @@ public static class Mp3XingYamasi
         uint bayrak = xingSeklinde ? OkuBE(kopyalanan, e + 4) : 0;
         // Only a tag that already reserves frame, byte and table fields can be rewritten in place,
         // because the in-place path keeps the frame size unchanged.
-        bool tamXing = (bayrak & (uint)(BayrakCerceve | BayrakBayt | BayrakTablo)) == (BayrakCerceve | BayrakBayt | BayrakTablo);
+        bool tamXing = (bayrak & TamXingBayraklari) == TamXingBayraklari;
 
         if (xingSeklinde && tamXing && kopyalanan.Length >= e + 16 + TabloBoyu)
         {
